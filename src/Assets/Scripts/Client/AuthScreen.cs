@@ -428,7 +428,7 @@ namespace Selbevan.Client
                 SelbevanApp.ServerVersion = version.version ?? "";
                 SelbevanApp.PaymentMode = version.payment_mode ?? "";
                 if (SelbevanApp.HasArg("-shopmock")) SelbevanApp.PaymentMode = "sandbox";
-                SelbevanApp.DemoOff = version.demoOff;
+                SelbevanApp.DemoOff = version.demo_off;
                 if (demoLink != null) Ui.Show(demoLink, !SelbevanApp.DemoOff);
                 if (demoCodeLink != null) Ui.Show(demoCodeLink, mode == Mode.Login);
                 if (ReferenceEquals(status, serverStatus))

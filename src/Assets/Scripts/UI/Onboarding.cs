@@ -2,6 +2,7 @@ namespace Selbevan.Client;
 
 using UnityEngine;
 using UnityEngine.UIElements;
+using Priviria.V1;
 
 /// <summary>Six-step new-player coach: Move → Fight → Collect → Sell →
 /// Shop → More. One card, anchored top-center under the top bar,
@@ -123,7 +124,7 @@ public class Onboarding
         if (!Wanted)
         {
             if (Root.style.display != DisplayStyle.None) Ui.Show(Root, false);
-            if (session.Phase == SessionPhase.Idle) accountId = 0;
+            if (session.Phase == SessionPhase.LoggedOut) accountId = 0;
             return;
         }
 

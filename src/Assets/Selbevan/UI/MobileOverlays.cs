@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Selbevan.Content;
 using Priviria.V1;
 
 namespace Selbevan.Client

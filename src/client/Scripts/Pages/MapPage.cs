@@ -4,7 +4,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Priviria.V1;
-using static K;
+using static Selbevan.Client.K;
 
 namespace Selbevan.Client
 {

@@ -40,7 +40,7 @@ namespace Selbevan.Client
             // Something that never arrived must not reach the line after it.
             chatSent.Clear();
             whisperEchoes.Clear();
-            if (session.Phase != SessionPhase.Login) return;
+            if (session.Phase != SessionPhase.LoggedOut) return;
 
             chatUnread.Clear();
             whisperPartner.Clear();
@@ -246,7 +246,7 @@ namespace Selbevan.Client
             Ui.In(K.IconButton("x", () => { chatSelected = null; RenderChat(); }).Cls("h-chat__x"), head);
 
             var row = Ui.In(K.Box("wrap-row"), chatActions);
-            Button act(string key, System.Action run) { var b = K.Button(I18n.T(key), () => { run(); chatSelected = null; RenderChat(); }, K.Size.S); row.Add(b); return b; }
+            Button act(string key, System.Action run) { var b = K.Button(I18n.T(key), () => { run(); chatSelected = null; RenderChat(); }, size: K.Size.S); row.Add(b); return b; }
 
             act("ui.chat.whisper", () => ChatWhisper(name));
             act("trade.proposeButton", () => TradePropose(name));
@@ -256,7 +256,7 @@ namespace Selbevan.Client
             {
                 bool done = chatReported.Contains(id);
                 act(done ? "chat.reported" : "chat.report",
-                    () => { send(() => socket.ReportChatAsync(id)); chatReported.Add(id); }).SetEnabled(!done);
+                    () => { session.Send(new ClientMessage { ReportChatMessage = new ReportChatMessage { MessageId = id } }); chatReported.Add(id); }).SetEnabled(!done);
             }
             // Ignoring someone is the only one of these that undoes itself.
             row.Add(app.Social.Confirm("chat.block." + name, I18n.T("friends.block"),

@@ -74,7 +74,7 @@ namespace Selbevan.Client
                 });
             }
             session.MessageReceived += OnMessage;
-            session.PhaseChanged += () => { if (session.Phase == SessionPhase.SignedOut) result = null; };
+            session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) result = null; };
             // One predicate decides - fresh when shown, and on the fixed
             // interval only while shown.
             Root.schedule.Execute(Tick).Every(1000);

@@ -260,7 +260,7 @@ namespace Selbevan.Client {
             targetShieldFill.style.backgroundColor = Theme.VitalShield;
             targetHullFill = K.Box("h-tl__fill").In(K.Box("h-tl").In(targetCard));
             targetActions = K.Box("row", "mt-8").In(targetCard);
-            var size = SelbevanApp.Touch ? K.Size.Lg : K.Size.Sm;
+            var size = SelbevanApp.Touch ? K.Size.L : K.Size.S;
             K.Button(I18n.T("ui.trade"), () => app.Trade.Request(session.TargetId), K.Tone.Secondary, size).Cls("mr-8").In(targetActions);
             K.Button(I18n.T("ui.inviteGroup"), () => {
                 if (session.Identities.TryGetValue(session.TargetId, out var identity)) {

@@ -336,7 +336,7 @@ namespace Selbevan.Client
             // only meaningful while alive.
             if (aliveAtLogout)
                 Check("logout completes on the start screen without reconnecting",
-                    session.Phase == SessionPhase.Login && session.LastCloseCode == 4015,
+                    session.Phase == SessionPhase.LoggedOut && session.LastCloseCode == 4015,
                     $"phase {session.Phase}, close {session.LastCloseCode}, after {Time.unscaledTime - logoutStart:0.0} s");
             else
                 checks.Add("SKIP logout completion (the ship was destroyed; leaving is immediate then)");

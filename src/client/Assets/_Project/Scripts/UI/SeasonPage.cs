@@ -26,7 +26,7 @@ namespace Selbevan.Client
         public SeasonPage(GameSession session, SelbevanApp app) : base(session, app)
         {
             session.MessageReceived += OnMessage;
-            session.PhaseChanged += () => { if (session.Phase == GamePhase.Menu) status = null; };
+            session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) status = null; };
             Root.schedule.Execute(Tick).Every(1000);
             PageTouch.Mark(Root);
         }

@@ -91,7 +91,7 @@ namespace Selbevan.Client
             };
             session.PhaseChanged += () =>
             {
-                if (session.Phase == SessionPhase.Disconnected) Clear();
+                if (session.Phase == SessionPhase.LoggedOut) Clear();
             };
         }
 

@@ -1,0 +1,35 @@
+// Stand-in for the game's server: one entity of a sector (ship, NPC or drop).
+using Priviria.V1;
+
+namespace Selbevan.GameServer
+{
+    public sealed class Body
+    {
+        public ulong Id;
+        public EntityKind Kind;
+        public double X, Y, Vx, Vy, Rotation;
+        public int Hull, MaxHull, Shield, MaxShield;
+        public long Amount;
+        public uint ShipType, NpcType;
+        /// <summary>Where it flies to, and how fast.</summary>
+        public double TargetX, TargetY, Speed;
+        public bool Moving;
+        /// <summary>The player flying this ship; null for NPCs and drops.</summary>
+        public Pilot Pilot;
+        /// <summary>A drop's resource id, or "money".</summary>
+        public string ItemId = "";
+        public NpcSpawn Spawn;
+        public int Level;
+        public double FireReadyAt;
+
+        public EntityDelta ToDelta()
+        {
+            return new EntityDelta
+            {
+                EntityId = Id, Kind = Kind, X = X, Y = Y, Vx = Vx, Vy = Vy, Rotation = Rotation,
+                Hull = Hull, MaxHull = MaxHull, Shield = Shield, MaxShield = MaxShield, Amount = Amount,
+                ShipType = ShipType, NpcType = NpcType,
+            };
+        }
+    }
+}

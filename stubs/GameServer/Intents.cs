@@ -1,0 +1,254 @@
+// Stand-in for the game's server: what the world does with each client intent.
+using Priviria.V1;
+
+namespace Selbevan.GameServer
+{
+    public sealed partial class World
+    {
+        static readonly AdminCommandInfo[] AdminCommands =
+        {
+            new AdminCommandInfo { Name = "players", Description = "List the players online.", Topic = "players", DescriptionKey = "admin.players", ReturnsTable = true },
+            new AdminCommandInfo { Name = "teleport", Description = "Move a player to a point, or to you.", Params = "<player> [x y]", Topic = "players", DescriptionKey = "admin.teleport" },
+            new AdminCommandInfo { Name = "give_money", Description = "Give a player money.", Params = "<player> <amount>", Topic = "players", DescriptionKey = "admin.giveMoney" },
+            new AdminCommandInfo { Name = "unmute", Description = "Let a muted player chat again.", Params = "<player>", Topic = "chat", DescriptionKey = "admin.unmute" },
+            new AdminCommandInfo { Name = "announce", Description = "Send an operator message to everyone.", Params = "<text>", Topic = "chat", DescriptionKey = "admin.announce" },
+        };
+
+        /// <summary>One client intent, from the socket's reading task.</summary>
+        public void Handle(Pilot pilot, Link link, ClientMessage message)
+        {
+            lock (Gate)
+            {
+                if (pilot.Link != link) return;
+                PlayerState state = pilot.State;
+                switch (message.PayloadCase)
+                {
+                    case ClientMessage.PayloadOneofCase.Ping:
+                        link.Send(new ServerMessage { Pong = new Pong
+                        {
+                            ClientTimeUnixMs = message.Ping.ClientTimeUnixMs, ServerTimeUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+                        } });
+                        break;
+                    case ClientMessage.PayloadOneofCase.MoveIntent:
+                        pilot.Ship.TargetX = Math.Clamp(message.MoveIntent.TargetX, 0, pilot.Sector.Width);
+                        pilot.Ship.TargetY = Math.Clamp(message.MoveIntent.TargetY, 0, pilot.Sector.Height);
+                        pilot.Ship.Moving = true;
+                        break;
+                    case ClientMessage.PayloadOneofCase.SetTarget:
+                        pilot.TargetId = message.SetTarget.TargetEntityId;
+                        break;
+                    case ClientMessage.PayloadOneofCase.FireIntent:
+                        if (!message.FireIntent.WeaponGroup2) pilot.Firing = message.FireIntent.Firing;
+                        break;
+                    case ClientMessage.PayloadOneofCase.SelectAmmoSlot:
+                        if (message.SelectAmmoSlot.Inventory2) state.ActiveAmmoSlot2 = message.SelectAmmoSlot.Index;
+                        else state.ActiveAmmoSlot = message.SelectAmmoSlot.Index;
+                        pilot.Dirty = true;
+                        break;
+                    case ClientMessage.PayloadOneofCase.CollectIntent:
+                        pilot.CollectId = message.CollectIntent.EntityId;
+                        break;
+                    case ClientMessage.PayloadOneofCase.BoostIntent:
+                        pilot.Boosting = message.BoostIntent.Boosting;
+                        break;
+                    case ClientMessage.PayloadOneofCase.EnterPortal:
+                        EnterPortal(pilot, message.EnterPortal.PortalId);
+                        break;
+                    case ClientMessage.PayloadOneofCase.ShopAction:
+                        Shop(pilot, message.ShopAction);
+                        break;
+                    case ClientMessage.PayloadOneofCase.SendChatMessage:
+                        Chat(pilot, message.SendChatMessage);
+                        break;
+                    case ClientMessage.PayloadOneofCase.AcceptQuest:
+                        link.Send(new ServerMessage { AcceptQuestResult = new AcceptQuestResult { Reason = AcceptQuest(pilot, message.AcceptQuest.QuestId) } });
+                        break;
+                    case ClientMessage.PayloadOneofCase.AbandonQuest:
+                        int removed = RemoveQuest(state, message.AbandonQuest.QuestId);
+                        link.Send(new ServerMessage { AbandonQuestResult = new AbandonQuestResult { Reason = removed > 0 ? "" : "not_active" } });
+                        break;
+                    case ClientMessage.PayloadOneofCase.TrackQuest:
+                        foreach (ActiveQuest quest in state.ActiveQuests) quest.Tracked = quest.QuestId == message.TrackQuest.QuestId;
+                        pilot.Dirty = true;
+                        link.Send(new ServerMessage { TrackQuestResult = new TrackQuestResult() });
+                        break;
+                    case ClientMessage.PayloadOneofCase.RequestLogout:
+                        if (pilot.Dead) link.Close(LogoutCloseCode);
+                        else pilot.LogoutAt = now + LogoutSeconds;
+                        break;
+                    case ClientMessage.PayloadOneofCase.CancelLogout:
+                        pilot.LogoutAt = 0;
+                        state.LogoutRemainingMs = 0;
+                        pilot.Dirty = true;
+                        break;
+                    case ClientMessage.PayloadOneofCase.AdminCommand:
+                        link.Send(new ServerMessage { AdminCommandResult = Admin(pilot, message.AdminCommand) });
+                        break;
+                    case ClientMessage.PayloadOneofCase.AdminComplete:
+                        var complete = new AdminCompleteResult { Seq = message.AdminComplete.Seq };
+                        foreach (Pilot other in pilots.Values.Where(p => p.Link != null && p.Name.StartsWith(message.AdminComplete.Prefix, StringComparison.OrdinalIgnoreCase)))
+                            complete.Suggestions.Add(new AdminSuggestion { Value = other.Name, Label = other.Name });
+                        link.Send(new ServerMessage { AdminCompleteResult = complete });
+                        break;
+                    case ClientMessage.PayloadOneofCase.RequestLeaderboard:
+                        link.Send(new ServerMessage { LeaderboardResult = Leaderboard(pilot, message.RequestLeaderboard) });
+                        break;
+                    case ClientMessage.PayloadOneofCase.RequestSeasonStatus:
+                        link.Send(new ServerMessage { SeasonStatus = new SeasonStatus { Active = false } });
+                        break;
+                }
+                if (pilot.Dirty) SendState(pilot);
+            }
+        }
+
+        void EnterPortal(Pilot pilot, string portalId)
+        {
+            Landmark portal = pilot.Sector.Landmarks.FirstOrDefault(l => l.Kind == LandmarkKind.Portal && l.Id == portalId);
+            Sector destination = portal == null ? null : sectors.FirstOrDefault(s => s.Id == portal.DestinationSectorId);
+            string reason = pilot.Dead ? "dead"
+                : destination == null ? "unknown_portal"
+                : Distance(pilot.Ship, portal.X, portal.Y) > portal.Radius ? "too_far" : "";
+            pilot.Link.Send(new ServerMessage { EnterPortalResult = new EnterPortalResult { Reason = reason } });
+            if (reason.Length > 0) return;
+            // Arrive beside the gate that leads back, or at the sector's spawn.
+            Landmark back = destination.Landmarks.FirstOrDefault(l => l.Kind == LandmarkKind.Portal && l.DestinationSectorId == pilot.Sector.Id);
+            SpawnPoint at = back != null ? new SpawnPoint { X = back.X + back.Radius * 2, Y = back.Y + back.Radius * 2 } : null;
+            Enter(pilot, destination, at);
+            Progress(pilot, QuestConditionKind.ReachSector, destination.Id, 1);
+        }
+
+        void Chat(Pilot pilot, SendChatMessage chat)
+        {
+            string body = (chat.Body ?? "").Trim();
+            IEnumerable<Pilot> to = Enumerable.Empty<Pilot>();
+            string reason = "";
+            if (pilot.Muted) reason = "chat_muted";
+            else if (body.Length == 0 || body.Length > Catalogue.ChatMaxMessageLength) reason = "invalid_message";
+            else if (chat.Channel == ChatChannel.Sector) to = PilotsIn(pilot.Sector);
+            else if (chat.Channel == ChatChannel.Faction) to = pilots.Values.Where(p => p.Link != null && p.Account.FactionId == pilot.Account.FactionId);
+            else if (chat.Channel == ChatChannel.Direct)
+            {
+                Pilot recipient = pilots.Values.FirstOrDefault(p => p.Link != null && string.Equals(p.Name, chat.RecipientName, StringComparison.OrdinalIgnoreCase));
+                if (recipient == null) reason = "recipient_offline";
+                else to = new[] { recipient, pilot }.Distinct();
+            }
+            else reason = chat.Channel == ChatChannel.Clan ? "not_in_clan" : chat.Channel == ChatChannel.Group ? "not_in_group" : "invalid_channel";
+            pilot.Link.Send(new ServerMessage { SendChatMessageResult = new SendChatMessageResult { Reason = reason } });
+            if (reason.Length > 0) return;
+            var line = new ChatMessage
+            {
+                MessageId = nextMessageId++, Channel = chat.Channel, Sender = Identity(pilot), Body = body,
+                SentAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+            };
+            foreach (Pilot other in to) other.Link.Send(new ServerMessage { ChatMessage = line });
+        }
+
+        string AcceptQuest(Pilot pilot, string questId)
+        {
+            QuestInfo quest = Catalogue.Quests.FirstOrDefault(q => q.Id == questId);
+            if (quest == null) return "unknown_quest";
+            if (pilot.State.ActiveQuests.Any(q => q.QuestId == questId)) return "already_active";
+            if (pilot.State.Level < quest.MinLevel) return "level_too_low";
+            pilot.State.ActiveQuests.Add(new ActiveQuest { QuestId = questId });
+            pilot.Dirty = true;
+            return "";
+        }
+
+        static int RemoveQuest(PlayerState state, string questId)
+        {
+            int removed = 0;
+            for (int i = state.ActiveQuests.Count - 1; i >= 0; i--)
+            {
+                if (state.ActiveQuests[i].QuestId != questId) continue;
+                state.ActiveQuests.RemoveAt(i);
+                removed++;
+            }
+            return removed;
+        }
+
+        /// <summary>Count toward the active quests of this kind; a quest done pays out and ends.</summary>
+        void Progress(Pilot pilot, QuestConditionKind kind, string target, long amount)
+        {
+            foreach (ActiveQuest active in pilot.State.ActiveQuests.ToList())
+            {
+                QuestInfo quest = Catalogue.Quests.FirstOrDefault(q => q.Id == active.QuestId);
+                if (quest == null || quest.ConditionKind != kind || (quest.ConditionTarget.Length > 0 && quest.ConditionTarget != target)) continue;
+                active.Progress += amount;
+                pilot.Dirty = true;
+                if (active.Progress < quest.ConditionCount) continue;
+                RemoveQuest(pilot.State, quest.Id);
+                Reward(pilot, quest.RewardMoney, quest.RewardXp);
+                Log(pilot, new LogEntry { Code = "quest_completed", ItemId = quest.Id, Amount = quest.RewardMoney });
+            }
+        }
+
+        LeaderboardResult Leaderboard(Pilot pilot, RequestLeaderboard request)
+        {
+            var result = new LeaderboardResult { Kind = request.Kind, Period = request.Period };
+            int position = 0;
+            foreach (Pilot other in pilots.Values.OrderByDescending(p => p.State.Experience))
+            {
+                var entry = new LeaderboardEntry { Name = other.Name, Value = other.State.Experience, RankPosition = ++position };
+                if (position <= 10) result.Top.Add(entry);
+                if (other != pilot) continue;
+                result.OwnEntry = entry;
+                result.OwnEntryPresent = true;
+            }
+            return result;
+        }
+
+        AdminCommandResult Admin(Pilot pilot, AdminCommand command)
+        {
+            if (!pilot.Account.IsStaff) return new AdminCommandResult { Ok = false, Code = "FORBIDDEN" };
+            var args = command.Args;
+            Pilot Target(int i) => i < args.Count ? pilots.Values.FirstOrDefault(p => string.Equals(p.Name, args[i], StringComparison.OrdinalIgnoreCase)) : null;
+            switch (command.Command)
+            {
+                case "players":
+                    var table = new AdminTable { Caption = "players" };
+                    table.Columns.AddRange(new[] { "name", "sector", "x", "y" });
+                    foreach (Pilot other in pilots.Values.Where(p => p.Link != null))
+                    {
+                        var row = new AdminTableRow();
+                        row.Cells.AddRange(new[] { other.Name, other.Sector.Id, ((int)other.Ship.X).ToString(), ((int)other.Ship.Y).ToString() });
+                        table.Rows.Add(row);
+                    }
+                    return new AdminCommandResult
+                    {
+                        Ok = true, Table = table,
+                        Message = "players: " + string.Join(", ", table.Rows.Select(r => r.Cells[0] + " (" + r.Cells[1] + " " + r.Cells[2] + "," + r.Cells[3] + ")"))
+                    };
+                case "teleport":
+                    Pilot moved = Target(0);
+                    if (moved == null || !moved.InWorld) return new AdminCommandResult { Ok = false, Code = "PLAYER_NOT_FOUND" };
+                    double x = args.Count > 2 && double.TryParse(args[1], out double ax) ? ax : pilot.Ship.X;
+                    double y = args.Count > 2 && double.TryParse(args[2], out double ay) ? ay : pilot.Ship.Y;
+                    moved.Ship.X = moved.Ship.TargetX = x;
+                    moved.Ship.Y = moved.Ship.TargetY = y;
+                    moved.Ship.Moving = false;
+                    return new AdminCommandResult { Ok = true, Message = "teleported " + moved.Name };
+                case "give_money":
+                    Pilot paid = Target(0);
+                    if (paid == null || args.Count < 2 || !long.TryParse(args[1], out long amount)) return new AdminCommandResult { Ok = false, Code = "INVALID_ARGS" };
+                    paid.State.Money += amount;
+                    if (paid.Link != null) SendState(paid);
+                    return new AdminCommandResult { Ok = true, Message = "gave " + amount + " to " + paid.Name };
+                case "unmute":
+                    Pilot muted = Target(0);
+                    if (muted == null) return new AdminCommandResult { Ok = false, Code = "PLAYER_NOT_FOUND" };
+                    muted.Muted = false;
+                    return new AdminCommandResult { Ok = true, Message = "unmuted " + muted.Name };
+                case "announce":
+                    var notice = new SystemMessage
+                    {
+                        MessageId = nextMessageId++, Code = SystemMessageCode.Operator, FreeText = string.Join(" ", args),
+                        SentAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+                    };
+                    foreach (Pilot other in pilots.Values.Where(p => p.Link != null)) other.Link.Send(new ServerMessage { SystemMessage = notice });
+                    return new AdminCommandResult { Ok = true, Message = "announced" };
+                default:
+                    return new AdminCommandResult { Ok = false, Code = "UNKNOWN_COMMAND" };
+            }
+        }
+    }
+}

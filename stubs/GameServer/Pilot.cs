@@ -1,0 +1,26 @@
+// Stand-in for the game's server: one account's game state, kept while the server runs.
+using Priviria.V1;
+
+namespace Selbevan.GameServer
+{
+    public sealed class Pilot
+    {
+        public Account Account;
+        /// <summary>Money, holdings, ships and quests: the state the client is sent.</summary>
+        public PlayerState State;
+        public Link Link;
+        public Sector Sector;
+        /// <summary>The ship's body; the same id for the whole session, through deaths and jumps.</summary>
+        public Body Ship;
+        public ulong TargetId, CollectId;
+        public bool Firing, Boosting, Dead, Muted;
+        public double FireReadyAt, DeadUntil, LogoutAt, DemoEndsAt, StateSentAt;
+        /// <summary>The state changed and is sent at the end of the tick.</summary>
+        public bool Dirty;
+        /// <summary>The entities this client was last told about.</summary>
+        public HashSet<ulong> Known = new HashSet<ulong>();
+
+        public string Name => string.IsNullOrEmpty(Account.DisplayName) ? Account.Username : Account.DisplayName;
+        public bool InWorld => Link != null && !Dead && Sector != null && Sector.Bodies.ContainsKey(Ship.Id);
+    }
+}

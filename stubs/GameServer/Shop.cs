@@ -1,0 +1,173 @@
+// Stand-in for the game's server: the station shop (buy, sell, fit, switch ship, repair).
+using Priviria.V1;
+
+namespace Selbevan.GameServer
+{
+    public sealed partial class World
+    {
+        /// <summary>One shop action; the answer is a ShopResult ("" = done) and, when done, the new PlayerState.</summary>
+        void Shop(Pilot pilot, ShopAction action)
+        {
+            var result = new ShopResult { Kind = action.Kind, Currency = Currency.Money };
+            bool anywhere = action.Kind == ShopActionKind.SetAmmoSlots || action.Kind == ShopActionKind.EquipAbility
+                || action.Kind == ShopActionKind.UnequipAbility;
+            result.Reason = pilot.Dead ? "dead" : !pilot.State.AtStation && !anywhere ? "not_docked" : Trade(pilot, action, result);
+            pilot.Link.Send(new ServerMessage { ShopResult = result });
+            if (result.Reason.Length > 0) return;
+            Refit(pilot);
+            pilot.Dirty = true;
+        }
+
+        string Trade(Pilot pilot, ShopAction action, ShopResult result)
+        {
+            PlayerState state = pilot.State;
+            Body ship = pilot.Ship;
+            switch (action.Kind)
+            {
+                case ShopActionKind.Sell:
+                    long units = Cargo(state);
+                    if (units == 0) return "nothing_to_sell";
+                    foreach (CargoHolding holding in state.Cargo)
+                        Progress(pilot, QuestConditionKind.SellResource, holding.ResourceId, holding.Count);
+                    result.Proceeds = state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0));
+                    result.Units = units;
+                    state.Money += result.Proceeds;
+                    state.Cargo.Clear();
+                    return "";
+                case ShopActionKind.BuyShip:
+                    ShipTypeInfo bought = Catalogue.Ships.FirstOrDefault(s => s.Id == action.ShipTypeId);
+                    if (bought == null) return "unknown_item";
+                    if (state.OwnedShipIds.Contains(bought.Id)) return "already_owned";
+                    if (state.Level < bought.MinLevel) return "level_too_low";
+                    return Pay(state, result, bought.Price, () => state.OwnedShipIds.Add(bought.Id));
+                case ShopActionKind.SwitchShip:
+                    if (!state.OwnedShipIds.Contains(action.ShipTypeId)) return "not_owned";
+                    state.ActiveShipId = action.ShipTypeId;
+                    ShipTypeInfo active = Catalogue.Ships.First(s => s.Id == action.ShipTypeId);
+                    ship.Hull = active.Hull;
+                    ship.Shield = int.MaxValue;
+                    return "";
+                case ShopActionKind.SellShip:
+                    ShipTypeInfo sold = Catalogue.Ships.FirstOrDefault(s => s.Id == action.ShipTypeId);
+                    if (sold == null || !state.OwnedShipIds.Contains(sold.Id)) return "not_owned";
+                    if (sold.Id == state.ActiveShipId) return "ship_active";
+                    foreach (FittedModule fitted in state.FittedModules.Where(f => f.ShipTypeId == sold.Id).ToList())
+                    {
+                        Own(state, fitted.ModuleId, fitted.Count);
+                        state.FittedModules.Remove(fitted);
+                    }
+                    state.OwnedShipIds.Remove(sold.Id);
+                    result.Proceeds = (long)(sold.Price * Catalogue.ShipSellFraction);
+                    state.Money += result.Proceeds;
+                    return "";
+                case ShopActionKind.BuyModule:
+                    ModuleInfo module = Catalogue.Modules.FirstOrDefault(m => m.Id == action.ModuleId);
+                    if (module == null) return "unknown_item";
+                    long count = Math.Max(1, action.Count);
+                    return Pay(state, result, module.Price * count, () => Own(state, module.Id, (int)count));
+                case ShopActionKind.FitModule:
+                    ModuleInfo fit = Catalogue.Modules.FirstOrDefault(m => m.Id == action.ModuleId);
+                    OwnedModule owned = state.OwnedModules.FirstOrDefault(o => o.ModuleId == action.ModuleId);
+                    if (fit == null || owned == null || owned.Count <= 0) return "not_owned";
+                    if (Fitted(state, fit.Kind) >= Slots(state, fit.Kind)) return "no_free_slot";
+                    Own(state, fit.Id, -1);
+                    FittedModule slot = state.FittedModules.FirstOrDefault(f => f.ShipTypeId == state.ActiveShipId && f.ModuleId == fit.Id);
+                    if (slot == null) state.FittedModules.Add(slot = new FittedModule { ShipTypeId = state.ActiveShipId, ModuleId = fit.Id });
+                    slot.Count++;
+                    return "";
+                case ShopActionKind.UnfitModule:
+                    FittedModule unfit = state.FittedModules.FirstOrDefault(f => f.ShipTypeId == state.ActiveShipId && f.ModuleId == action.ModuleId);
+                    if (unfit == null) return "not_fitted";
+                    if (--unfit.Count <= 0) state.FittedModules.Remove(unfit);
+                    Own(state, action.ModuleId, 1);
+                    return "";
+                case ShopActionKind.BuyAmmo:
+                    AmmoInfo ammo = Catalogue.Ammo.FirstOrDefault(a => a.Id == action.ItemId);
+                    if (ammo == null || ammo.Infinite) return "unknown_item";
+                    long rounds = Math.Max(1, action.Count);
+                    return Pay(state, result, ammo.Price * rounds, () =>
+                    {
+                        AmmoHolding held = state.Ammo.FirstOrDefault(h => h.ItemId == ammo.Id);
+                        if (held == null) state.Ammo.Add(held = new AmmoHolding { ItemId = ammo.Id });
+                        held.Count += rounds;
+                        result.Units = rounds;
+                    });
+                case ShopActionKind.SetAmmoSlots:
+                    state.AmmoSlots1.Clear();
+                    state.AmmoSlots1.AddRange(action.AmmoSlots1);
+                    state.ActiveAmmoSlot = action.ActiveAmmoSlot;
+                    state.AmmoSlots2.Clear();
+                    state.AmmoSlots2.AddRange(action.AmmoSlots2);
+                    state.ActiveAmmoSlot2 = action.ActiveAmmoSlot2;
+                    return "";
+                case ShopActionKind.RepairHull:
+                    return Repair(state, result, HullPrice(ship), () => ship.Hull = ship.MaxHull);
+                case ShopActionKind.RepairShield:
+                    return Repair(state, result, ShieldPrice(ship), () => ship.Shield = ship.MaxShield);
+                case ShopActionKind.RepairEnergy:
+                    return Repair(state, result, EnergyPrice(state), () => state.Energy = state.MaxEnergy);
+                case ShopActionKind.RepairOverhaul:
+                    long all = (long)Math.Round((HullPrice(ship) + ShieldPrice(ship) + EnergyPrice(state)) * (1 - Catalogue.OverhaulDiscountFraction));
+                    return Repair(state, result, all, () =>
+                    {
+                        ship.Hull = ship.MaxHull;
+                        ship.Shield = ship.MaxShield;
+                        state.Energy = state.MaxEnergy;
+                    });
+                case ShopActionKind.ResupplyAmmo:
+                    return "";
+                case ShopActionKind.BuyAbility:
+                    AbilityInfo ability = Catalogue.Abilities.FirstOrDefault(a => a.Id == action.AbilityId);
+                    if (ability == null) return "unknown_item";
+                    if (state.OwnedAbilityIds.Contains(ability.Id)) return "already_owned";
+                    return Pay(state, result, ability.Price, () => state.OwnedAbilityIds.Add(ability.Id));
+                case ShopActionKind.EquipAbility:
+                    if (!state.OwnedAbilityIds.Contains(action.AbilityId)) return "not_owned";
+                    state.EquippedAbilityId = action.AbilityId;
+                    return "";
+                case ShopActionKind.UnequipAbility:
+                    state.EquippedAbilityId = "";
+                    return "";
+                default:
+                    return "unsupported";
+            }
+        }
+
+        static string Pay(PlayerState state, ShopResult result, long price, Action take)
+        {
+            if (state.Money < price) return "insufficient_funds";
+            state.Money -= price;
+            result.Price = price;
+            take();
+            return "";
+        }
+
+        static string Repair(PlayerState state, ShopResult result, long price, Action restore)
+        {
+            return price <= 0 ? "nothing_to_repair" : Pay(state, result, price, restore);
+        }
+
+        long HullPrice(Body ship) => (long)(ship.MaxHull - ship.Hull) * Catalogue.RepairHullPricePerPoint;
+        long ShieldPrice(Body ship) => (long)(ship.MaxShield - ship.Shield) * Catalogue.RepairShieldPricePerPoint;
+        long EnergyPrice(PlayerState state) => (long)Math.Ceiling(state.MaxEnergy - state.Energy) * Catalogue.RepairEnergyPricePerPoint;
+
+        static void Own(PlayerState state, string moduleId, int count)
+        {
+            OwnedModule owned = state.OwnedModules.FirstOrDefault(o => o.ModuleId == moduleId);
+            if (owned == null) state.OwnedModules.Add(owned = new OwnedModule { ModuleId = moduleId });
+            owned.Count += count;
+            if (owned.Count <= 0) state.OwnedModules.Remove(owned);
+        }
+
+        int Fitted(PlayerState state, ModuleKind kind) => state.FittedModules
+            .Where(f => f.ShipTypeId == state.ActiveShipId && Catalogue.Modules.Any(m => m.Id == f.ModuleId && m.Kind == kind))
+            .Sum(f => f.Count);
+
+        int Slots(PlayerState state, ModuleKind kind)
+        {
+            ShipTypeInfo type = Catalogue.Ships.First(s => s.Id == state.ActiveShipId);
+            return kind == ModuleKind.Laser ? type.LaserSlots : kind == ModuleKind.Shield ? type.ShieldSlots
+                : kind == ModuleKind.Engine ? type.EngineSlots : type.RepairSlots;
+        }
+    }
+}

@@ -1,0 +1,81 @@
+// Part of the stand-in for the Unity engine: the Input System keyboard, whose keys a caller can press for a frame.
+using System;
+
+namespace UnityEngine.InputSystem
+{
+    /// <summary>The keys, in the Input System's order.</summary>
+    public enum Key
+    {
+        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash,
+        Backslash, LeftBracket, RightBracket, Minus, Equals, A, B, C, D, E,
+        F, G, H, I, J, K, L, M, N, O,
+        P, Q, R, S, T, U, V, W, X, Y,
+        Z, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
+        Digit0, LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu,
+        Escape, LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End,
+        Insert, Delete, CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply,
+        NumpadPlus, NumpadMinus, NumpadPeriod, NumpadEquals, Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5,
+        Numpad6, Numpad7, Numpad8, Numpad9, F1, F2, F3, F4, F5, F6,
+        F7, F8, F9, F10, F11, F12,
+    }
+
+    public class KeyControl : ButtonControl
+    {
+        public Key keyCode { get; internal set; }
+    }
+
+    public class Keyboard : InputDevice
+    {
+        readonly KeyControl[] keys;
+
+        public Keyboard()
+        {
+            keys = new KeyControl[Enum.GetValues<Key>().Length];
+            for (int i = 0; i < keys.Length; i++) keys[i] = new KeyControl { keyCode = (Key)i };
+        }
+
+        public static Keyboard current { get; internal set; }
+        public KeyControl this[Key key] => keys[(int)key];
+        public ButtonControl ctrlKey => leftCtrlKey;
+        public ButtonControl shiftKey => leftShiftKey;
+        public ButtonControl altKey => leftAltKey;
+        public KeyControl spaceKey => this[Key.Space];
+        public KeyControl enterKey => this[Key.Enter];
+        public KeyControl tabKey => this[Key.Tab];
+        public KeyControl escapeKey => this[Key.Escape];
+        public KeyControl backspaceKey => this[Key.Backspace];
+        public KeyControl deleteKey => this[Key.Delete];
+        public KeyControl numpadEnterKey => this[Key.NumpadEnter];
+        public KeyControl leftArrowKey => this[Key.LeftArrow];
+        public KeyControl rightArrowKey => this[Key.RightArrow];
+        public KeyControl upArrowKey => this[Key.UpArrow];
+        public KeyControl downArrowKey => this[Key.DownArrow];
+        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
+        public KeyControl leftShiftKey => this[Key.LeftShift];
+        public KeyControl leftAltKey => this[Key.LeftAlt];
+        public KeyControl aKey => this[Key.A]; public KeyControl bKey => this[Key.B]; public KeyControl cKey => this[Key.C];
+        public KeyControl dKey => this[Key.D]; public KeyControl eKey => this[Key.E]; public KeyControl fKey => this[Key.F];
+        public KeyControl gKey => this[Key.G]; public KeyControl hKey => this[Key.H]; public KeyControl iKey => this[Key.I];
+        public KeyControl jKey => this[Key.J]; public KeyControl kKey => this[Key.K]; public KeyControl lKey => this[Key.L];
+        public KeyControl mKey => this[Key.M]; public KeyControl nKey => this[Key.N]; public KeyControl oKey => this[Key.O];
+        public KeyControl pKey => this[Key.P]; public KeyControl qKey => this[Key.Q]; public KeyControl rKey => this[Key.R];
+        public KeyControl sKey => this[Key.S]; public KeyControl tKey => this[Key.T]; public KeyControl uKey => this[Key.U];
+        public KeyControl vKey => this[Key.V]; public KeyControl wKey => this[Key.W]; public KeyControl xKey => this[Key.X];
+        public KeyControl yKey => this[Key.Y]; public KeyControl zKey => this[Key.Z];
+        public KeyControl digit1Key => this[Key.Digit1]; public KeyControl digit2Key => this[Key.Digit2]; public KeyControl digit3Key => this[Key.Digit3];
+        public KeyControl digit4Key => this[Key.Digit4]; public KeyControl digit5Key => this[Key.Digit5]; public KeyControl digit6Key => this[Key.Digit6];
+        public KeyControl digit7Key => this[Key.Digit7]; public KeyControl digit8Key => this[Key.Digit8]; public KeyControl digit9Key => this[Key.Digit9];
+        public KeyControl digit0Key => this[Key.Digit0];
+
+        /// <summary>Holds <paramref name="key"/> down from the next frame on.</summary>
+        public void Press(Key key) => Queue(() => this[key].Set(true));
+
+        /// <summary>Lets <paramref name="key"/> go at the next frame (pressed and released before one frame: a tap).</summary>
+        public void Release(Key key) => Queue(() => this[key].Set(false));
+
+        internal override void EndFrame()
+        {
+            foreach (var k in keys) k.EndFrame();
+        }
+    }
+}
