@@ -19,7 +19,7 @@ namespace Selbevan.GameServer
         static int demoCount;
 
         /// <summary>The request body of every POST: whichever fields the endpoint reads.</summary>
-        public class Body
+        public class Fields
         {
             public string username { get; set; } = "";
             public string password { get; set; } = "";
@@ -41,7 +41,7 @@ namespace Selbevan.GameServer
 
             app.MapPost("/api/register", async (HttpRequest request) =>
             {
-                Body body = await Read(request);
+                Fields body = await Read(request);
                 string username = (body.username ?? "").Trim(), email = (body.email ?? "").Trim();
                 if (!UsernamePattern.IsMatch(username)) return Error(400, "INVALID_USERNAME", "3 to 24 letters, digits, _ or -.");
                 if ((body.password ?? "").Length < 8) return Error(400, "INVALID_PASSWORD", "At least 8 characters.");
@@ -56,7 +56,7 @@ namespace Selbevan.GameServer
 
             app.MapPost("/api/login", async (HttpRequest request, HttpResponse response) =>
             {
-                Body body = await Read(request);
+                Fields body = await Read(request);
                 string key = (body.username ?? "").Trim().ToLowerInvariant();
                 lock (failedLogins)
                 {
@@ -88,7 +88,7 @@ namespace Selbevan.GameServer
 
             app.MapPost("/api/demo/start", async (HttpRequest request) =>
             {
-                Body body = await Read(request);
+                Fields body = await Read(request);
                 string code = (body.code ?? "").Trim();
                 if (code.Length > 0 && code != InviteCode) return Error(400, "INVALID_INVITE_CODE", "Unknown code.");
                 int n = Interlocked.Increment(ref demoCount);
@@ -99,7 +99,7 @@ namespace Selbevan.GameServer
 
             app.MapPost("/api/password-reset", async (HttpRequest request) =>
             {
-                Body body = await Read(request);
+                Fields body = await Read(request);
                 if (!EmailPattern.IsMatch((body.email ?? "").Trim())) return Error(400, "INVALID_EMAIL", "Not an e-mail address.");
                 // No mail leaves the stand-in; the answer is the same whether the address is known or not.
                 return Results.Json(new { });
@@ -147,15 +147,15 @@ namespace Selbevan.GameServer
             return Results.Json(new { error = code, message }, statusCode: status);
         }
 
-        static async Task<Body> Read(HttpRequest request)
+        static async Task<Fields> Read(HttpRequest request)
         {
             try
             {
-                return await JsonSerializer.DeserializeAsync<Body>(request.Body) ?? new Body();
+                return await JsonSerializer.DeserializeAsync<Fields>(request.Body) ?? new Fields();
             }
             catch (JsonException)
             {
-                return new Body();
+                return new Fields();
             }
         }
     }

@@ -41,8 +41,11 @@ namespace Selbevan.GameServer
                         await socket.SendAsync(frame, WebSocketMessageType.Binary, true, done.Token);
                         continue;
                     }
+                    // The client answers the close; until then (at most a while) the socket stays, so the close
+                    // frame is read before the connection goes.
                     await socket.CloseOutputAsync((WebSocketCloseStatus)close, "", CancellationToken.None);
-                    break;
+                    done.CancelAfter(TimeSpan.FromSeconds(2));
+                    return;
                 }
             }
             catch (Exception) { }

@@ -25,7 +25,8 @@ namespace Selbevan.GameServer
             app.UseWebSockets();
             Api.Map(app);
             GameHub.Map(app);
-            app.Start();
+            // Started off the caller's SynchronizationContext: a test's frame loop must not have to run it.
+            Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
             running = app;
             return app;
         }
@@ -35,8 +36,11 @@ namespace Selbevan.GameServer
             WebApplication app = running;
             running = null;
             if (app == null) return;
-            app.StopAsync().GetAwaiter().GetResult();
-            ((IDisposable)app).Dispose();
+            Task.Run(async () =>
+            {
+                await app.StopAsync();
+                await app.DisposeAsync();
+            }).GetAwaiter().GetResult();
         }
 
         static void Main(string[] args)

@@ -84,7 +84,16 @@ namespace Selbevan.GameServer
                 try
                 {
                     while (await timer.WaitForNextTickAsync(stop))
-                        lock (Gate) Tick();
+                    {
+                        try
+                        {
+                            lock (Gate) Tick();
+                        }
+                        catch (Exception e)
+                        {
+                            Console.Error.WriteLine("[world] tick failed: " + e);
+                        }
+                    }
                 }
                 catch (OperationCanceledException) { }
             });

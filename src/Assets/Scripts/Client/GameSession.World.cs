@@ -112,6 +112,7 @@ namespace Selbevan.Client
                     Welcome = message.Welcome;
                     ClearEntities();
                     TargetId = 0;
+                    firing = firing2 = false;
                     alive = true;
                     SetPhase(SessionPhase.Playing);
                     WelcomeReceived?.Invoke();

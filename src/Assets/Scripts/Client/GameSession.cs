@@ -264,7 +264,6 @@ namespace Selbevan.Client
 
             public void Close()
             {
-                stop.Cancel();
                 Task.Run(async () =>
                 {
                     try
@@ -273,6 +272,7 @@ namespace Selbevan.Client
                             await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                     }
                     catch (Exception) { }
+                    stop.Cancel();
                     socket.Dispose();
                 });
             }
@@ -292,6 +292,7 @@ namespace Selbevan.Client
                         if (result.MessageType == WebSocketMessageType.Close)
                         {
                             code = (int)(result.CloseStatus ?? WebSocketCloseStatus.Empty);
+                            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                             break;
                         }
                         frame.Write(buffer, 0, result.Count);
