@@ -116,6 +116,8 @@ namespace Selbevan.GameServer
 
             app.MapGet("/api/support", () => Results.NoContent());
 
+            DialogApi.Map(app);
+
             app.MapPost("/api/onboarding-dismissed", (HttpRequest request) =>
             {
                 Account account = Caller(request);

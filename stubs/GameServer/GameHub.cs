@@ -25,6 +25,8 @@ namespace Selbevan.GameServer
                 }
                 using var socket = await context.WebSockets.AcceptWebSocketAsync();
                 var link = new Link(socket);
+                // A server going down says so (1001, going away) rather than keep the socket to its end.
+                using CancellationTokenRegistration stopping = app.Lifetime.ApplicationStopping.Register(() => link.Close(1001));
                 Task writing = link.WriteAsync();
                 Account account = Accounts.ByToken(context.Request.Query["token"].ToString());
                 if (account == null)

@@ -21,6 +21,11 @@ namespace Selbevan.GameServer
             {
                 if (pilot.Link != link) return;
                 PlayerState state = pilot.State;
+                if (Structures(pilot, message) || HandleProgress(pilot, message) || Social(pilot, message))
+                {
+                    if (pilot.Dirty) SendState(pilot);
+                    return;
+                }
                 switch (message.PayloadCase)
                 {
                     case ClientMessage.PayloadOneofCase.Ping:
@@ -61,16 +66,17 @@ namespace Selbevan.GameServer
                         Chat(pilot, message.SendChatMessage);
                         break;
                     case ClientMessage.PayloadOneofCase.AcceptQuest:
-                        link.Send(new ServerMessage { AcceptQuestResult = new AcceptQuestResult { Reason = AcceptQuest(pilot, message.AcceptQuest.QuestId) } });
+                        Answer(pilot, new ServerMessage { AcceptQuestResult = new AcceptQuestResult { Reason = AcceptQuest(pilot, message.AcceptQuest.QuestId) } });
                         break;
                     case ClientMessage.PayloadOneofCase.AbandonQuest:
                         int removed = RemoveQuest(state, message.AbandonQuest.QuestId);
-                        link.Send(new ServerMessage { AbandonQuestResult = new AbandonQuestResult { Reason = removed > 0 ? "" : "not_active" } });
+                        pilot.Dirty |= removed > 0;
+                        Answer(pilot, new ServerMessage { AbandonQuestResult = new AbandonQuestResult { Reason = removed > 0 ? "" : "not_active" } });
                         break;
                     case ClientMessage.PayloadOneofCase.TrackQuest:
                         foreach (ActiveQuest quest in state.ActiveQuests) quest.Tracked = quest.QuestId == message.TrackQuest.QuestId;
                         pilot.Dirty = true;
-                        link.Send(new ServerMessage { TrackQuestResult = new TrackQuestResult() });
+                        Answer(pilot, new ServerMessage { TrackQuestResult = new TrackQuestResult() });
                         break;
                     case ClientMessage.PayloadOneofCase.RequestLogout:
                         if (pilot.Dead) link.Close(LogoutCloseCode);
@@ -90,11 +96,14 @@ namespace Selbevan.GameServer
                             complete.Suggestions.Add(new AdminSuggestion { Value = other.Name, Label = other.Name });
                         link.Send(new ServerMessage { AdminCompleteResult = complete });
                         break;
-                    case ClientMessage.PayloadOneofCase.RequestLeaderboard:
-                        link.Send(new ServerMessage { LeaderboardResult = Leaderboard(pilot, message.RequestLeaderboard) });
+                    case ClientMessage.PayloadOneofCase.TradeAction:
+                        Trade(pilot, message.TradeAction);
                         break;
-                    case ClientMessage.PayloadOneofCase.RequestSeasonStatus:
-                        link.Send(new ServerMessage { SeasonStatus = new SeasonStatus { Active = false } });
+                    case ClientMessage.PayloadOneofCase.RequestStationMarket:
+                        link.Send(new ServerMessage { StationMarketState = Market(pilot) });
+                        break;
+                    default:
+                        HandlePage(pilot, message);
                         break;
                 }
                 if (pilot.Dirty) SendState(pilot);
@@ -180,21 +189,6 @@ namespace Selbevan.GameServer
                 Reward(pilot, quest.RewardMoney, quest.RewardXp);
                 Log(pilot, new LogEntry { Code = "quest_completed", ItemId = quest.Id, Amount = quest.RewardMoney });
             }
-        }
-
-        LeaderboardResult Leaderboard(Pilot pilot, RequestLeaderboard request)
-        {
-            var result = new LeaderboardResult { Kind = request.Kind, Period = request.Period };
-            int position = 0;
-            foreach (Pilot other in pilots.Values.OrderByDescending(p => p.State.Experience))
-            {
-                var entry = new LeaderboardEntry { Name = other.Name, Value = other.State.Experience, RankPosition = ++position };
-                if (position <= 10) result.Top.Add(entry);
-                if (other != pilot) continue;
-                result.OwnEntry = entry;
-                result.OwnEntryPresent = true;
-            }
-            return result;
         }
 
         AdminCommandResult Admin(Pilot pilot, AdminCommand command)

@@ -25,6 +25,7 @@ namespace Selbevan.GameServer
             app.UseWebSockets();
             Api.Map(app);
             GameHub.Map(app);
+            app.MapGet("/api/sectors", () => Results.Json(GameHub.World.Overview()));
             // Started off the caller's SynchronizationContext: a test's frame loop must not have to run it.
             Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
             running = app;

@@ -1,4 +1,5 @@
-// Stand-in for the game's server: the station shop (buy, sell, fit, switch ship, repair).
+// Stand-in for the game's server: the station shop (buy, sell, fit, switch ship, repair, resupply); the other
+// station services are in Station.cs.
 using Priviria.V1;
 
 namespace Selbevan.GameServer
@@ -32,6 +33,7 @@ namespace Selbevan.GameServer
                     result.Proceeds = state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0));
                     result.Units = units;
                     state.Money += result.Proceeds;
+                    Stock(state);
                     state.Cargo.Clear();
                     return "";
                 case ShopActionKind.BuyShip:
@@ -51,11 +53,9 @@ namespace Selbevan.GameServer
                     ShipTypeInfo sold = Catalogue.Ships.FirstOrDefault(s => s.Id == action.ShipTypeId);
                     if (sold == null || !state.OwnedShipIds.Contains(sold.Id)) return "not_owned";
                     if (sold.Id == state.ActiveShipId) return "ship_active";
+                    // Its modules come out and stay owned.
                     foreach (FittedModule fitted in state.FittedModules.Where(f => f.ShipTypeId == sold.Id).ToList())
-                    {
-                        Own(state, fitted.ModuleId, fitted.Count);
                         state.FittedModules.Remove(fitted);
-                    }
                     state.OwnedShipIds.Remove(sold.Id);
                     result.Proceeds = (long)(sold.Price * Catalogue.ShipSellFraction);
                     state.Money += result.Proceeds;
@@ -68,9 +68,9 @@ namespace Selbevan.GameServer
                 case ShopActionKind.FitModule:
                     ModuleInfo fit = Catalogue.Modules.FirstOrDefault(m => m.Id == action.ModuleId);
                     OwnedModule owned = state.OwnedModules.FirstOrDefault(o => o.ModuleId == action.ModuleId);
-                    if (fit == null || owned == null || owned.Count <= 0) return "not_owned";
+                    // Owned counts the fitted ones too: one must be spare.
+                    if (fit == null || owned == null || owned.Count <= state.FittedModules.Where(f => f.ModuleId == fit.Id).Sum(f => f.Count)) return "not_owned";
                     if (Fitted(state, fit.Kind) >= Slots(state, fit.Kind)) return "no_free_slot";
-                    Own(state, fit.Id, -1);
                     FittedModule slot = state.FittedModules.FirstOrDefault(f => f.ShipTypeId == state.ActiveShipId && f.ModuleId == fit.Id);
                     if (slot == null) state.FittedModules.Add(slot = new FittedModule { ShipTypeId = state.ActiveShipId, ModuleId = fit.Id });
                     slot.Count++;
@@ -79,7 +79,6 @@ namespace Selbevan.GameServer
                     FittedModule unfit = state.FittedModules.FirstOrDefault(f => f.ShipTypeId == state.ActiveShipId && f.ModuleId == action.ModuleId);
                     if (unfit == null) return "not_fitted";
                     if (--unfit.Count <= 0) state.FittedModules.Remove(unfit);
-                    Own(state, action.ModuleId, 1);
                     return "";
                 case ShopActionKind.BuyAmmo:
                     AmmoInfo ammo = Catalogue.Ammo.FirstOrDefault(a => a.Id == action.ItemId);
@@ -115,7 +114,22 @@ namespace Selbevan.GameServer
                         state.Energy = state.MaxEnergy;
                     });
                 case ShopActionKind.ResupplyAmmo:
-                    return "";
+                    // Every sold ammunition in the slot sets is filled up to one stack.
+                    var refill = state.AmmoSlots1.Concat(state.AmmoSlots2).Distinct()
+                        .Select(id => Catalogue.Ammo.FirstOrDefault(a => a.Id == id)).Where(a => a != null && !a.Infinite && a.Price > 0)
+                        .Select(a => (ammo: a, missing: Math.Max(0, a.StackSize - (state.Ammo.FirstOrDefault(h => h.ItemId == a.Id)?.Count ?? 0))))
+                        .Where(r => r.missing > 0).ToList();
+                    if (refill.Count == 0) return "nothing_to_resupply";
+                    return Pay(state, result, refill.Sum(r => r.missing * r.ammo.Price), () =>
+                    {
+                        foreach (var (info, missing) in refill)
+                        {
+                            AmmoHolding held = state.Ammo.FirstOrDefault(h => h.ItemId == info.Id);
+                            if (held == null) state.Ammo.Add(held = new AmmoHolding { ItemId = info.Id });
+                            held.Count += missing;
+                            result.Units += missing;
+                        }
+                    });
                 case ShopActionKind.BuyAbility:
                     AbilityInfo ability = Catalogue.Abilities.FirstOrDefault(a => a.Id == action.AbilityId);
                     if (ability == null) return "unknown_item";
@@ -129,7 +143,7 @@ namespace Selbevan.GameServer
                     state.EquippedAbilityId = "";
                     return "";
                 default:
-                    return "unsupported";
+                    return Station(pilot, action, result);
             }
         }
 

@@ -72,6 +72,7 @@ namespace Selbevan.GameServer
                 }
                 world.sectors.Add(sector);
             }
+            world.SeatBots();
             return world;
         }
 
@@ -116,7 +117,6 @@ namespace Selbevan.GameServer
                 pilot.LogoutAt = 0;
                 pilot.State.LogoutRemainingMs = 0;
                 if (account.IsDemo && pilot.DemoEndsAt == 0) pilot.DemoEndsAt = now + DemoSeconds;
-                if (string.IsNullOrEmpty(account.FactionId)) account.FactionId = Catalogue.Factions.First(f => !f.Npc).Id;
                 Enter(pilot, pilot.Sector ?? sectors[0], null);
                 link.Send(new ServerMessage { Catalogue = Catalogue });
                 SendState(pilot);
@@ -183,6 +183,9 @@ namespace Selbevan.GameServer
             }
             sector.Bodies[ship.Id] = ship;
             pilot.Link?.Send(new ServerMessage { Welcome = WelcomeFor(pilot) });
+            SendStructures(pilot);
+            SendMarkers(pilot);
+            Entered(pilot);
             pilot.Dirty = true;
         }
 
@@ -490,11 +493,15 @@ namespace Selbevan.GameServer
             var batch = new LogBatch();
             batch.Entries.Add(entry);
             pilot.Link?.Send(new ServerMessage { Log = batch });
+            Tally(pilot, entry);
+            Achieve(pilot, entry);
         }
 
         void SendState(Pilot pilot)
         {
             PlayerState state = pilot.State;
+            Quote(state);
+            Talents(state);
             state.SellEstimate = state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0));
             pilot.Link?.Send(new ServerMessage { PlayerState = state.Clone() });
             pilot.Dirty = false;

@@ -28,6 +28,8 @@ namespace Selbevan.Tests
 
         public ClientRun Start(params string[] args)
         {
+            // As a new process: the device class is worked out again from this command line.
+            typeof(SelbevanApp).GetField("device", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             Host.Start(typeof(SelbevanApp).Assembly, new[] { "-nosplash", "-server", Url }.Concat(args).ToArray(), Prefs);
             Application.logMessageReceived += OnLog;
             Frames(2);
@@ -65,7 +67,7 @@ namespace Selbevan.Tests
         }
 
         public static string Text(VisualElement e) => e is TextField ? "" : e is TextElement t && t.text.Trim().Length > 0 ? t.text
-            : e.Q<Label>(className: "k-btn__label")?.text ?? "";
+            : (e.Q<Label>(className: "k-btn__label") ?? e.Q<Label>(className: "k-tab__label"))?.text ?? "";
 
         public T Find<T>(Func<T, bool> match) where T : VisualElement => Root.Query<T>().ToList().FirstOrDefault(e => Shown(e) && match(e));
         public Button Find(Func<Button, bool> match) => Find<Button>(match);
@@ -89,17 +91,18 @@ namespace Selbevan.Tests
 
         public void Press(Key key, bool ctrl = false)
         {
-            if (ctrl) Keyboard.current.Press(Key.LeftCtrl);
+            if (ctrl) { Keyboard.current.Press(Key.LeftCtrl); Frames(1); }
             Keyboard.current.Press(key);
             Keyboard.current.Release(key);
-            if (ctrl) Keyboard.current.Release(Key.LeftCtrl);
             Frames(2);
+            if (ctrl) { Keyboard.current.Release(Key.LeftCtrl); Frames(1); }
         }
 
         /// <summary>Registers through the start screen and waits until the session plays.</summary>
         public void RegisterAndPlay(string user = "pilot", string password = "secret-pass")
         {
             Until(() => App.Auth != null && Find(b => Text(b) == I18n.T("auth.needAccount")) != null, "the start screen");
+            Frames(20); // a person is slower than the form's delayed focus, which would otherwise land after the game's blur
             Click(I18n.T("auth.needAccount"));
             Type(I18n.T("auth.username"), user);
             Type(I18n.T("auth.password"), password);

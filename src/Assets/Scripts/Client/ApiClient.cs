@@ -112,6 +112,12 @@ namespace Selbevan.Client
             return Send(HttpMethod.Post, path, jsonBody ?? "");
         }
 
+        /// <summary>GET a path of this server; the answer's body.</summary>
+        public Task<string> GetJson(string path)
+        {
+            return Send(HttpMethod.Get, path, null);
+        }
+
         void Take(string json)
         {
             TokenAnswer answer = Read<TokenAnswer>(json);

@@ -5,7 +5,8 @@ using UnityEngine.InputSystem;
 namespace Selbevan.Client
 {
     /// <summary>Mouse and keyboard in the game: a world click moves, targets or collects; Space fires
-    /// at the target, T picks the next one; each page's hotkey opens it, Tab and Ctrl+K the launcher,
+    /// at the target, Q the second group, T picks the next target, F takes the portal, 1–0 (⇧ for the
+    /// second group) pick the ammo slot; each page's hotkey opens it, Tab and Ctrl+K the launcher,
     /// P the staff console, Esc closes what is open or brings up the pause menu. Keys do nothing while a
     /// text box holds the keyboard, clicks nothing over the interface.</summary>
     public class InputController : MonoBehaviour
@@ -71,6 +72,15 @@ namespace Selbevan.Client
                 else Session.CycleTarget();
             }
             if (keyboard.tKey.wasPressedThisFrame) Session.CycleTarget();
+            if (keyboard.qKey.wasPressedThisFrame && (Session.Firing2 || Session.TargetId != 0)) Session.Firing2 = !Session.Firing2;
+            if (keyboard.fKey.wasPressedThisFrame && app.Hud.CurrentPortalId.Length > 0) Session.EnterPortal(app.Hud.CurrentPortalId);
+            var player = Session.Player;
+            for (int i = 0; i < 10 && player != null; i++)
+            {
+                bool group2 = keyboard.shiftKey.isPressed;
+                var slots = group2 ? player.AmmoSlots2 : player.AmmoSlots1;
+                if (keyboard[Key.Digit1 + i].wasPressedThisFrame && i < slots.Count && slots[i].Length > 0) Session.SelectAmmoSlot(i, group2);
+            }
         }
 
         void Pointer(Mouse mouse)
@@ -82,17 +92,19 @@ namespace Selbevan.Client
             ClickWorld(app.World.ScreenToWorld(screen));
         }
 
-        /// <summary>A click on the world at <paramref name="world"/> (server coordinates): a hostile there
-        /// becomes the target, a drop is collected, anywhere else the ship flies to.</summary>
+        /// <summary>A click on the world at <paramref name="world"/> (server coordinates): while building it places
+        /// the structure; a hostile there becomes the target, a structure gets its card, a drop is collected,
+        /// anywhere else the ship flies to.</summary>
         public void ClickWorld(Vector2 world)
         {
-            if (!InGame || !Session.SelfAlive) return;
+            if (!InGame || !Session.SelfAlive || app.Hud.BuildClick(world)) return;
             ulong hostile = app.World.HostileAt(world);
             if (hostile != 0)
             {
                 Session.Attack(hostile);
                 return;
             }
+            if (app.Hud.SelectStructureAt(world)) return;
             if (app.World.CollectableAt(world, out EntityState drop))
             {
                 Session.Collect(drop.Id, drop.X, drop.Y);

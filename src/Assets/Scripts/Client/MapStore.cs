@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Priviria.V1;
 using UnityEngine;
@@ -59,7 +58,6 @@ namespace Selbevan.Client
         }
 
         const float OverviewMaxAge = 60f;
-        static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
         readonly GameSession session;
         readonly List<MapMarker> markers = new List<MapMarker>();
@@ -175,7 +173,7 @@ namespace Selbevan.Client
             if (!force && Overview == OverviewState.Ready && Time.unscaledTime - overviewAt < OverviewMaxAge) return;
             Overview = OverviewState.Loading;
             Changed?.Invoke();
-            SectorEntry[] loaded = await Load(session.Api.BaseUrl);
+            SectorEntry[] loaded = await Load(session.Api);
             if (loaded == null) Overview = OverviewState.Failed;
             else
             {
@@ -187,14 +185,14 @@ namespace Selbevan.Client
             Changed?.Invoke();
         }
 
-        static async Task<SectorEntry[]> Load(string baseUrl)
+        static async Task<SectorEntry[]> Load(ApiClient api)
         {
             try
             {
-                string json = await http.GetStringAsync(baseUrl + "/api/sectors");
+                string json = await api.GetJson("/api/sectors");
                 return JsonUtility.FromJson<OverviewAnswer>(json)?.sectors ?? new SectorEntry[0];
             }
-            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
+            catch (Exception e) when (e is ApiException || e is ArgumentException)
             {
                 Debug.LogWarning("[map] sector overview: " + e.Message);
                 return null;

@@ -6,7 +6,8 @@ using UnityEngine;
 namespace Selbevan.Client
 {
     /// <summary>The shop counter of a session: one shop action at a time, the server's answer handed to
-    /// whoever asked. A request the server never answers lapses after a while.</summary>
+    /// whoever asked, and a change notice on each state push. A request the server never answers lapses
+    /// after a while.</summary>
     public class ShopDesk
     {
         const float Timeout = 6f;
@@ -35,6 +36,8 @@ namespace Selbevan.Client
         {
             this.session = session;
             session.ShopResultReceived += OnResult;
+            // A push changes what the counter offers (money, holdings): the pages redraw.
+            session.PlayerStateChanged += () => Changed?.Invoke();
             session.PhaseChanged += () => { if (pending != null && session.Phase != SessionPhase.Playing) { pending = null; Changed?.Invoke(); } };
         }
 

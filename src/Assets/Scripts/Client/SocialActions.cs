@@ -28,6 +28,22 @@ namespace Selbevan.Client
             return label;
         }
 
+        /// <summary>Why the server refused a clan, friend, group or title action, in words.</summary>
+        public static string ReasonText(string code)
+        {
+            string key = "socialResult." + code;
+            return I18n.Has(key) ? I18n.T(key) : PriceRules.ReasonText(code, Currency.Money);
+        }
+
+        /// <summary>The notice a page shows for the server's answer to its last action: done, or the reason it
+        /// was refused.</summary>
+        public static VisualElement Result(string reason)
+        {
+            bool done = string.IsNullOrEmpty(reason);
+            return K.Notice(done ? K.NoticeTone.Success : K.NoticeTone.Danger,
+                done ? I18n.T("ui.shop.donePlain") : ReasonText(reason)).Cls("mb-12", "no-shrink");
+        }
+
         public void InviteToGroup(string name)
         {
             if (string.IsNullOrEmpty(name)) return;

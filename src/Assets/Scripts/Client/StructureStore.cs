@@ -55,6 +55,7 @@ namespace Selbevan.Client
                     Revision++;
                     break;
                 case ServerMessage.PayloadOneofCase.StructureLabels:
+                    labels.Clear();
                     foreach (StructureLabel label in message.StructureLabels.Labels) labels[label.EntityId] = label;
                     Revision++;
                     break;

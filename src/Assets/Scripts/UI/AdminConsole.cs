@@ -1,19 +1,24 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Priviria.V1;
 using UnityEngine.UIElements;
 
 namespace Selbevan.Client.UI
 {
-    /// <summary>The staff console: a command line whose commands go to the server as
-    /// <c>AdminCommand</c>, and the log of what was typed and answered.</summary>
+    /// <summary>The staff console: a command line whose commands go to the server as <c>AdminCommand</c>, the
+    /// server's commands (<c>Welcome.AdminCommands</c>, by topic) searched while the name is typed, the
+    /// arguments completed by the server (<c>AdminComplete</c>), and the log of what was typed and answered,
+    /// tables included.</summary>
     public class AdminConsole
     {
         readonly GameSession session;
         readonly SelbevanApp app;
         readonly ScrollView log;
+        readonly VisualElement hints;
         readonly KInput line;
         readonly List<string> lines = new List<string>();
+        uint completeSeq;
 
         public VisualElement Root { get; }
         public bool IsOpen { get; private set; }
@@ -31,8 +36,10 @@ namespace Selbevan.Client.UI
             Ui.In(K.Text(I18n.T("ui.adminConsole"), "t-18", "t-medium", "grow"), head);
             Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Ghost, K.Size.S), head);
             log = Ui.In(K.Scroll("grow"), panel);
+            hints = Ui.In(K.Box("wrap-row", "mt-8"), panel);
             line = Ui.In(K.Input(I18n.T("ui.admin.command"), false, 500), panel);
             line.OnSubmit(Submit);
+            line.Field.RegisterValueChangedCallback(_ => Suggest());
             session.MessageReceived += OnMessage;
             Ui.Show(Root, false);
         }
@@ -42,6 +49,7 @@ namespace Selbevan.Client.UI
             if (!Available) return;
             IsOpen = true;
             Ui.Show(Root, true);
+            Suggest();
             line.Field.Focus();
         }
 
@@ -76,17 +84,84 @@ namespace Selbevan.Client.UI
             Append("> " + text);
             string[] words = text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
             var command = new AdminCommand { Command = words[0] };
-            for (int i = 1; i < words.Length; i++) command.Args.Add(words[i]);
+            command.Args.AddRange(words.Skip(1));
             session.Send(new ClientMessage { AdminCommand = command });
+        }
+
+        /// <summary>While the command's name is typed: the commands that match, by topic; after it: the server's
+        /// completions of the argument being typed.</summary>
+        void Suggest()
+        {
+            hints.Clear();
+            if (session.Welcome == null) return;
+            string text = line.Value;
+            int space = text.IndexOf(' ');
+            if (space < 0)
+            {
+                var order = session.Welcome.AdminTopics.ToDictionary(t => t.Id, t => t.Order);
+                foreach (AdminCommandInfo info in session.Welcome.AdminCommands
+                             .Where(c => c.Name.StartsWith(text.Trim(), System.StringComparison.OrdinalIgnoreCase))
+                             .OrderBy(c => order.TryGetValue(c.Topic, out int o) ? o : int.MaxValue).ThenBy(c => c.Order).ThenBy(c => c.Name))
+                {
+                    string description = info.DescriptionKey.Length > 0 && I18n.Has(info.DescriptionKey) ? I18n.T(info.DescriptionKey) : info.Description;
+                    Hint((info.Name + " " + info.Params).Trim() + " · " + description, info.Name + " ");
+                }
+                return;
+            }
+            string[] words = text.Split(' ');
+            var complete = new AdminComplete
+            {
+                Command = words[0], ArgIndex = (uint)(words.Length - 2), Prefix = words[words.Length - 1], Seq = ++completeSeq
+            };
+            complete.Args.AddRange(words.Skip(1).Take(words.Length - 2));
+            session.Send(new ClientMessage { AdminComplete = complete });
+        }
+
+        void Hint(string label, string fill)
+        {
+            Ui.In(Ui.Cls(K.Button(label, () =>
+            {
+                line.Value = fill;
+                line.Field.Focus();
+            }, K.Tone.Ghost, K.Size.S), "mr-4", "mb-4"), hints);
         }
 
         void OnMessage(ServerMessage message)
         {
+            if (message.PayloadCase == ServerMessage.PayloadOneofCase.AdminCompleteResult)
+            {
+                AdminCompleteResult result = message.AdminCompleteResult;
+                if (result.Seq != completeSeq) return;
+                hints.Clear();
+                string text = line.Value;
+                string head = text.Substring(0, text.LastIndexOf(' ') + 1);
+                foreach (AdminSuggestion suggestion in result.Suggestions)
+                    Hint(suggestion.Label.Length > 0 ? suggestion.Label : suggestion.Value, head + suggestion.Value + " ");
+                return;
+            }
             if (message.PayloadCase != ServerMessage.PayloadOneofCase.AdminCommandResult) return;
-            AdminCommandResult result = message.AdminCommandResult;
-            string text = result.Message.Length > 0 ? result.Message
-                : result.Code.Length > 0 ? I18n.ApiError(result.Code) : I18n.T(result.Ok ? "ui.admin.ok" : "ui.admin.failed");
-            Append(result.Ok ? text : "! " + text);
+            AdminCommandResult answer = message.AdminCommandResult;
+            string said = answer.Message.Length > 0 ? answer.Message
+                : answer.Code.Length > 0 ? I18n.ApiError(answer.Code) : I18n.T(answer.Ok ? "ui.admin.ok" : "ui.admin.failed");
+            if (answer.Table == null || answer.Table.Columns.Count == 0 || answer.Message.Length == 0) Append(answer.Ok ? said : "! " + said);
+            if (answer.Table != null && answer.Table.Columns.Count > 0) Table(answer.Table);
+        }
+
+        /// <summary>A table: caption, header row, rows and footer; in the log as tab-separated lines.</summary>
+        void Table(AdminTable table)
+        {
+            if (table.Caption.Length > 0) Append(table.Caption);
+            VisualElement grid = Ui.In(K.Box("mb-8"), log);
+            Row(grid, table.Columns, "t-medium");
+            foreach (AdminTableRow row in table.Rows) Row(grid, row.Cells, null);
+            if (table.Footer.Length > 0) Append(table.Footer);
+        }
+
+        void Row(VisualElement grid, IList<string> cells, string cls)
+        {
+            lines.Add(string.Join("\t", cells));
+            VisualElement row = Ui.In(K.Box("row"), grid);
+            foreach (string cell in cells) Ui.In(K.Text(cell, "t-mono", "t-12", "grow", cls), row);
         }
 
         void Append(string text)

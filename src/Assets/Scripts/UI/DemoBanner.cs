@@ -4,8 +4,8 @@ using UnityEngine.UIElements;
 
 namespace Selbevan.Client.UI
 {
-    /// <summary>The demo's time left, shown while a demo runs, and the "leave the demo?" question
-    /// asked before a demo session is thrown away.</summary>
+    /// <summary>The demo's time left, shown while a demo runs, with a way to register, and the
+    /// "leave the demo?" question asked before a demo session is thrown away.</summary>
     public class DemoBanner
     {
         readonly SelbevanApp app;
@@ -28,6 +28,7 @@ namespace Selbevan.Client.UI
             banner.pickingMode = PickingMode.Ignore;
             left = Ui.In(K.Text("", "t-12", "c-2"), banner);
             left.pickingMode = PickingMode.Ignore;
+            Ui.In(Ui.Cls(K.Button(I18n.T("auth.register"), ConfirmLogout, K.Tone.Primary, K.Size.S), "ml-8"), banner);
 
             confirm = Ui.In(Ui.Layer("dialog-layer"), Root);
             VisualElement panel = Ui.In(K.Box("dialog", "glass"), confirm);

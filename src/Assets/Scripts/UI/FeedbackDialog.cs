@@ -1,7 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
-using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -11,7 +8,6 @@ namespace Selbevan.Client.UI
     public class FeedbackDialog
     {
         const int MaxLength = 2000;
-        static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
         readonly GameSession session;
         readonly SelbevanApp app;
@@ -52,6 +48,7 @@ namespace Selbevan.Client.UI
             Ui.Show(Root, false);
         }
 
+        /// <summary>POST /api/feedback {"text": …}.</summary>
         async void Send()
         {
             string body = text.Value.Trim();
@@ -59,34 +56,28 @@ namespace Selbevan.Client.UI
             sending = true;
             send.SetEnabled(false);
             status.text = I18n.T("ui.feedback.sending");
-            bool ok = await Post(app.Api.BaseUrl, app.Api.SessionToken, body);
-            sending = false;
-            send.SetEnabled(true);
-            if (!ok) { status.text = I18n.T("ui.feedback.failed"); return; }
-            text.Value = "";
-            status.text = I18n.T("ui.feedback.sent");
-        }
-
-        /// <summary>POST /api/feedback {"text": …}; true on a 2xx answer.</summary>
-        static async Task<bool> Post(string baseUrl, string token, string body)
-        {
             try
             {
-                var request = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/api/feedback")
-                {
-                    Content = new StringContent("{\"text\":" + System.Text.Json.JsonSerializer.Serialize(body) + "}",
-                        Encoding.UTF8, "application/json")
-                };
-                if (!string.IsNullOrEmpty(token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                using HttpResponseMessage response = await http.SendAsync(request);
-                return response.IsSuccessStatusCode;
+                await app.Api.PostJson("/api/feedback", JsonUtility.ToJson(new Message { text = body }));
+                await Awaiters.MainThread;
+                text.Value = "";
+                status.text = I18n.T("ui.feedback.sent");
             }
-            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
+            catch (ApiException e)
             {
-                Debug.LogWarning("[feedback] " + e.Message);
-                return false;
+                await Awaiters.MainThread;
+                Debug.LogWarning("[feedback] " + e.Code);
+                status.text = I18n.T("ui.feedback.failed");
             }
+            sending = false;
+            send.SetEnabled(true);
+        }
+
+        /// <summary>The body of a feedback request.</summary>
+        [Serializable]
+        public class Message
+        {
+            public string text = "";
         }
     }
 }

@@ -157,6 +157,7 @@ namespace Selbevan.Client
         int slotLayout;
         long slotState;
         readonly List<SlotView> slotViews1 = new List<SlotView>(), slotViews2 = new List<SlotView>();
+        readonly EnergyModel energyModel = new EnergyModel();
 
         /// <summary>Whether the chat panel is open.</summary>
         public bool ChatOpen { get; private set; }
@@ -621,10 +622,13 @@ namespace Selbevan.Client
         void UpdateTray(PlayerState player)
         {
             if (player == null) return;
-            float energy = player.MaxEnergy > 0 ? Mathf.Clamp01((float)(player.Energy / player.MaxEnergy)) : 0f;
-            Ui.Show(energyLine, player.MaxEnergy > 0);
+            energyModel.Tick(session, Time.unscaledDeltaTime);
+            float energy = energyModel.Fraction;
+            Ui.Show(energyLine, energyModel.Live && energyModel.Max > 0);
             energyFill.style.width = Length.Percent(energy * 100f);
-            energyCap.text = player.MaxEnergy > 0 ? (int)player.Energy + " / " + (int)player.MaxEnergy : "";
+            energyLine.EnableInClassList("h-energy--low", energyModel.Low);
+            energyLine.EnableInClassList("h-energy--paused", energyModel.RegenPaused);
+            energyCap.text = energyModel.Max > 0 ? (int)energyModel.Current + " / " + (int)energyModel.Max : "";
             if (touchOrb != null) touchOrb.Ring.Set(energy);
 
             AbilityInfo ability = null;

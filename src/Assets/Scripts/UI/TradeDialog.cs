@@ -1,16 +1,22 @@
+using System.Collections.Generic;
+using System.Linq;
 using Priviria.V1;
 using UnityEngine.UIElements;
 
 namespace Selbevan.Client.UI
 {
     /// <summary>Player-to-player trade: proposes a trade to the target and follows the server's
-    /// <c>TradeState</c> until the trade ends. Editing the offers comes with the trade page.</summary>
+    /// <c>TradeState</c> until the trade ends: both offers, the own money offer, confirm and cancel.</summary>
     public class TradeDialog
     {
         readonly GameSession session;
         readonly SelbevanApp app;
         readonly Label title;
         readonly Label status;
+        readonly Label mineOffer;
+        readonly Label theirOffer;
+        readonly KInput money;
+        readonly VisualElement edit;
         readonly Button accept;
         readonly Button confirm;
         TradeState state;
@@ -27,6 +33,12 @@ namespace Selbevan.Client.UI
             VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
             title = Ui.In(K.Text("", "t-18", "t-medium", "mb-8"), panel);
             status = Ui.In(K.Text("", "c-2", "wrap", "mb-12"), panel);
+            mineOffer = Ui.In(K.Text("", "t-13", "wrap", "mb-4"), panel);
+            theirOffer = Ui.In(K.Text("", "t-13", "wrap", "mb-8"), panel);
+            edit = Ui.In(K.Box("row", "mb-12"), panel);
+            money = Ui.In(Ui.Cls(K.Input(I18n.T("ui.trade.money"), false, 12), "grow", "mr-8"), edit);
+            money.OnSubmit(Offer);
+            Ui.In(K.Button(I18n.T("ui.trade.update"), Offer, K.Tone.Secondary, K.Size.M), edit);
             VisualElement row = Ui.In(K.Box("row"), panel);
             accept = Ui.In(Ui.Cls(K.Button(I18n.T("ui.trade.accept"), () => Act(TradeActionKind.Accept), K.Tone.Primary, K.Size.M), "mr-8"), row);
             confirm = Ui.In(Ui.Cls(K.Button(I18n.T("ui.trade.confirm"), () => Act(TradeActionKind.Confirm), K.Tone.Primary, K.Size.M), "mr-8"), row);
@@ -53,6 +65,33 @@ namespace Selbevan.Client.UI
             session.Send(new ClientMessage { TradeAction = new TradeAction { Kind = kind, SessionId = state.SessionId } });
         }
 
+        /// <summary>Puts the money typed in as the own offer.</summary>
+        void Offer()
+        {
+            if (state == null) return;
+            if (!long.TryParse(money.Value.Trim(), out long amount) || amount < 0)
+            {
+                money.SetError(I18n.T("ui.trade.badAmount"));
+                return;
+            }
+            money.SetError(null);
+            session.Send(new ClientMessage { TradeAction = new TradeAction
+            {
+                Kind = TradeActionKind.UpdateOffer, SessionId = state.SessionId, Offer = new TradeOffer { Money = amount }
+            } });
+        }
+
+        /// <summary>An offer as text: money and items, or "nothing".</summary>
+        string Describe(TradeOffer offer)
+        {
+            var parts = new List<string>();
+            if (offer != null && offer.Money > 0) parts.Add(I18n.T("ui.trade.moneyAmount", ("amount", I18n.Number(offer.Money))));
+            if (offer != null)
+                foreach (TradeOfferItem item in offer.Resources.Concat(offer.Ammo).Concat(offer.Modules))
+                    parts.Add(item.Amount + " × " + session.NameOf(item.ItemId));
+            return parts.Count > 0 ? string.Join(", ", parts) : I18n.T("ui.trade.nothing");
+        }
+
         void OnMessage(ServerMessage message)
         {
             switch (message.PayloadCase)
@@ -61,7 +100,11 @@ namespace Selbevan.Client.UI
                     state = message.TradeState;
                     break;
                 case ServerMessage.PayloadOneofCase.TradeEnded:
-                    if (state != null && state.SessionId == message.TradeEnded.SessionId) state = null;
+                    if (state == null || state.SessionId != message.TradeEnded.SessionId) break;
+                    state = null;
+                    money.Value = "";
+                    Ui.Show(Root, false);
+                    session.Notify(I18n.T(message.TradeEnded.Reason == "completed" ? "ui.trade.done" : "ui.trade.ended"), false);
                     break;
                 case ServerMessage.PayloadOneofCase.TradeActionResult:
                     if (message.TradeActionResult.Reason.Length > 0)
@@ -82,6 +125,10 @@ namespace Selbevan.Client.UI
                 : mine ? "ui.trade.confirmed" : "ui.trade.open");
             Ui.Show(accept, pending && !state.YouAreInitiator);
             Ui.Show(confirm, !pending && !mine);
+            Ui.Show(edit, !pending);
+            mineOffer.text = I18n.T("ui.trade.yourOffer", ("offer", Describe(state.YouAreInitiator ? state.InitiatorOffer : state.PartnerOffer)));
+            theirOffer.text = I18n.T("ui.trade.theirOffer", ("name", partner),
+                ("offer", Describe(state.YouAreInitiator ? state.PartnerOffer : state.InitiatorOffer)));
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Selbevan.Client {
             var full = player.CargoCapacity > 0 && held >= player.CargoCapacity;
             var loadColor = full ? Theme.Warning : load >= 0.8f ? Theme.Accent : Theme.TextSecondary;
             if (full && HudMotion.On) {
-                loadColor.a = 0.7f + DroneOrderInterval * UnityEngine.Mathf.Sin(UnityEngine.Time.unscaledTime * 4f);
+                loadColor.a = 0.7f + 0.3f * UnityEngine.Mathf.Sin(UnityEngine.Time.unscaledTime * 4f);
             }
             if (held != holdHeld || player.CargoCapacity != holdRoom) {
                 if (holdHeld >= 0 && held > holdHeld) {

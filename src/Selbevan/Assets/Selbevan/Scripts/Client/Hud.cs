@@ -34,7 +34,7 @@ namespace Selbevan.Client
                                                 K.Tone.Secondary, icon: "package"), stationBar);
             dockedServices.style.marginLeft = 8;
             if (!phoneHud)
-                Ui.In(Ui.Cls(K.Key("V"), "keyhint"), dockedServices).style.marginLeft = WaypointOverviewRetry;
+                Ui.In(Ui.Cls(K.Key("V"), "keyhint"), dockedServices).style.marginLeft = 6;
         }
 
         void UpdateContext(PlayerState player)
@@ -159,8 +159,8 @@ namespace Selbevan.Client
             }, Root);
 
             touchRoot = Ui.In(Ui.Layer("layer", "t-cluster"), Root);
-            float fire = phoneHud ? 76f : 88f, side = phoneHud ? 52f : WaypointArrivedUnits, ring = phoneHud ? 100f : 112f;
-            float right = (phoneHud ? 16f : 24f) + fire / 2, bottom = (phoneHud ? 16f : WaypointArrivedPx) + fire / 2;
+            float fire = phoneHud ? 76f : 88f, side = phoneHud ? 52f : 64f, ring = phoneHud ? 100f : 112f;
+            float right = (phoneHud ? 16f : 24f) + fire / 2, bottom = (phoneHud ? 16f : 24f) + fire / 2;
 
             var fireEl = BeadAt(Ui.In(K.Box("t-btn", "t-fire", "glass"), touchRoot), fire, 0, true);
             fireGlyph = Ui.In(K.Icon("crosshair", 30, Theme.TextPrimary), fireEl);
@@ -170,7 +170,7 @@ namespace Selbevan.Client
             // On phone, the drone state widget takes the bead's place when present.
             if (phoneHud && droneState != null) Ui.In(droneState, dronesEl);
             else Ui.In(K.Icon("rocket", 20, Theme.TextPrimary), dronesEl);
-            touchDrones = Target(dronesEl, null, () => droneFlyoutUntil = Time.unscaledTime + TouchHoldSeconds);
+            touchDrones = Target(dronesEl, null, () => droneFlyoutUntil = Time.unscaledTime + 4f);
 
             var swapEl = BeadAt(Ui.In(K.Box("t-btn", "glass"), touchRoot), side, 28, false);
             rocketGlyph = Ui.In(K.Icon("flame", 22, Theme.TextPrimary), swapEl);
@@ -283,7 +283,7 @@ namespace Selbevan.Client
             if (stick == null || !TouchControlsActive) return false;
             var b = Root.worldBound;
             if (float.IsNaN(b.width) || b.width <= 0) return false;
-            return panel.x < b.xMin + b.width * (phoneHud ? 0.4f : DroneOrderInterval);
+            return panel.x < b.xMin + b.width * (phoneHud ? 0.4f : 0.3f);
         }
 
         public void StickSet(Vector2 panelOrigin, Vector2 offset)

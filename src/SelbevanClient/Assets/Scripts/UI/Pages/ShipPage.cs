@@ -845,11 +845,12 @@ namespace Selbevan.Client
 
             // Fitted modules whose tier is no longer in the catalogue must not
             // disappear silently - they can still be unfitted.
+            bool retiredShown = false;
             foreach (var f in Session.Player.FittedModules)
             {
                 if (f.ShipTypeId != Session.Player.ActiveShipId) continue;
                 if (f.Count <= 0 || Module(f.ModuleId) != null) continue;
-                if (first) Ui.In(K.Section(I18n.T("ui.shop.retiredModules"), true), into);
+                if (!retiredShown) { Ui.In(K.Section(I18n.T("ui.shop.retiredModules"), first), into); retiredShown = true; }
                 first = false;
                 string id = f.ModuleId;
                 FitRow(into, "package", f.ModuleId, I18n.T("ui.shop.retiredModule"), Owned(f.ModuleId), f.Count, Fitted(f.ModuleId, false), false, null,
@@ -896,7 +897,7 @@ namespace Selbevan.Client
             int fittedHere = 0;
             foreach (var f in player.FittedDrones) if (f.ShipTypeId == player.ActiveShipId) fittedHere += f.Count;
             string head = ship.DroneSlots <= 0 ? I18n.T("ui.ship.noDroneSlots") : I18n.T("ui.ship.slotsUsed", ("used", fittedHere), ("total", ship.DroneSlots));
-            Ui.In(K.Section(I18n.T("categories.drones") + "  ·  " + head, true), into);
+            Ui.In(K.Section(I18n.T("categories.drones") + "  ·  " + head, false), into);
 
             int rows = 0;
             foreach (var d in Session.Catalogue.Drones)

@@ -1,0 +1,105 @@
+// Stand-in for the game's server: player structures (placing, loading ammunition, removing) and their labels.
+using Priviria.V1;
+
+namespace Selbevan.GameServer
+{
+    public sealed partial class World
+    {
+        /// <summary>Each structure's label (owner, name, magazine), by the structure's entity id.</summary>
+        readonly Dictionary<ulong, StructureLabel> structureLabels = new Dictionary<ulong, StructureLabel>();
+
+        /// <summary>The structure intents: placing (a ShopAction), loading ammunition, removing. False for any other message.</summary>
+        bool Structures(Pilot pilot, ClientMessage message)
+        {
+            switch (message.PayloadCase)
+            {
+                case ClientMessage.PayloadOneofCase.ShopAction when message.ShopAction.Kind == ShopActionKind.PlaceStructure:
+                    var placed = new ShopResult { Kind = ShopActionKind.PlaceStructure, Currency = Currency.Money };
+                    placed.Reason = Place(pilot, message.ShopAction, placed);
+                    pilot.Link.Send(new ServerMessage { ShopResult = placed });
+                    return true;
+                case ClientMessage.PayloadOneofCase.LoadStructureAmmo:
+                    var loaded = new ShopResult { Kind = ShopActionKind.LoadStructureAmmo };
+                    loaded.Reason = Load(pilot, message.LoadStructureAmmo, loaded);
+                    pilot.Link.Send(new ServerMessage { ShopResult = loaded });
+                    return true;
+                case ClientMessage.PayloadOneofCase.RemoveStructure:
+                    ulong id = message.RemoveStructure.EntityId;
+                    bool own = structureLabels.TryGetValue(id, out StructureLabel label) && label.OwnerName == pilot.Name;
+                    if (own)
+                    {
+                        structureLabels.Remove(id);
+                        pilot.Sector.Bodies.Remove(id);
+                        SendStructures(pilot.Sector);
+                    }
+                    pilot.Link.Send(new ServerMessage { RemoveStructureResult = new RemoveStructureResult { Reason = own ? "" : "not_owner" } });
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        string Place(Pilot pilot, ShopAction action, ShopResult result)
+        {
+            StructureInfo info = Catalogue.Structures.FirstOrDefault(s => s.Id == action.StructureId);
+            if (pilot.Dead) return "dead";
+            if (info == null) return "unknown_structure";
+            if (pilot.State.Level < info.MinLevel) return "level_too_low";
+            if (string.IsNullOrWhiteSpace(action.NewName)) return "invalid_name";
+            if (Distance(pilot.Ship, action.X, action.Y) > info.PlaceRadius) return "too_far";
+            if (info.MaxPerCharacter > 0 && structureLabels.Values.Count(l => l.OwnerName == pilot.Name && l.StructureId == info.Id) >= info.MaxPerCharacter)
+                return "structure_limit";
+            if (pilot.Sector.Landmarks.Any(l => Math.Sqrt(Math.Pow(l.X - action.X, 2) + Math.Pow(l.Y - action.Y, 2)) < info.MinDistanceToLandmarks + l.Radius))
+                return "too_close_to_landmark";
+            return Pay(pilot.State, result, info.Price, () =>
+            {
+                var body = new Body
+                {
+                    Id = nextId++, Kind = EntityKind.Structure, X = action.X, Y = action.Y, Hull = info.Hull, MaxHull = info.Hull,
+                    Amount = (long)info.Radius, ItemId = info.Id,
+                };
+                pilot.Sector.Bodies[body.Id] = body;
+                structureLabels[body.Id] = new StructureLabel
+                {
+                    EntityId = body.Id, Name = action.NewName.Trim(), OwnerName = pilot.Name, StructureId = info.Id, State = "active",
+                    AmmoId = info.AmmoId, AmmoCapacity = info.AmmoCapacity, StoreCapacity = info.StoreCapacity,
+                };
+                pilot.Dirty = true;
+                SendStructures(pilot.Sector);
+            });
+        }
+
+        string Load(Pilot pilot, LoadStructureAmmo load, ShopResult result)
+        {
+            if (!structureLabels.TryGetValue(load.EntityId, out StructureLabel label) || label.OwnerName != pilot.Name) return "not_owner";
+            AmmoHolding held = pilot.State.Ammo.FirstOrDefault(h => h.ItemId == label.AmmoId);
+            long count = Math.Min(Math.Min(load.Count, held?.Count ?? 0), label.AmmoCapacity - label.AmmoCount);
+            if (count <= 0) return "nothing_to_load";
+            held.Count -= count;
+            label.AmmoCount += count;
+            result.Units = count;
+            pilot.Dirty = true;
+            SendStructures(pilot.Sector);
+            return "";
+        }
+
+        /// <summary>The labels and map markers of a sector's structures, to every pilot in it.</summary>
+        void SendStructures(Sector sector)
+        {
+            foreach (Pilot pilot in PilotsIn(sector)) SendStructures(pilot);
+        }
+
+        void SendStructures(Pilot pilot)
+        {
+            var labels = new StructureLabels();
+            var markers = new StructureMarkers();
+            foreach (Body body in pilot.Sector.Bodies.Values.Where(b => b.Kind == EntityKind.Structure))
+            {
+                labels.Labels.Add(structureLabels[body.Id]);
+                markers.Markers.Add(new StructureMarker { EntityId = body.Id, X = body.X, Y = body.Y, Name = structureLabels[body.Id].Name, StructureId = body.ItemId });
+            }
+            pilot.Link?.Send(new ServerMessage { StructureLabels = labels });
+            pilot.Link?.Send(new ServerMessage { StructureMarkers = markers });
+        }
+    }
+}
