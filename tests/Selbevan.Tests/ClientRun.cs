@@ -102,7 +102,7 @@ namespace Selbevan.Tests
         public void RegisterAndPlay(string user = "pilot", string password = "secret-pass")
         {
             Until(() => App.Auth != null && Find(b => Text(b) == I18n.T("auth.needAccount")) != null, "the start screen");
-            Frames(20); // a person is slower than the form's delayed focus, which would otherwise land after the game's blur
+            Until(() => SelbevanApp.Touch || App.TextFocused, "the form's focus"); // a person is slower than the form's delayed focus
             Click(I18n.T("auth.needAccount"));
             Type(I18n.T("auth.username"), user);
             Type(I18n.T("auth.password"), password);

@@ -63,11 +63,19 @@ namespace UnityEngine.UIElements
     {
         public Focusable focusedElement { get; private set; }
 
+        /// <summary>As in Unity, an element that is not displayed (itself or an ancestor) can't take the focus.</summary>
+        static bool Displayed(VisualElement v)
+        {
+            for (; v != null; v = v.parent)
+                if (v.style.display == DisplayStyle.None) return false;
+            return true;
+        }
+
         /// <summary>Moves the focus to <paramref name="element"/> (null: nowhere); the one losing it gets a FocusOutEvent,
         /// the one taking it a FocusInEvent.</summary>
         internal void Focus(Focusable element)
         {
-            if (element is VisualElement v && (!v.focusable || !v.enabledInHierarchy || v.focusController != this)) return;
+            if (element is VisualElement v && (!v.focusable || !v.enabledInHierarchy || v.focusController != this || !Displayed(v))) return;
             if (element == focusedElement) return;
             var old = focusedElement;
             focusedElement = element;
