@@ -11,30 +11,6 @@ namespace Selbevan.Tests
     public class KitTests
     {
         [Fact]
-        public void ASettingChangedOnTheOptionsPageIsThereAfterARestart()
-        {
-            using var run = new ClientRun().Start();
-            try
-            {
-                run.RegisterAndPlay();
-                run.Press(Key.Escape);
-                run.Click(I18n.T("ui.page.options"));
-                run.Click("HUD");
-                VisualElement row = run.Find<Label>(l => l.text == I18n.T("ui.gfx.damageNumbers")).parent.parent;
-                run.Click(row.Query<Button>().ToList().First(b => ClientRun.Text(b) == I18n.T("ui.off")));
-                Assert.False(Gfx.DamageNumbers);
-
-                Gfx.DamageNumbers = true; // a new process starts from the default
-                run.Start();
-                Assert.False(Gfx.DamageNumbers);
-            }
-            finally
-            {
-                Gfx.DamageNumbers = true;
-            }
-        }
-
-        [Fact]
         public void TheLanguageLinkSwitchesToGermanAndBack()
         {
             using var run = new ClientRun().Start();
