@@ -21,6 +21,10 @@ namespace Selbevan.Tests
         public string Prefs { get; } = Path.Combine(Path.GetTempPath(), "selbevan-test-" + Guid.NewGuid().ToString("N") + ".json");
         public readonly List<string> Log = new List<string>();
 
+        /// <summary>The frame loop holds a test thread and the server shares the process: keep enough pool
+        /// threads ready for the sockets and the server's tick, as two processes would have.</summary>
+        static ClientRun() => ThreadPool.SetMinThreads(16, 16);
+
         public ClientRun(bool serverUp = true)
         {
             Url = serverUp ? ServerHost.Start("http://127.0.0.1:0").Urls.First() : "http://127.0.0.1:9";
