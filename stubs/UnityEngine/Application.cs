@@ -20,8 +20,6 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static string absoluteURL => "";
         public static string version => "1.0.0";
-        public static string persistentDataPath =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", "Selbevan");
         public static SystemLanguage systemLanguage =>
             System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName switch
             {

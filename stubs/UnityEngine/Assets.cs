@@ -26,7 +26,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
 
         public void SetPixels32(Color32[] colors) { }
-        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
@@ -49,7 +48,6 @@ namespace UnityEngine
     {
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-        public Vector3 extents => size * 0.5f;
     }
 
     public class Sprite : Object
@@ -63,13 +61,10 @@ namespace UnityEngine
             new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
     }
 
-    public class Font : Object { }
-
     public class TextAsset : Object
     {
         public TextAsset(string text) { this.text = text; }
         public string text { get; }
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
     }
 
     public class Shader : Object
@@ -103,12 +98,9 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public Texture mainTexture { get => GetTexture(Shader.PropertyToID("_MainTex")); set => SetTexture(Shader.PropertyToID("_MainTex"), value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? (Color)v : Color.white;
         public void SetFloat(int id, float value) => values[id] = value;
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetVector(int id, Vector4 value) => values[id] = value;
         public void SetTexture(int id, Texture value) => values[id] = value;
         public Texture GetTexture(int id) => values.TryGetValue(id, out var v) ? v as Texture : null;

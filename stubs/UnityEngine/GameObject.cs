@@ -21,9 +21,7 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -67,23 +65,8 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInChildren<T>() where T : class
-        {
-            var t = GetComponent<T>();
-            if (t != null) return t;
-            foreach (Transform child in transform)
-            {
-                t = child.gameObject.GetComponentInChildren<T>();
-                if (t != null) return t;
-            }
-            return null;
-        }
-
         public static GameObject Find(string name) =>
             Host.objects.Find(g => g && g.name == name && g.activeInHierarchy);
-
-        public static GameObject FindWithTag(string tag) =>
-            Host.objects.Find(g => g && g.tag == tag && g.activeInHierarchy);
 
         internal void DestroyNow()
         {
@@ -100,9 +83,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
 
         internal virtual void Attached() { }
 
@@ -158,11 +139,7 @@ namespace UnityEngine
             set => localRotation = value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-
         public Transform parent { get => parentValue; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {

@@ -34,7 +34,6 @@ namespace UnityEngine
         public static void SetInt(string key, int value) { DeleteKey(key); store.ints[key] = value; }
         public static void SetFloat(string key, float value) { DeleteKey(key); store.floats[key] = value; }
         public static void SetString(string key, string value) { DeleteKey(key); store.strings[key] = value ?? ""; }
-        public static bool HasKey(string key) => store.ints.ContainsKey(key) || store.floats.ContainsKey(key) || store.strings.ContainsKey(key);
 
         public static void DeleteKey(string key)
         {

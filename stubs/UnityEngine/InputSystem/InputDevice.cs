@@ -67,9 +67,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; } = new ButtonControl();
         public Vector2Control scroll { get; } = new Vector2Control();
 
-        /// <summary>Moves the pointer to <paramref name="screen"/> (pixels, origin bottom left) at the next frame.</summary>
-        public void Move(Vector2 screen) => Queue(() => position.value = screen);
-
         /// <summary>Clicks (presses and releases) at <paramref name="screen"/> in the next frame.</summary>
         public void Click(Vector2 screen, bool right = false)
         {
@@ -81,9 +78,6 @@ namespace UnityEngine.InputSystem
                 button.Set(false);
             });
         }
-
-        /// <summary>Scrolls by <paramref name="delta"/> for the next frame.</summary>
-        public void Scroll(Vector2 delta) => Queue(() => scroll.value = delta);
 
         internal override void EndFrame()
         {

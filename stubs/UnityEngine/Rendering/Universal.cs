@@ -3,18 +3,11 @@ namespace UnityEngine.Rendering.Universal
 {
     public sealed class Bloom : VolumeComponent
     {
-        public MinFloatParameter threshold { get; } = new MinFloatParameter(0.9f, 0f);
         public MinFloatParameter intensity { get; } = new MinFloatParameter(0f, 0f);
-    }
-
-    public sealed class Vignette : VolumeComponent
-    {
-        public ClampedFloatParameter intensity { get; } = new ClampedFloatParameter(0f, 0f, 1f);
     }
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        public bool renderPostProcessing { get; set; }
         public AntialiasingMode antialiasing { get; set; }
     }
 

@@ -6,13 +6,7 @@ namespace UnityEngine.Rendering
     public class VolumeParameter<T>
     {
         public VolumeParameter(T value) { this.value = value; }
-        public bool overrideState { get; set; }
         public T value { get; set; }
-    }
-
-    public class ClampedFloatParameter : VolumeParameter<float>
-    {
-        public ClampedFloatParameter(float value, float min, float max) : base(value) { }
     }
 
     public class MinFloatParameter : VolumeParameter<float>
@@ -41,7 +35,6 @@ namespace UnityEngine.Rendering
     {
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
-        public float weight { get; set; } = 1f;
         public VolumeProfile sharedProfile { get; set; }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine.UIElements
 {
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions
@@ -114,7 +112,6 @@ namespace UnityEngine.UIElements
         public ITextEdition textEdition => this;
         string placeholder;
         string ITextEdition.placeholder { get => placeholder; set => placeholder = value; }
-        public string text => value;
 
         /// <summary>Keeps the text, cut to <see cref="maxLength"/> when one is set.</summary>
         public override void SetValueWithoutNotify(string newValue)

@@ -6,8 +6,6 @@ namespace UnityEngine.UIElements
 {
     public interface IPanel
     {
-        VisualElement visualTree { get; }
-        FocusController focusController { get; }
         /// <summary>The topmost pickable element under <paramref name="point"/> (panel space), or null.</summary>
         VisualElement Pick(Vector2 point);
     }

@@ -9,7 +9,6 @@ namespace UnityEngine.UIElements
     public enum Position { Relative, Absolute }
     public enum Visibility { Visible, Hidden }
     public enum DisplayStyle { Flex, None }
-    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
     public enum Wrap { NoWrap, Wrap, WrapReverse }
@@ -113,7 +112,6 @@ namespace UnityEngine.UIElements
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleEnum(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.keyword == b.keyword && a.value.Equals(b.value);
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !(a == b);
         public override bool Equals(object o) => o is StyleEnum<T> e && this == e;
@@ -129,7 +127,6 @@ namespace UnityEngine.UIElements
         public StyleBackground(Sprite v) : this(new Background { sprite = v }) { }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
     }
 
     public struct StyleRotate
@@ -139,7 +136,6 @@ namespace UnityEngine.UIElements
         public StyleRotate(Rotate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleRotate(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
-        public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate(k);
     }
 
     public struct StyleTranslate
@@ -149,7 +145,6 @@ namespace UnityEngine.UIElements
         public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleTranslate(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleTranslate(Translate v) => new StyleTranslate(v);
-        public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate(k);
     }
 
     public struct StyleScale
@@ -159,7 +154,6 @@ namespace UnityEngine.UIElements
         public StyleScale(Scale v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleScale(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleScale(Scale v) => new StyleScale(v);
-        public static implicit operator StyleScale(StyleKeyword k) => new StyleScale(k);
     }
 
     public struct StyleTransformOrigin
@@ -169,6 +163,5 @@ namespace UnityEngine.UIElements
         public StyleTransformOrigin(TransformOrigin v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleTransformOrigin(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleTransformOrigin(TransformOrigin v) => new StyleTransformOrigin(v);
-        public static implicit operator StyleTransformOrigin(StyleKeyword k) => new StyleTransformOrigin(k);
     }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine.UIElements
     /// <summary>Something events are sent to.</summary>
     public interface IEventHandler
     {
-        void SendEvent(EventBase e);
     }
 
     /// <summary>An element that can take the keyboard focus.</summary>
@@ -89,7 +88,6 @@ namespace UnityEngine.UIElements
 
         public int childCount => contentContainer == this ? children.Count : contentContainer.childCount;
         public VisualElement this[int index] => contentContainer == this ? children[index] : contentContainer[index];
-        public IEnumerable<VisualElement> Children() => contentContainer == this ? children.ToArray() : contentContainer.Children();
 
         public void Add(VisualElement child) => Insert(childCount, child);
 
@@ -286,12 +284,6 @@ namespace UnityEngine.UIElements
             if (typeof(TEventType) == typeof(GeometryChangedEvent)) UIRuntime.Watch(this);
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            callbacks.RemoveAll(c => c.type == typeof(TEventType) && c.callback.Equals(callback) && c.phase == useTrickleDown);
-        }
-
         internal bool HasCallbacks(Type type) => callbacks.Exists(c => c.type == type);
 
         /// <summary>Dispatches <paramref name="e"/> at once: trickling down from the root to its target, at the target,
@@ -364,12 +356,6 @@ namespace UnityEngine.UIElements
                 return true;
             });
             return list;
-        }
-
-        public T First()
-        {
-            var all = ToList();
-            return all.Count > 0 ? all[0] : null;
         }
     }
 }
