@@ -26,8 +26,6 @@ namespace Selbevan.GameServer
         static readonly Dictionary<string, Account> tokens = new Dictionary<string, Account>();
         static long nextId;
 
-        static Accounts() { Reset(); }
-
         /// <summary>Forget everything but the staff account.</summary>
         public static void Reset()
         {

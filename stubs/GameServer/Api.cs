@@ -26,6 +26,8 @@ namespace Selbevan.GameServer
             public string email { get; set; } = "";
             public string invite_code { get; set; } = "";
             public string code { get; set; } = "";
+            public string text { get; set; } = "";
+            public string faction_id { get; set; } = "";
         }
 
         public static void Map(WebApplication app)
@@ -110,10 +112,6 @@ namespace Selbevan.GameServer
                 pages = LegalPages.Select(page => new { page, path = "/legal/" + page }).ToArray()
             }));
 
-            app.MapGet("/legal/{page}", (string page) => Array.IndexOf(LegalPages, page) < 0
-                ? Results.NotFound()
-                : Results.Content("<!doctype html><title>" + page + "</title><p>Stand-in server: " + page + ".</p>", "text/html"));
-
             app.MapGet("/api/support", () => Results.NoContent());
 
             DialogApi.Map(app);
@@ -144,12 +142,12 @@ namespace Selbevan.GameServer
             return header.StartsWith("Bearer ", StringComparison.Ordinal) ? Accounts.ByToken(header.Substring(7).Trim()) : null;
         }
 
-        static IResult Error(int status, string code, string message)
+        internal static IResult Error(int status, string code, string message)
         {
             return Results.Json(new { error = code, message }, statusCode: status);
         }
 
-        static async Task<Fields> Read(HttpRequest request)
+        internal static async Task<Fields> Read(HttpRequest request)
         {
             try
             {

@@ -16,7 +16,7 @@ namespace Selbevan.GameServer
         public bool Moving;
         /// <summary>The player flying this ship; null for NPCs and drops.</summary>
         public Pilot Pilot;
-        /// <summary>A drop's resource id, or "money".</summary>
+        /// <summary>A drop's resource id, or a structure's type.</summary>
         public string ItemId = "";
         public NpcSpawn Spawn;
         public int Level;

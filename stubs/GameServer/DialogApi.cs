@@ -1,6 +1,4 @@
 // Stand-in for the game's server: the endpoints the client's dialogs call, feedback and the faction choice.
-using System.Text.Json;
-
 namespace Selbevan.GameServer
 {
     /// <summary><c>POST /api/feedback {"text"}</c> keeps the text; <c>POST /api/faction {"faction_id"}</c> sets the
@@ -10,12 +8,6 @@ namespace Selbevan.GameServer
         /// <summary>The feedback received, oldest first, as "username: text".</summary>
         public static readonly List<string> Feedback = new List<string>();
 
-        public class Fields
-        {
-            public string text { get; set; } = "";
-            public string faction_id { get; set; } = "";
-        }
-
         public static void Map(WebApplication app)
         {
             lock (Feedback) Feedback.Clear();
@@ -23,9 +15,9 @@ namespace Selbevan.GameServer
             app.MapPost("/api/feedback", async (HttpRequest request) =>
             {
                 Account account = Api.Caller(request);
-                string text = ((await Read(request)).text ?? "").Trim();
-                if (account == null) return Error(401, "NOT_SIGNED_IN");
-                if (text.Length == 0 || text.Length > 2000) return Error(400, "INVALID_FEEDBACK");
+                string text = ((await Api.Read(request)).text ?? "").Trim();
+                if (account == null) return Api.Error(401, "NOT_SIGNED_IN", "Not signed in.");
+                if (text.Length == 0 || text.Length > 2000) return Api.Error(400, "INVALID_FEEDBACK", "1 to 2000 characters.");
                 lock (Feedback) Feedback.Add(account.Username + ": " + text);
                 return Results.Json(new { });
             });
@@ -33,27 +25,13 @@ namespace Selbevan.GameServer
             app.MapPost("/api/faction", async (HttpRequest request) =>
             {
                 Account account = Api.Caller(request);
-                string id = (await Read(request)).faction_id ?? "";
-                if (account == null) return Error(401, "NOT_SIGNED_IN");
-                if (!string.IsNullOrEmpty(account.FactionId)) return Error(409, "FACTION_ALREADY_CHOSEN");
-                if (!GameHub.World.Catalogue.Factions.Any(f => f.Id == id && !f.Npc)) return Error(400, "UNKNOWN_FACTION");
+                string id = (await Api.Read(request)).faction_id ?? "";
+                if (account == null) return Api.Error(401, "NOT_SIGNED_IN", "Not signed in.");
+                if (!string.IsNullOrEmpty(account.FactionId)) return Api.Error(409, "FACTION_ALREADY_CHOSEN", "The faction is chosen.");
+                if (!GameHub.World.Catalogue.Factions.Any(f => f.Id == id && !f.Npc)) return Api.Error(400, "UNKNOWN_FACTION", "Unknown faction.");
                 account.FactionId = id;
                 return Results.Json(Api.Describe(account));
             });
-        }
-
-        static IResult Error(int status, string code) => Results.Json(new { error = code, message = code }, statusCode: status);
-
-        static async Task<Fields> Read(HttpRequest request)
-        {
-            try
-            {
-                return await JsonSerializer.DeserializeAsync<Fields>(request.Body) ?? new Fields();
-            }
-            catch (JsonException)
-            {
-                return new Fields();
-            }
         }
     }
 }

@@ -7,11 +7,9 @@ namespace Selbevan.GameServer
     {
         static readonly AdminCommandInfo[] AdminCommands =
         {
-            new AdminCommandInfo { Name = "players", Description = "List the players online.", Topic = "players", DescriptionKey = "admin.players", ReturnsTable = true },
+            new AdminCommandInfo { Name = "players", Description = "List the players online.", Topic = "players", DescriptionKey = "admin.players" },
             new AdminCommandInfo { Name = "teleport", Description = "Move a player to a point, or to you.", Params = "<player> [x y]", Topic = "players", DescriptionKey = "admin.teleport" },
             new AdminCommandInfo { Name = "give_money", Description = "Give a player money.", Params = "<player> <amount>", Topic = "players", DescriptionKey = "admin.giveMoney" },
-            new AdminCommandInfo { Name = "unmute", Description = "Let a muted player chat again.", Params = "<player>", Topic = "chat", DescriptionKey = "admin.unmute" },
-            new AdminCommandInfo { Name = "announce", Description = "Send an operator message to everyone.", Params = "<text>", Topic = "chat", DescriptionKey = "admin.announce" },
         };
 
         /// <summary>One client intent, from the socket's reading task.</summary>
@@ -21,18 +19,11 @@ namespace Selbevan.GameServer
             {
                 if (pilot.Link != link) return;
                 PlayerState state = pilot.State;
-                if (Structures(pilot, message) || HandleProgress(pilot, message) || Social(pilot, message))
-                {
-                    if (pilot.Dirty) SendState(pilot);
-                    return;
-                }
+                if (Structures(pilot, message) || HandleProgress(pilot, message) || Social(pilot, message) || HandlePage(pilot, message)) return;
                 switch (message.PayloadCase)
                 {
                     case ClientMessage.PayloadOneofCase.Ping:
-                        link.Send(new ServerMessage { Pong = new Pong
-                        {
-                            ClientTimeUnixMs = message.Ping.ClientTimeUnixMs, ServerTimeUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-                        } });
+                        link.Send(new ServerMessage { Pong = new Pong { ClientTimeUnixMs = message.Ping.ClientTimeUnixMs } });
                         break;
                     case ClientMessage.PayloadOneofCase.MoveIntent:
                         pilot.Ship.TargetX = Math.Clamp(message.MoveIntent.TargetX, 0, pilot.Sector.Width);
@@ -102,9 +93,6 @@ namespace Selbevan.GameServer
                     case ClientMessage.PayloadOneofCase.RequestStationMarket:
                         link.Send(new ServerMessage { StationMarketState = Market(pilot) });
                         break;
-                    default:
-                        HandlePage(pilot, message);
-                        break;
                 }
                 if (pilot.Dirty) SendState(pilot);
             }
@@ -131,14 +119,13 @@ namespace Selbevan.GameServer
             string body = (chat.Body ?? "").Trim();
             IEnumerable<Pilot> to = Enumerable.Empty<Pilot>();
             string reason = "";
-            if (pilot.Muted) reason = "chat_muted";
-            else if (body.Length == 0 || body.Length > Catalogue.ChatMaxMessageLength) reason = "invalid_message";
+            if (body.Length == 0 || body.Length > Catalogue.ChatMaxMessageLength) reason = "invalid_message";
             else if (chat.Channel == ChatChannel.Sector) to = PilotsIn(pilot.Sector);
             else if (chat.Channel == ChatChannel.Faction) to = pilots.Values.Where(p => p.Link != null && p.Account.FactionId == pilot.Account.FactionId);
             else if (chat.Channel == ChatChannel.Direct)
             {
-                Pilot recipient = pilots.Values.FirstOrDefault(p => p.Link != null && string.Equals(p.Name, chat.RecipientName, StringComparison.OrdinalIgnoreCase));
-                if (recipient == null) reason = "recipient_offline";
+                Pilot recipient = PilotOf(chat.RecipientName);
+                if (recipient?.Link == null) reason = "recipient_offline";
                 else to = new[] { recipient, pilot }.Distinct();
             }
             else reason = chat.Channel == ChatChannel.Clan ? "not_in_clan" : chat.Channel == ChatChannel.Group ? "not_in_group" : "invalid_channel";
@@ -195,7 +182,7 @@ namespace Selbevan.GameServer
         {
             if (!pilot.Account.IsStaff) return new AdminCommandResult { Ok = false, Code = "FORBIDDEN" };
             var args = command.Args;
-            Pilot Target(int i) => i < args.Count ? pilots.Values.FirstOrDefault(p => string.Equals(p.Name, args[i], StringComparison.OrdinalIgnoreCase)) : null;
+            Pilot Target(int i) => i < args.Count ? PilotOf(args[i]) : null;
             switch (command.Command)
             {
                 case "players":
@@ -225,21 +212,8 @@ namespace Selbevan.GameServer
                     Pilot paid = Target(0);
                     if (paid == null || args.Count < 2 || !long.TryParse(args[1], out long amount)) return new AdminCommandResult { Ok = false, Code = "INVALID_ARGS" };
                     paid.State.Money += amount;
-                    if (paid.Link != null) SendState(paid);
+                    SendState(paid);
                     return new AdminCommandResult { Ok = true, Message = "gave " + amount + " to " + paid.Name };
-                case "unmute":
-                    Pilot muted = Target(0);
-                    if (muted == null) return new AdminCommandResult { Ok = false, Code = "PLAYER_NOT_FOUND" };
-                    muted.Muted = false;
-                    return new AdminCommandResult { Ok = true, Message = "unmuted " + muted.Name };
-                case "announce":
-                    var notice = new SystemMessage
-                    {
-                        MessageId = nextMessageId++, Code = SystemMessageCode.Operator, FreeText = string.Join(" ", args),
-                        SentAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-                    };
-                    foreach (Pilot other in pilots.Values.Where(p => p.Link != null)) other.Link.Send(new ServerMessage { SystemMessage = notice });
-                    return new AdminCommandResult { Ok = true, Message = "announced" };
                 default:
                     return new AdminCommandResult { Ok = false, Code = "UNKNOWN_COMMAND" };
             }

@@ -17,9 +17,6 @@ namespace Selbevan.GameServer
         readonly long seasonEndsAt = DateTimeOffset.UtcNow.AddDays(SeasonDays).ToUnixTimeMilliseconds();
         long nextMarkerId = 1;
 
-        /// <summary>The group mates of a pilot, for sharing markers; the stand-in's group part sets it (none until then).</summary>
-        public Func<Pilot, IEnumerable<Pilot>> GroupMates = pilot => Enumerable.Empty<Pilot>();
-
         /// <summary>The pages' intents; false for any other.</summary>
         bool HandlePage(Pilot pilot, ClientMessage message)
         {
@@ -78,7 +75,7 @@ namespace Selbevan.GameServer
         {
             MapMarker marker = Markers(pilot).FirstOrDefault(m => m.marker.Id == id).marker;
             if (marker == null) return "unknown_marker";
-            List<Pilot> mates = GroupMates(pilot).Where(p => p.Link != null && p.Sector == pilot.Sector).ToList();
+            List<Pilot> mates = (GroupOf(pilot)?.Members ?? new List<Pilot>()).Where(p => p != pilot && p.Link != null && p.Sector == pilot.Sector).ToList();
             if (mates.Count == 0) return "not_in_group";
             foreach (Pilot mate in mates)
                 mate.Link.Send(new ServerMessage { SharedMapMarker = new SharedMapMarker { SenderName = pilot.Name, Marker = marker } });
@@ -149,7 +146,7 @@ namespace Selbevan.GameServer
                         FactionSectorStandings standings = Standings(s);
                         return new
                         {
-                            id = s.Id, name_key = s.Id, min_level_to_enter = 0, contested = false, pvp_enabled = false, price_index = 1.0,
+                            id = s.Id, name_key = s.Id, price_index = 1.0,
                             demand = s.Landmarks.Where(l => l.Kind == LandmarkKind.Station).SelectMany(l => l.DemandResourceIds).Distinct().ToArray(),
                             faction_standings = standings.Standings.Select(f => new { faction_id = f.FactionId, points = f.Points }).ToArray(),
                             controlling_faction_id = standings.ControllingFactionId,
@@ -194,7 +191,7 @@ namespace Selbevan.GameServer
             long points = SeasonPoints(pilot);
             var status = new SeasonStatus
             {
-                Active = true, SeasonId = "season_1", NameKey = "season_1", EndsAtUnixMs = seasonEndsAt, OwnPoints = points,
+                Active = true, NameKey = "season_1", EndsAtUnixMs = seasonEndsAt, OwnPoints = points,
                 OwnRank = points > 0 ? 1 + pilots.Values.Count(p => SeasonPoints(p) > points) : 0,
             };
             status.PlacementRewards.Add(new SeasonPlacementReward { MinRank = 1, MaxRank = 1, Money = 5000, Premium = 100 });

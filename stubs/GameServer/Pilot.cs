@@ -13,8 +13,8 @@ namespace Selbevan.GameServer
         /// <summary>The ship's body; the same id for the whole session, through deaths and jumps.</summary>
         public Body Ship;
         public ulong TargetId, CollectId;
-        public bool Firing, Boosting, Dead, Muted;
-        public double FireReadyAt, DeadUntil, LogoutAt, DemoEndsAt, StateSentAt;
+        public bool Firing, Boosting, Dead;
+        public double DeadUntil, LogoutAt, DemoEndsAt, StateSentAt;
         /// <summary>The state changed and is sent at the end of the tick.</summary>
         public bool Dirty;
         /// <summary>The entities this client was last told about.</summary>

@@ -86,19 +86,11 @@ namespace Selbevan.GameServer
             }
         }
 
-        /// <summary>A sector entered (joining, a portal, a respawn): its achievements, the social states, the group
-        /// mates the map shares markers with.</summary>
+        /// <summary>A sector entered (joining, a portal, a respawn): its achievements and the social states.</summary>
         void Entered(Pilot pilot)
         {
-            GroupMates = p => GroupOf(p)?.Members.Where(m => m != p) ?? Enumerable.Empty<Pilot>();
             Achieve(pilot, AchievementConditionKind.EnterSector, pilot.Sector.Id, 1);
             if (pilot.Link != null) SendSocial(pilot);
-        }
-
-        /// <summary>A logged deed that counts toward achievements.</summary>
-        void Achieve(Pilot pilot, LogEntry entry)
-        {
-            if (entry.Code == "npc_destroyed") Achieve(pilot, AchievementConditionKind.DestroyNpcs, entry.ItemId, 1);
         }
     }
 }

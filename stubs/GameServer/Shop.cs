@@ -13,10 +13,12 @@ namespace Selbevan.GameServer
             bool anywhere = action.Kind == ShopActionKind.SetAmmoSlots || action.Kind == ShopActionKind.EquipAbility
                 || action.Kind == ShopActionKind.UnequipAbility;
             result.Reason = pilot.Dead ? "dead" : !pilot.State.AtStation && !anywhere ? "not_docked" : Trade(pilot, action, result);
-            pilot.Link.Send(new ServerMessage { ShopResult = result });
-            if (result.Reason.Length > 0) return;
-            Refit(pilot);
-            pilot.Dirty = true;
+            if (result.Reason.Length == 0)
+            {
+                Refit(pilot);
+                pilot.Dirty = true;
+            }
+            Answer(pilot, new ServerMessage { ShopResult = result });
         }
 
         string Trade(Pilot pilot, ShopAction action, ShopResult result)
@@ -30,9 +32,8 @@ namespace Selbevan.GameServer
                     if (units == 0) return "nothing_to_sell";
                     foreach (CargoHolding holding in state.Cargo)
                         Progress(pilot, QuestConditionKind.SellResource, holding.ResourceId, holding.Count);
-                    result.Proceeds = state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0));
                     result.Units = units;
-                    state.Money += result.Proceeds;
+                    state.Money += CargoValue(state);
                     Stock(state);
                     state.Cargo.Clear();
                     return "";
@@ -57,8 +58,7 @@ namespace Selbevan.GameServer
                     foreach (FittedModule fitted in state.FittedModules.Where(f => f.ShipTypeId == sold.Id).ToList())
                         state.FittedModules.Remove(fitted);
                     state.OwnedShipIds.Remove(sold.Id);
-                    result.Proceeds = (long)(sold.Price * Catalogue.ShipSellFraction);
-                    state.Money += result.Proceeds;
+                    state.Money += (long)(sold.Price * Catalogue.ShipSellFraction);
                     return "";
                 case ShopActionKind.BuyModule:
                     ModuleInfo module = Catalogue.Modules.FirstOrDefault(m => m.Id == action.ModuleId);
@@ -86,9 +86,7 @@ namespace Selbevan.GameServer
                     long rounds = Math.Max(1, action.Count);
                     return Pay(state, result, ammo.Price * rounds, () =>
                     {
-                        AmmoHolding held = state.Ammo.FirstOrDefault(h => h.ItemId == ammo.Id);
-                        if (held == null) state.Ammo.Add(held = new AmmoHolding { ItemId = ammo.Id });
-                        held.Count += rounds;
+                        AddAmmo(state, ammo.Id, rounds);
                         result.Units = rounds;
                     });
                 case ShopActionKind.SetAmmoSlots:
@@ -124,9 +122,7 @@ namespace Selbevan.GameServer
                     {
                         foreach (var (info, missing) in refill)
                         {
-                            AmmoHolding held = state.Ammo.FirstOrDefault(h => h.ItemId == info.Id);
-                            if (held == null) state.Ammo.Add(held = new AmmoHolding { ItemId = info.Id });
-                            held.Count += missing;
+                            AddAmmo(state, info.Id, missing);
                             result.Units += missing;
                         }
                     });
@@ -170,7 +166,6 @@ namespace Selbevan.GameServer
             OwnedModule owned = state.OwnedModules.FirstOrDefault(o => o.ModuleId == moduleId);
             if (owned == null) state.OwnedModules.Add(owned = new OwnedModule { ModuleId = moduleId });
             owned.Count += count;
-            if (owned.Count <= 0) state.OwnedModules.Remove(owned);
         }
 
         int Fitted(PlayerState state, ModuleKind kind) => state.FittedModules

@@ -34,15 +34,6 @@ namespace Selbevan.GameServer
         Group GroupOf(Pilot pilot) => groups.FirstOrDefault(g => g.Members.Contains(pilot));
         static bool Same(string a, string b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>The pilot of an account by name; an account that never played gets its pilot now.</summary>
-        Pilot Named(string name)
-        {
-            Pilot pilot = pilots.Values.FirstOrDefault(p => Same(p.Name, name));
-            if (pilot != null || string.IsNullOrWhiteSpace(name)) return pilot;
-            Account account = Accounts.ByName(name.Trim());
-            return account == null ? null : pilots[account.Id] = NewPilot(account);
-        }
-
         /// <summary>A clan, friend or group action: the answer to the actor, then the new states to everyone online; false
         /// for any other message.</summary>
         bool Social(Pilot pilot, ClientMessage message)
@@ -50,13 +41,13 @@ namespace Selbevan.GameServer
             switch (message.PayloadCase)
             {
                 case ClientMessage.PayloadOneofCase.ClanAction:
-                    pilot.Link.Send(new ServerMessage { ClanActionResult = new ClanActionResult { Reason = ClanAct(pilot, message.ClanAction) } });
+                    Answer(pilot, new ServerMessage { ClanActionResult = new ClanActionResult { Reason = ClanAct(pilot, message.ClanAction) } });
                     break;
                 case ClientMessage.PayloadOneofCase.FriendAction:
-                    pilot.Link.Send(new ServerMessage { FriendActionResult = new FriendActionResult { Reason = FriendAct(pilot, message.FriendAction) } });
+                    Answer(pilot, new ServerMessage { FriendActionResult = new FriendActionResult { Reason = FriendAct(pilot, message.FriendAction) } });
                     break;
                 case ClientMessage.PayloadOneofCase.GroupAction:
-                    pilot.Link.Send(new ServerMessage { GroupActionResult = new GroupActionResult { Reason = GroupAct(pilot, message.GroupAction) } });
+                    Answer(pilot, new ServerMessage { GroupActionResult = new GroupActionResult { Reason = GroupAct(pilot, message.GroupAction) } });
                     break;
                 default:
                     return false;
@@ -76,7 +67,7 @@ namespace Selbevan.GameServer
         {
             Clan clan = ClanOf(pilot);
             ClanRole role = clan != null ? clan.Members[pilot] : ClanRole.Unspecified;
-            Pilot target = action.TargetName.Length > 0 ? Named(action.TargetName) : null;
+            Pilot target = PilotOf(action.TargetName);
             switch (action.Kind)
             {
                 case ClanActionKind.Create:
@@ -158,7 +149,7 @@ namespace Selbevan.GameServer
 
         string FriendAct(Pilot pilot, FriendAction action)
         {
-            Pilot target = Named(action.TargetName);
+            Pilot target = PilotOf(action.TargetName);
             if (target == null) return "unknown_player";
             if (target == pilot) return "self";
             Ties mine = TiesOf(pilot), theirs = TiesOf(target);
@@ -223,7 +214,7 @@ namespace Selbevan.GameServer
         string GroupAct(Pilot pilot, GroupAction action)
         {
             Group group = GroupOf(pilot);
-            Pilot target = action.TargetName.Length > 0 ? Named(action.TargetName) : null;
+            Pilot target = PilotOf(action.TargetName);
             switch (action.Kind)
             {
                 case GroupActionKind.Invite:
@@ -237,7 +228,7 @@ namespace Selbevan.GameServer
                     return "";
                 case GroupActionKind.AcceptInvite:
                 case GroupActionKind.DeclineInvite:
-                    Pilot inviter = Named(action.InviterName);
+                    Pilot inviter = PilotOf(action.InviterName);
                     if (inviter == null || !TiesOf(pilot).GroupInvites.Contains(inviter)) return "no_invite";
                     Group theirs = GroupOf(inviter);
                     if (action.Kind == GroupActionKind.AcceptInvite)

@@ -12,9 +12,6 @@ namespace Selbevan.GameServer
         readonly Dictionary<(string station, string resource), long> stock = new Dictionary<(string, string), long>();
         long nextJobId = 1;
 
-        /// <summary>The pilot of an account, or null. Read and changed under <see cref="Gate"/>.</summary>
-        public Pilot PilotOf(string username) => pilots.Values.FirstOrDefault(p => p.Account.Username == username);
-
         /// <summary>The market board of the pilot's sector: each station's stock and price per resource.</summary>
         StationMarketState Market(Pilot pilot)
         {
@@ -122,8 +119,7 @@ namespace Selbevan.GameServer
                     if (exchange.DailyLimit > 0 && state.PremiumExchangedToday + gems > exchange.DailyLimit) return "limit_reached";
                     state.PremiumCurrency -= gems;
                     state.PremiumExchangedToday += gems;
-                    result.Proceeds = gems * exchange.Rate;
-                    state.Money += result.Proceeds;
+                    state.Money += gems * exchange.Rate;
                     return "";
                 default:
                     return "unsupported";
@@ -155,17 +151,9 @@ namespace Selbevan.GameServer
         void Deliver(PlayerState state, RecipeInfo recipe, ShopResult result)
         {
             result.Units = recipe.OutputCount;
-            if (recipe.OutputKind == "module") { Own(state, recipe.OutputId, (int)recipe.OutputCount); return; }
-            if (recipe.OutputKind == "ammo")
-            {
-                AmmoHolding ammo = state.Ammo.FirstOrDefault(h => h.ItemId == recipe.OutputId);
-                if (ammo == null) state.Ammo.Add(ammo = new AmmoHolding { ItemId = recipe.OutputId });
-                ammo.Count += recipe.OutputCount;
-                return;
-            }
-            CargoHolding holding = state.Cargo.FirstOrDefault(h => h.ResourceId == recipe.OutputId);
-            if (holding == null) state.Cargo.Add(holding = new CargoHolding { ResourceId = recipe.OutputId });
-            holding.Count += recipe.OutputCount;
+            if (recipe.OutputKind == "module") Own(state, recipe.OutputId, (int)recipe.OutputCount);
+            else if (recipe.OutputKind == "ammo") AddAmmo(state, recipe.OutputId, recipe.OutputCount);
+            else AddCargo(state, recipe.OutputId, recipe.OutputCount);
         }
     }
 }

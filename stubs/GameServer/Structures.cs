@@ -16,12 +16,12 @@ namespace Selbevan.GameServer
                 case ClientMessage.PayloadOneofCase.ShopAction when message.ShopAction.Kind == ShopActionKind.PlaceStructure:
                     var placed = new ShopResult { Kind = ShopActionKind.PlaceStructure, Currency = Currency.Money };
                     placed.Reason = Place(pilot, message.ShopAction, placed);
-                    pilot.Link.Send(new ServerMessage { ShopResult = placed });
+                    Answer(pilot, new ServerMessage { ShopResult = placed });
                     return true;
                 case ClientMessage.PayloadOneofCase.LoadStructureAmmo:
                     var loaded = new ShopResult { Kind = ShopActionKind.LoadStructureAmmo };
                     loaded.Reason = Load(pilot, message.LoadStructureAmmo, loaded);
-                    pilot.Link.Send(new ServerMessage { ShopResult = loaded });
+                    Answer(pilot, new ServerMessage { ShopResult = loaded });
                     return true;
                 case ClientMessage.PayloadOneofCase.RemoveStructure:
                     ulong id = message.RemoveStructure.EntityId;

@@ -47,9 +47,8 @@ namespace Selbevan.GameServer
         string Propose(Pilot pilot, string name, out Deal deal)
         {
             deal = null;
-            Pilot partner = pilots.Values.Where(p => p.Link != null).Concat(bots)
-                .FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (partner == null || partner.Sector != pilot.Sector) return "player_not_found";
+            Pilot partner = PilotOf(name);
+            if (partner == null || partner.Sector != pilot.Sector || !pilot.Sector.Bodies.ContainsKey(partner.Ship.Id)) return "player_not_found";
             if (partner == pilot) return "trade_self";
             if (deals.Any(d => d.Initiator == partner || d.Partner == partner)) return "partner_busy";
             foreach (Deal old in deals.Where(d => d.Initiator == pilot || d.Partner == pilot).ToList()) End(old, "cancelled");
@@ -123,12 +122,10 @@ namespace Selbevan.GameServer
                 long amount = Math.Min(item.Amount, held?.Count ?? 0);
                 if (amount <= 0) continue;
                 held.Count -= amount;
-                CargoHolding got = to.State.Cargo.FirstOrDefault(h => h.ResourceId == item.ItemId);
-                if (got == null) to.State.Cargo.Add(got = new CargoHolding { ResourceId = item.ItemId });
-                got.Count += amount;
+                AddCargo(to.State, item.ItemId, amount);
             }
-            if (from.Link != null) SendState(from);
-            if (to.Link != null) SendState(to);
+            SendState(from);
+            SendState(to);
         }
 
         void End(Deal deal, string reason)

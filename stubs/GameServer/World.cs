@@ -1,6 +1,5 @@
 // Stand-in for the game's server: the world (sectors, ships, NPCs, drops), simulated on one tick loop.
 using System.Diagnostics;
-using System.Reflection;
 using System.Text.Json;
 using Google.Protobuf;
 using Priviria.V1;
@@ -19,7 +18,7 @@ namespace Selbevan.GameServer
         public const int LogoutCloseCode = 4015;
         public const int DemoOverCloseCode = 4020;
         const double LogoutSeconds = 5, RespawnSeconds = 5, NpcRespawnSeconds = 8, DemoSeconds = 600;
-        const double NpcRange = 350, NpcFireSeconds = 1.5, ArrivalRadius = 20, CollectRadius = 80;
+        const double NpcRange = 350, NpcFireSeconds = 1.5, CollectRadius = 80;
 
         public readonly object Gate = new object();
         public readonly Catalogue Catalogue;
@@ -35,19 +34,10 @@ namespace Selbevan.GameServer
             Catalogue = catalogue;
         }
 
-        /// <summary>The world of world.json beside the assembly (or embedded in it).</summary>
+        /// <summary>The world of world.json beside the assembly.</summary>
         public static World Load()
         {
-            string path = Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location) ?? "", "world.json");
-            string json;
-            if (File.Exists(path)) json = File.ReadAllText(path);
-            else
-            {
-                Assembly assembly = typeof(World).Assembly;
-                string name = assembly.GetManifestResourceNames().First(n => n.EndsWith("world.json"));
-                using var reader = new StreamReader(assembly.GetManifestResourceStream(name));
-                json = reader.ReadToEnd();
-            }
+            string json = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location) ?? "", "world.json"));
             using JsonDocument doc = JsonDocument.Parse(json);
             var world = new World(JsonParser.Default.Parse<Catalogue>(doc.RootElement.GetProperty("catalogue").GetRawText()));
             foreach (JsonElement s in doc.RootElement.GetProperty("sectors").EnumerateArray())
@@ -195,13 +185,10 @@ namespace Selbevan.GameServer
             var welcome = new Welcome
             {
                 EntityId = pilot.Ship.Id, RespawnSeconds = RespawnSeconds, SectorWidth = sector.Width, SectorHeight = sector.Height,
-                CameraZoom = 1, TickRateHz = TickRateHz, SnapshotRateHz = TickRateHz, RenderDelayIntervals = 2,
-                Acceleration = 600, TurnRate = 6, ArrivalRadius = ArrivalRadius, SectorId = sector.Id,
-                IsAdmin = pilot.Account.IsStaff, StaffRole = pilot.Account.IsStaff ? "admin" : "",
-                IsDemo = pilot.Account.IsDemo,
+                SnapshotRateHz = TickRateHz, RenderDelayIntervals = 2, SectorId = sector.Id,
+                IsAdmin = pilot.Account.IsStaff, IsDemo = pilot.Account.IsDemo,
                 DemoSecondsLeft = pilot.Account.IsDemo ? (int)Math.Max(0, pilot.DemoEndsAt - now) : 0,
             };
-            welcome.PlayerSpawns.AddRange(sector.PlayerSpawns);
             foreach (NpcSpawn spawn in sector.NpcSpawns) welcome.NpcSpawns.Add(new SpawnPoint { X = spawn.X, Y = spawn.Y });
             welcome.Landmarks.AddRange(sector.Landmarks);
             if (pilot.Account.IsStaff) welcome.AdminCommands.AddRange(AdminCommands);
@@ -214,15 +201,7 @@ namespace Selbevan.GameServer
             PlayerState state = pilot.State;
             int index = Catalogue.Ships.ToList().FindIndex(s => s.Id == state.ActiveShipId);
             ShipTypeInfo type = Catalogue.Ships[Math.Max(0, index)];
-            double shield = 100, speed = 1, energy = type.MaxEnergy;
-            foreach (FittedModule fitted in state.FittedModules)
-            {
-                ModuleInfo module = Catalogue.Modules.FirstOrDefault(m => m.Id == fitted.ModuleId);
-                if (fitted.ShipTypeId != type.Id || module == null) continue;
-                if (module.Stat == "shield") shield += module.Bonus * fitted.Count;
-                if (module.Stat == "speed") speed += module.Bonus * fitted.Count;
-                if (module.Stat == "max_energy") energy += module.Bonus * fitted.Count;
-            }
+            double shield = 100 + Bonus(state, "shield"), speed = 1 + Bonus(state, "speed"), energy = type.MaxEnergy + Bonus(state, "max_energy");
             Body ship = pilot.Ship;
             ship.ShipType = (uint)Math.Max(0, index);
             ship.MaxHull = type.Hull;
@@ -235,6 +214,10 @@ namespace Selbevan.GameServer
             state.EnergyRegenPerSecond = type.EnergyRegenPerSecond;
             state.Energy = Math.Min(state.Energy, energy);
         }
+
+        /// <summary>What the modules fitted to the active ship add to one stat.</summary>
+        double Bonus(PlayerState state, string stat) => state.FittedModules.Where(f => f.ShipTypeId == state.ActiveShipId)
+            .Sum(f => (Catalogue.Modules.FirstOrDefault(m => m.Id == f.ModuleId && m.Stat == stat)?.Bonus ?? 0) * f.Count);
 
         void SpawnNpc(Sector sector, NpcSpawn spawn)
         {
@@ -274,6 +257,9 @@ namespace Selbevan.GameServer
         }
 
         List<Pilot> PilotsIn(Sector sector) => pilots.Values.Where(p => p.Link != null && p.Sector == sector).ToList();
+
+        /// <summary>The pilot of this name (one who has played, or Nova), or null. Read and changed under <see cref="Gate"/>.</summary>
+        public Pilot PilotOf(string name) => pilots.Values.Concat(bots).FirstOrDefault(p => Same(p.Name, name));
 
         void Move(Body body, double dt)
         {
@@ -350,7 +336,7 @@ namespace Selbevan.GameServer
 
         void Fire(Pilot pilot)
         {
-            if (!pilot.Firing || pilot.TargetId == 0 || now < pilot.FireReadyAt) return;
+            if (!pilot.Firing || pilot.TargetId == 0 || now < pilot.Ship.FireReadyAt) return;
             if (!pilot.Sector.Bodies.TryGetValue(pilot.TargetId, out Body target) || target.Kind != EntityKind.Npc) return;
             PlayerState state = pilot.State;
             WeaponInfo weapon = Catalogue.Weapons[0];
@@ -367,12 +353,8 @@ namespace Selbevan.GameServer
                     pilot.Dirty = true;
                 }
             }
-            double bonus = 1;
-            foreach (FittedModule fitted in state.FittedModules)
-                if (fitted.ShipTypeId == state.ActiveShipId && Catalogue.Modules.Any(m => m.Id == fitted.ModuleId && m.Stat == "damage"))
-                    bonus += Catalogue.Modules.First(m => m.Id == fitted.ModuleId).Bonus * fitted.Count;
-            pilot.FireReadyAt = now + 1 / weapon.FireRate;
-            int damage = (int)Math.Round(weapon.Damage * ammo.DamageMultiplier * bonus);
+            pilot.Ship.FireReadyAt = now + 1 / weapon.FireRate;
+            int damage = (int)Math.Round(weapon.Damage * ammo.DamageMultiplier * (1 + Bonus(state, "damage")));
             Hit(pilot.Sector, pilot.Ship, target, damage, weapon.Id);
             if (target.Hull <= 0) Destroyed(pilot, target, weapon.Id);
         }
@@ -408,6 +390,7 @@ namespace Selbevan.GameServer
             Reward(pilot, 10 * npc.Level, xp);
             Log(pilot, new LogEntry { Code = "npc_destroyed", ItemId = npcId, Amount = xp });
             Progress(pilot, QuestConditionKind.DestroyNpcs, npcId, 1);
+            Achieve(pilot, AchievementConditionKind.DestroyNpcs, npcId, 1);
         }
 
         void NpcFire(Sector sector, Body npc)
@@ -420,7 +403,7 @@ namespace Selbevan.GameServer
             Hit(sector, npc, victim.Ship, 4 * npc.Level, "npc_laser");
             if (victim.Ship.Hull > 0) return;
 
-            // The own ship destroyed: the event, cargo lost, respawn after a while. A pending logout ends now.
+            // The own ship destroyed: the event, cargo lost, respawn after a while.
             sector.Events.Add(new CombatEvent
             {
                 Kind = CombatEventKind.Destroyed, SourceEntityId = victim.Ship.Id, TargetEntityId = npc.Id,
@@ -434,12 +417,6 @@ namespace Selbevan.GameServer
             foreach (CargoHolding holding in victim.State.Cargo)
                 holding.Count -= (long)Math.Round(holding.Count * Catalogue.CargoLossFraction);
             victim.Dirty = true;
-            if (victim.LogoutAt > 0)
-            {
-                victim.LogoutAt = 0;
-                victim.State.LogoutRemainingMs = 0;
-                victim.Link.Close(LogoutCloseCode);
-            }
         }
 
         void Collect(Pilot pilot)
@@ -454,14 +431,8 @@ namespace Selbevan.GameServer
             if (Distance(pilot.Ship, drop.X, drop.Y) > CollectRadius) return;
             PlayerState state = pilot.State;
             string reason = "";
-            if (drop.ItemId == "money") state.Money += drop.Amount;
-            else if (Cargo(state) + drop.Amount > state.CargoCapacity) reason = "cargo_full";
-            else
-            {
-                CargoHolding holding = state.Cargo.FirstOrDefault(h => h.ResourceId == drop.ItemId);
-                if (holding == null) state.Cargo.Add(holding = new CargoHolding { ResourceId = drop.ItemId });
-                holding.Count += drop.Amount;
-            }
+            if (Cargo(state) + drop.Amount > state.CargoCapacity) reason = "cargo_full";
+            else AddCargo(state, drop.ItemId, drop.Amount);
             pilot.Link.Send(new ServerMessage { CollectResult = new CollectResult { EntityId = drop.Id, Reason = reason } });
             pilot.CollectId = 0;
             if (reason.Length > 0) return;
@@ -471,6 +442,24 @@ namespace Selbevan.GameServer
         }
 
         static long Cargo(PlayerState state) => state.Cargo.Sum(h => h.Count);
+
+        /// <summary>What the hold would sell for.</summary>
+        long CargoValue(PlayerState state) =>
+            state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0));
+
+        static void AddCargo(PlayerState state, string resourceId, long count)
+        {
+            CargoHolding holding = state.Cargo.FirstOrDefault(h => h.ResourceId == resourceId);
+            if (holding == null) state.Cargo.Add(holding = new CargoHolding { ResourceId = resourceId });
+            holding.Count += count;
+        }
+
+        static void AddAmmo(PlayerState state, string ammoId, long count)
+        {
+            AmmoHolding held = state.Ammo.FirstOrDefault(h => h.ItemId == ammoId);
+            if (held == null) state.Ammo.Add(held = new AmmoHolding { ItemId = ammoId });
+            held.Count += count;
+        }
 
         void Reward(Pilot pilot, long money, long xp)
         {
@@ -494,7 +483,6 @@ namespace Selbevan.GameServer
             batch.Entries.Add(entry);
             pilot.Link?.Send(new ServerMessage { Log = batch });
             Tally(pilot, entry);
-            Achieve(pilot, entry);
         }
 
         void SendState(Pilot pilot)
@@ -502,7 +490,7 @@ namespace Selbevan.GameServer
             PlayerState state = pilot.State;
             Quote(state);
             Talents(state);
-            state.SellEstimate = state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0));
+            state.SellEstimate = CargoValue(state);
             pilot.Link?.Send(new ServerMessage { PlayerState = state.Clone() });
             pilot.Dirty = false;
             pilot.StateSentAt = now;
@@ -512,15 +500,13 @@ namespace Selbevan.GameServer
         /// went, this tick's combat events and the identities of ships new to the pilot.</summary>
         void Snapshot(Pilot pilot)
         {
-            var delta = new DeltaSnapshot { Tick = tick, ServerTimeUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+            var delta = new DeltaSnapshot { Tick = tick };
             var known = new HashSet<ulong>();
             foreach (Body body in pilot.Sector.Bodies.Values)
             {
                 delta.Updated.Add(body.ToDelta());
                 known.Add(body.Id);
-                if (pilot.Known.Contains(body.Id)) continue;
-                delta.Entered.Add(body.Id);
-                if (body.Pilot != null) delta.Identities.Add(Identity(body.Pilot));
+                if (body.Pilot != null && !pilot.Known.Contains(body.Id)) delta.Identities.Add(Identity(body.Pilot));
             }
             foreach (ulong id in pilot.Known)
                 if (!known.Contains(id)) delta.Left.Add(id);
