@@ -184,7 +184,6 @@ namespace Selbevan.Client
         public class TokenAnswer
         {
             public string token = "";
-            public AccountInfo account;
         }
 
         /// <summary>The answer of <c>/api/legal</c>.</summary>

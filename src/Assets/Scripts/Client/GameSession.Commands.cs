@@ -226,7 +226,7 @@ namespace Selbevan.Client
             return Catalogue == null ? 0 : (long)Math.Round(full * (1 - Catalogue.OverhaulDiscountFraction));
         }
 
-        static T Find<T>(IEnumerable<T> items, Predicate<T> match) where T : class
+        internal static T Find<T>(IEnumerable<T> items, Predicate<T> match) where T : class
         {
             foreach (T item in items)
                 if (match(item)) return item;

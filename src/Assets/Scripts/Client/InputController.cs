@@ -12,12 +12,10 @@ namespace Selbevan.Client
     public class InputController : MonoBehaviour
     {
         SelbevanApp app;
-        Camera cam;
 
         public void Init(SelbevanApp app, Camera cam)
         {
             this.app = app;
-            this.cam = cam;
         }
 
         GameSession Session => app.Session;

@@ -142,12 +142,7 @@ namespace Selbevan.Client
 
         public TerritoryControl ControlOf(string territoryId) => StructureStore.Get(session).ControlOf(territoryId);
 
-        public SectorEntry Sector(string id)
-        {
-            foreach (SectorEntry entry in sectors)
-                if (entry.id == id) return entry;
-            return null;
-        }
+        public SectorEntry Sector(string id) => GameSession.Find(sectors, e => e.id == id);
 
         public string SectorName(string sectorId)
         {

@@ -19,7 +19,6 @@ namespace Selbevan.Client
             public string Owner = "";
             public string Name = "";
             public Currency Currency = Currency.Money;
-            public ShopActionKind Kind;
             public float SentAt;
         }
 
@@ -54,7 +53,7 @@ namespace Selbevan.Client
         {
             if (Busy) return false;
             if (minLevel > 0 && (session.Player == null || session.Player.Level < minLevel)) return false;
-            pending = new Ticket { Owner = owner ?? "", Name = name ?? "", Currency = currency, Kind = action.Kind, SentAt = Time.unscaledTime };
+            pending = new Ticket { Owner = owner ?? "", Name = name ?? "", Currency = currency, SentAt = Time.unscaledTime };
             session.Shop(action);
             Changed?.Invoke();
             return true;

@@ -124,13 +124,8 @@ namespace Selbevan.Client
             return count;
         }
 
-        public RecipeInfo Recipe(string recipeId)
-        {
-            if (session.Catalogue == null) return null;
-            foreach (RecipeInfo recipe in session.Catalogue.Recipes)
-                if (recipe.Id == recipeId) return recipe;
-            return null;
-        }
+        public RecipeInfo Recipe(string recipeId) =>
+            session.Catalogue == null ? null : GameSession.Find(session.Catalogue.Recipes, r => r.Id == recipeId);
 
         public string RecipeName(string recipeId)
         {

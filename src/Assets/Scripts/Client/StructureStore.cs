@@ -74,13 +74,8 @@ namespace Selbevan.Client
         public bool TryLabel(ulong entityId, out StructureLabel label) => labels.TryGetValue(entityId, out label);
         public bool TryMarker(ulong entityId, out StructureMarker marker) => markers.TryGetValue(entityId, out marker);
 
-        public StructureInfo Info(string structureId)
-        {
-            if (string.IsNullOrEmpty(structureId) || session.Catalogue == null) return null;
-            foreach (StructureInfo info in session.Catalogue.Structures)
-                if (info.Id == structureId) return info;
-            return null;
-        }
+        public StructureInfo Info(string structureId) => string.IsNullOrEmpty(structureId) || session.Catalogue == null
+            ? null : GameSession.Find(session.Catalogue.Structures, s => s.Id == structureId);
 
         public string TypeName(string structureId)
         {

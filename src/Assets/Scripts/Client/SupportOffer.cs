@@ -7,6 +7,5 @@ namespace Selbevan.Client
     [Serializable]
     public class SupportOffer
     {
-        public string url = "";
     }
 }

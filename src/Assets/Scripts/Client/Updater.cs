@@ -11,7 +11,6 @@ namespace Selbevan.Client
         public enum State { Idle, Checking, UpToDate, Available, Downloading, Ready, Failed }
 
         SelbevanApp app;
-        VisualElement root;
 
         public State Current { get; private set; } = State.Idle;
         /// <summary>Download progress 0..1.</summary>
@@ -22,7 +21,6 @@ namespace Selbevan.Client
         public void Init(SelbevanApp app, VisualElement root)
         {
             this.app = app;
-            this.root = root;
         }
 
         public async void CheckNow()

@@ -29,9 +29,7 @@ namespace Selbevan.Client.UI
         {
             this.session = session;
             this.app = app;
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "admin-console";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("admin-console", out VisualElement panel);
             VisualElement head = Ui.In(K.Box("row", "mb-8"), panel);
             Ui.In(K.Text(I18n.T("ui.adminConsole"), "t-18", "t-medium", "grow"), head);
             Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Ghost, K.Size.S), head);

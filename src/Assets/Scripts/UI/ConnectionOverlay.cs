@@ -16,9 +16,7 @@ namespace Selbevan.Client.UI
         public ConnectionOverlay(GameSession session, Action signOut, Action replayDemo, Action register)
         {
             this.session = session;
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "connection-overlay";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("connection-overlay", out VisualElement panel);
             Ui.In(K.Text(I18n.T("ui.connection.lostTitle"), "t-18", "t-medium", "mb-8"), panel);
             Ui.In(K.Text(I18n.T("ui.connection.reconnecting"), "c-2", "wrap", "mb-12"), panel);
             VisualElement row = Ui.In(K.Box("row"), panel);

@@ -19,9 +19,7 @@ namespace Selbevan.Client.UI
         public FactionPicker(GameSession session)
         {
             this.session = session;
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "faction-picker";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("faction-picker", out VisualElement panel);
             Ui.In(K.Text(I18n.T("ui.faction.pickTitle"), "t-18", "t-medium", "mb-8"), panel);
             Ui.In(K.Text(I18n.T("ui.faction.pickText"), "c-2", "wrap", "mb-12"), panel);
             choices = Ui.In(K.Box("row"), panel);

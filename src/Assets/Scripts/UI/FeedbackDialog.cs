@@ -9,7 +9,6 @@ namespace Selbevan.Client.UI
     {
         const int MaxLength = 2000;
 
-        readonly GameSession session;
         readonly SelbevanApp app;
         readonly KInput text;
         readonly Label status;
@@ -21,11 +20,8 @@ namespace Selbevan.Client.UI
 
         public FeedbackDialog(GameSession session, SelbevanApp app)
         {
-            this.session = session;
             this.app = app;
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "feedback";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("feedback", out VisualElement panel);
             Ui.In(K.Text(I18n.T("ui.feedback"), "t-18", "t-medium", "mb-8"), panel);
             text = Ui.In(K.Input(I18n.T("ui.feedback.label"), false, MaxLength), panel);
             status = Ui.In(K.Text("", "c-muted", "t-12", "wrap", "mt-8"), panel);

@@ -374,7 +374,6 @@ namespace Selbevan.Client
             bool outOfRange = firing && reach > 0 && range > reach;
             if (outOfRange && !rangeOutFiring) HudMotion.Pulse(targetRange, "n-pop", 110);
             rangeOutFiring = outOfRange;
-            rangeFireWas = firing;
             Ui.Show(targetRange, outOfRange);
         }
 

@@ -10,7 +10,6 @@ namespace Selbevan.Client.UI
     public class InstanceResult
     {
         readonly GameSession session;
-        readonly SelbevanApp app;
         readonly Label title;
         readonly Label lines;
         string instanceKey = "";
@@ -23,10 +22,7 @@ namespace Selbevan.Client.UI
         public InstanceResult(GameSession session, SelbevanApp app)
         {
             this.session = session;
-            this.app = app;
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "instance-result";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("instance-result", out VisualElement panel);
             title = Ui.In(K.Text("", "t-18", "t-medium", "mb-8"), panel);
             lines = Ui.In(K.Text("", "c-2", "wrap", "mb-12"), panel);
             Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Primary, K.Size.M), panel);

@@ -11,9 +11,6 @@ namespace Selbevan.Client
         readonly Action<string> onSelect;
         readonly Dictionary<string, Button> tabs = new Dictionary<string, Button>();
 
-        /// The selected tab's id; null before one is selected.
-        public string Selected { get; private set; }
-
         public KTabs(Action<string> onSelect, bool pill = false)
         {
             this.onSelect = onSelect;
@@ -40,7 +37,6 @@ namespace Selbevan.Client
         /// Marks the tab as selected; with `notify` the owner hears of it.
         public void Select(string id, bool notify)
         {
-            Selected = id;
             foreach (KeyValuePair<string, Button> tab in tabs)
             {
                 tab.Value.EnableInClassList("k-tab--on", tab.Key == id);

@@ -14,9 +14,7 @@ namespace Selbevan.Client.UI
 
         public PrivacyPrompt()
         {
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "privacy-prompt";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("privacy-prompt", out VisualElement panel);
             Ui.In(K.Text(I18n.T("ui.privacy.promptTitle"), "t-18", "t-medium", "mb-8"), panel);
             Ui.In(K.Text(I18n.T("ui.privacy.promptText"), "c-2", "wrap", "mb-12"), panel);
             VisualElement row = Ui.In(K.Box("row"), panel);

@@ -22,9 +22,6 @@ namespace Selbevan.Client
         /// The line width in pixels.
         public float Thickness { get => thickness; set { thickness = value; MarkDirtyRepaint(); } }
 
-        /// The share shown, 0..1.
-        public float Value => fraction;
-
         public RingMeter(float diameter)
         {
             this.diameter = diameter;

@@ -7,7 +7,6 @@ namespace Selbevan.Client.UI
     public class SystemMenu
     {
         readonly GameSession session;
-        readonly SelbevanApp app;
 
         public VisualElement Root { get; }
         public bool IsOpen { get; private set; }
@@ -15,10 +14,7 @@ namespace Selbevan.Client.UI
         public SystemMenu(GameSession session, SelbevanApp app)
         {
             this.session = session;
-            this.app = app;
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "system-menu";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("system-menu", out VisualElement panel);
             Ui.In(K.Text(I18n.T("ui.pause.title"), "t-18", "t-medium", "mb-12"), panel);
             Ui.In(Ui.Cls(K.Button(I18n.T("ui.pause.resume"), Close, K.Tone.Primary, K.Size.M), "mb-8"), panel);
             Ui.In(Ui.Cls(K.Button(I18n.T("ui.page.options"), () => { Close(); app.OpenPage("options"); }, K.Tone.Secondary, K.Size.M), "mb-8"), panel);

@@ -49,7 +49,6 @@ namespace Selbevan.Client
         // Spacing steps in pixels.
         public const float SP2 = 2f;
         public const float SP3 = 3f;
-        public const float SP4 = 4f;
         public const float SP6 = 6f;
         public const float SP8 = 8f;
         public const float SP10 = 10f;

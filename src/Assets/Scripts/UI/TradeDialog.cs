@@ -10,7 +10,6 @@ namespace Selbevan.Client.UI
     public class TradeDialog
     {
         readonly GameSession session;
-        readonly SelbevanApp app;
         readonly Label title;
         readonly Label status;
         readonly Label mineOffer;
@@ -27,10 +26,7 @@ namespace Selbevan.Client.UI
         public TradeDialog(GameSession session, SelbevanApp app)
         {
             this.session = session;
-            this.app = app;
-            Root = Ui.Layer("dialog-layer");
-            Root.name = "trade";
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), Root);
+            Root = Ui.Dialog("trade", out VisualElement panel);
             title = Ui.In(K.Text("", "t-18", "t-medium", "mb-8"), panel);
             status = Ui.In(K.Text("", "c-2", "wrap", "mb-12"), panel);
             mineOffer = Ui.In(K.Text("", "t-13", "wrap", "mb-4"), panel);

@@ -43,6 +43,15 @@ namespace Selbevan.Client
             return Cls(layer, classes);
         }
 
+        /// A dialog: a "dialog-layer" named `name` (returned) holding a glass panel (`panel`).
+        public static VisualElement Dialog(string name, out VisualElement panel)
+        {
+            VisualElement layer = Layer("dialog-layer");
+            layer.name = name;
+            panel = In(K.Box("dialog", "glass"), layer);
+            return layer;
+        }
+
         /// A time span as a countdown: "m:ss", or "h:mm:ss" from an hour on. Fractions round up.
         /// Declared as an extension so that `using static Ui` does not hide UnityEngine.Time.
         public static string Time(this double seconds)
