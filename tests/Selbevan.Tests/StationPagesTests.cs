@@ -13,7 +13,7 @@ namespace Selbevan.Tests
     public class StationPagesTests
     {
         /// <summary>Changes the player's server-side state, as the operator would.</summary>
-        static void Server(Action<Pilot> change)
+        internal static void Server(Action<Pilot> change)
         {
             lock (GameHub.World.Gate)
             {

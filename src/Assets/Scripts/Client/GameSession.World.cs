@@ -109,11 +109,12 @@ namespace Selbevan.Client
             switch (message.PayloadCase)
             {
                 case ServerMessage.PayloadOneofCase.Welcome:
+                    // The first Welcome enters alive; one after a death brings the ship back with its first frame.
+                    alive |= Welcome == null;
                     Welcome = message.Welcome;
                     ClearEntities();
                     TargetId = 0;
                     firing = firing2 = false;
-                    alive = true;
                     SetPhase(SessionPhase.Playing);
                     WelcomeReceived?.Invoke();
                     break;
@@ -205,11 +206,6 @@ namespace Selbevan.Client
             foreach (PlayerIdentity identity in delta.Identities) identities[identity.EntityId] = identity;
             Sampled(at);
 
-            if (!alive && latest.ContainsKey(SelfId))
-            {
-                alive = true;
-                Respawned?.Invoke();
-            }
             if (delta.Events.Count == 0) return;
             foreach (CombatEvent e in delta.Events)
             {
@@ -271,6 +267,12 @@ namespace Selbevan.Client
                 }
                 frameIndex[e.Id] = frame.Count;
                 frame.Add(e);
+            }
+            // The ship is back, whichever message brought it: the first frame that holds it again.
+            if (!alive && HasSelf && latest.ContainsKey(SelfId))
+            {
+                alive = true;
+                Respawned?.Invoke();
             }
         }
 
