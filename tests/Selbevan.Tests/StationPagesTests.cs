@@ -161,7 +161,9 @@ namespace Selbevan.Tests
             Assert.Equal(money - 100 - 180, run.Session.Player.Money);
 
             Act(run, I18n.T("ui.station.startJob"), () => run.Session.Player.RefineJobs.Count == 1);
+            run.Session.AcceptQuest("first_sale");
             Act(run, I18n.T("actions.sellFor", ("proceeds", I18n.Number(160))), () => run.Session.Player.Cargo.Count == 0);
+            run.Until(() => run.Screen.Contains(QuestsPage.CompletedNotice(run.Session, "first_sale")), "the quest's notice");
 
             Act(run, I18n.T("stationServices.collect"), () => run.Session.Player.RefineJobs.Count == 0);
             Assert.Equal(150, run.Session.AmmoCount("laser_heavy"));

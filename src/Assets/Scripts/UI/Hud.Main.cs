@@ -175,6 +175,10 @@ namespace Selbevan.Client
             session.PhaseChanged += OnChatPhase;
             session.MessageReceived += OnMessage;
             session.CombatEvents += OnCombat;
+            session.LogReceived += entry =>
+            {
+                if (entry.Code == "quest_completed") ShowNotice(QuestsPage.CompletedNotice(session, entry.ItemId), false);
+            };
             Rebuild();
         }
 
