@@ -158,6 +158,7 @@ namespace Selbevan.Tests
 
             Act(run, I18n.T("stationServices.resupply"), () => run.Session.AmmoCount("laser_heavy") == 100);
             Act(run, I18n.T("ui.repairAll"), () => run.Session.Self.Hull == run.Session.Self.MaxHull);
+            run.Until(() => run.Screen.Contains(I18n.T("ui.base.repairDone")), "the tile's repaired hull", 2);
             Assert.Equal(money - 100 - 180, run.Session.Player.Money);
 
             Act(run, I18n.T("ui.station.startJob"), () => run.Session.Player.RefineJobs.Count == 1);

@@ -16,6 +16,7 @@ namespace Selbevan.Client
         readonly Dictionary<string, List<StationMarketEntry>> market = new Dictionary<string, List<StationMarketEntry>>();
         float sentAt;
         float noticeUntil;
+        (int, int, int, int) shownShip;
 
         public event Action Changed;
 
@@ -85,9 +86,13 @@ namespace Selbevan.Client
             Touch();
         }
 
-        /// <summary>Housekeeping, a few times a second: the notice fades, an unanswered action lapses.</summary>
+        /// <summary>Housekeeping, a few times a second: the ship's hull and shield follow its snapshot, the notice
+        /// fades, an unanswered action lapses.</summary>
         public void Tick()
         {
+            EntityState self = session.Self;
+            var ship = (self.Hull, self.MaxHull, self.Shield, self.MaxShield);
+            if (ship != shownShip) { shownShip = ship; Touch(); }
             if (NoticeText.Length > 0 && Time.unscaledTime >= noticeUntil) { NoticeText = ""; Touch(); }
             if (Busy && Time.unscaledTime - sentAt > PendingTimeout) { Busy = false; Touch(); }
         }
