@@ -76,7 +76,7 @@ namespace Selbevan.GameServer
                     TradeOffer offer = action.Offer ?? new TradeOffer();
                     if (!deal.Open) return "invalid_action";
                     if (offer.Money < 0 || offer.Money > pilot.State.Money
-                        || offer.Resources.Any(r => r.Amount < 0 || r.Amount > (pilot.State.Cargo.FirstOrDefault(h => h.ResourceId == r.ItemId)?.Count ?? 0)))
+                        || Goods(offer).Any(g => g.item.Amount < 0 || g.item.Amount > Held(pilot.State, g.kind, g.item.ItemId)))
                         return "not_enough";
                     if (initiator) deal.InitiatorOffer = offer;
                     else deal.PartnerOffer = offer;
@@ -116,16 +116,32 @@ namespace Selbevan.GameServer
             long money = Math.Min(offer.Money, from.State.Money);
             from.State.Money -= money;
             to.State.Money += money;
-            foreach (TradeOfferItem item in offer.Resources)
+            foreach ((int kind, TradeOfferItem item) in Goods(offer))
             {
-                CargoHolding held = from.State.Cargo.FirstOrDefault(h => h.ResourceId == item.ItemId);
-                long amount = Math.Min(item.Amount, held?.Count ?? 0);
+                long amount = Math.Min(item.Amount, Held(from.State, kind, item.ItemId));
                 if (amount <= 0) continue;
-                held.Count -= amount;
-                AddCargo(to.State, item.ItemId, amount);
+                Add(from.State, kind, item.ItemId, -amount);
+                Add(to.State, kind, item.ItemId, amount);
             }
             SendState(from);
             SendState(to);
+        }
+
+        /// <summary>Every item of an offer with its kind: 0 resources, 1 ammo, 2 modules.</summary>
+        static IEnumerable<(int kind, TradeOfferItem item)> Goods(TradeOffer offer) => offer.Resources.Select(i => (0, i))
+            .Concat(offer.Ammo.Select(i => (1, i))).Concat(offer.Modules.Select(i => (2, i)));
+
+        /// <summary>How many of an item the pilot can give: in the hold, of the ammo, or of the modules not fitted.</summary>
+        static long Held(PlayerState state, int kind, string id) =>
+            kind == 0 ? state.Cargo.FirstOrDefault(h => h.ResourceId == id)?.Count ?? 0
+            : kind == 1 ? state.Ammo.FirstOrDefault(h => h.ItemId == id)?.Count ?? 0
+            : (state.OwnedModules.FirstOrDefault(o => o.ModuleId == id)?.Count ?? 0) - state.FittedModules.Where(f => f.ModuleId == id).Sum(f => f.Count);
+
+        static void Add(PlayerState state, int kind, string id, long amount)
+        {
+            if (kind == 0) AddCargo(state, id, amount);
+            else if (kind == 1) AddAmmo(state, id, amount);
+            else Own(state, id, (int)amount);
         }
 
         void End(Deal deal, string reason)

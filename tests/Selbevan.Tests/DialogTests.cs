@@ -6,6 +6,7 @@ using UnityEngine.UIElements;
 using Xunit;
 using Accounts = server::Selbevan.GameServer.Accounts;
 using DialogApi = server::Selbevan.GameServer.DialogApi;
+using GameHub = server::Selbevan.GameServer.GameHub;
 using ServerHost = server::Selbevan.GameServer.ServerHost;
 
 namespace Selbevan.Tests
@@ -29,7 +30,7 @@ namespace Selbevan.Tests
         }
 
         [Fact]
-        public void ATradeWithAPilotShowsTheServersStateAndEnds()
+        public void ATradeWithAPilotMovesTheOfferedMoneyAndGoods()
         {
             using var run = new ClientRun().Start();
             Play(run, "trader");
@@ -41,13 +42,17 @@ namespace Selbevan.Tests
             run.Until(() => run.Screen.Contains(I18n.T("ui.trade.theirOffer", ("name", "Nova"), ("offer", I18n.T("ui.trade.moneyAmount", ("amount", "100"))))), "Nova's offer");
             Assert.Contains(I18n.T("ui.trade.with", ("name", "Nova")), run.Screen);
 
+            string charges = I18n.T("ammo.laser_heavy.name");
             run.Type(I18n.T("ui.trade.money"), "50");
+            run.Type("50 × " + charges, "10");
             run.Click(I18n.T("ui.trade.update"));
-            run.Until(() => run.Screen.Contains(I18n.T("ui.trade.yourOffer", ("offer", I18n.T("ui.trade.moneyAmount", ("amount", "50"))))), "the own offer");
+            run.Until(() => run.Screen.Contains(I18n.T("ui.trade.yourOffer", ("offer", I18n.T("ui.trade.moneyAmount", ("amount", "50")) + ", 10 × " + charges))), "the own offer");
 
-            run.Click(I18n.T("ui.trade.cancel"));
-            run.Until(() => !run.App.Trade.IsOpen, "the trade ended");
+            run.Click(I18n.T("ui.trade.confirm"));
+            run.Until(() => !run.App.Trade.IsOpen, "the trade done");
             Assert.DoesNotContain(I18n.T("ui.trade.with", ("name", "Nova")), run.Screen);
+            run.Until(() => run.Session.Player.Money == 1050 && run.Session.Player.Ammo.First(a => a.ItemId == "laser_heavy").Count == 40, "the own side moved");
+            lock (GameHub.World.Gate) Assert.Equal(60, GameHub.World.PilotOf("Nova").State.Ammo.First(a => a.ItemId == "laser_heavy").Count);
         }
 
         [Fact]

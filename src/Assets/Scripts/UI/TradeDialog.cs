@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Priviria.V1;
@@ -6,7 +7,7 @@ using UnityEngine.UIElements;
 namespace Selbevan.Client.UI
 {
     /// <summary>Player-to-player trade: proposes a trade to the target and follows the server's
-    /// <c>TradeState</c> until the trade ends: both offers, the own money offer, confirm and cancel.</summary>
+    /// <c>TradeState</c> until the trade ends: both offers, the own offer of money and held goods, confirm and cancel.</summary>
     public class TradeDialog
     {
         readonly GameSession session;
@@ -15,6 +16,8 @@ namespace Selbevan.Client.UI
         readonly Label mineOffer;
         readonly Label theirOffer;
         readonly KInput money;
+        readonly VisualElement goods;
+        readonly List<(KInput input, string id, Func<TradeOffer, IList<TradeOfferItem>> list)> items = new List<(KInput, string, Func<TradeOffer, IList<TradeOfferItem>>)>();
         readonly VisualElement edit;
         readonly Button accept;
         readonly Button confirm;
@@ -31,6 +34,7 @@ namespace Selbevan.Client.UI
             status = Ui.In(K.Text("", "c-2", "wrap", "mb-12"), panel);
             mineOffer = Ui.In(K.Text("", "t-13", "wrap", "mb-4"), panel);
             theirOffer = Ui.In(K.Text("", "t-13", "wrap", "mb-8"), panel);
+            goods = Ui.In(K.Box("wrap-row"), panel);
             edit = Ui.In(K.Box("row", "mb-12"), panel);
             money = Ui.In(Ui.Cls(K.Input(I18n.T("ui.trade.money"), false, 12), "grow", "mr-8"), edit);
             money.OnSubmit(Offer);
@@ -61,20 +65,51 @@ namespace Selbevan.Client.UI
             session.Send(new ClientMessage { TradeAction = new TradeAction { Kind = kind, SessionId = state.SessionId } });
         }
 
-        /// <summary>Puts the money typed in as the own offer.</summary>
+        /// <summary>Puts the money and goods typed in as the own offer.</summary>
         void Offer()
         {
             if (state == null) return;
-            if (!long.TryParse(money.Value.Trim(), out long amount) || amount < 0)
+            bool ok = Amount(money, out long amount);
+            var offer = new TradeOffer { Money = amount };
+            foreach ((KInput input, string id, Func<TradeOffer, IList<TradeOfferItem>> list) in items)
             {
-                money.SetError(I18n.T("ui.trade.badAmount"));
-                return;
+                ok &= Amount(input, out long count);
+                if (count > 0) list(offer).Add(new TradeOfferItem { ItemId = id, Amount = count });
             }
-            money.SetError(null);
+            if (!ok) return;
             session.Send(new ClientMessage { TradeAction = new TradeAction
             {
-                Kind = TradeActionKind.UpdateOffer, SessionId = state.SessionId, Offer = new TradeOffer { Money = amount }
+                Kind = TradeActionKind.UpdateOffer, SessionId = state.SessionId, Offer = offer
             } });
+        }
+
+        /// <summary>The whole number in an amount field, empty as 0; the field says so when it holds something else.</summary>
+        static bool Amount(KInput input, out long amount)
+        {
+            string text = input.Value.Trim();
+            amount = 0;
+            bool ok = text.Length == 0 || long.TryParse(text, out amount) && amount >= 0;
+            input.SetError(ok ? null : I18n.T("ui.trade.badAmount"));
+            return ok;
+        }
+
+        /// <summary>An amount field for each good the player holds: resources, ammo and the modules not fitted.</summary>
+        void ListGoods()
+        {
+            goods.Clear();
+            items.Clear();
+            PlayerState player = session.Player;
+            if (player == null) return;
+            foreach (CargoHolding held in player.Cargo) Good(held.ResourceId, held.Count, o => o.Resources);
+            foreach (AmmoHolding held in player.Ammo) Good(held.ItemId, held.Count, o => o.Ammo);
+            foreach (OwnedModule held in player.OwnedModules)
+                Good(held.ModuleId, held.Count - player.FittedModules.Where(f => f.ModuleId == held.ModuleId).Sum(f => f.Count), o => o.Modules);
+        }
+
+        void Good(string id, long held, Func<TradeOffer, IList<TradeOfferItem>> list)
+        {
+            if (held <= 0) return;
+            items.Add((Ui.In(Ui.Cls(K.Input(held + " × " + session.NameOf(id), false, 12), "mr-8", "mb-4"), goods), id, list));
         }
 
         /// <summary>An offer as text: money and items, or "nothing".</summary>
@@ -93,6 +128,7 @@ namespace Selbevan.Client.UI
             switch (message.PayloadCase)
             {
                 case ServerMessage.PayloadOneofCase.TradeState:
+                    if (state == null) ListGoods();
                     state = message.TradeState;
                     break;
                 case ServerMessage.PayloadOneofCase.TradeEnded:
@@ -122,6 +158,7 @@ namespace Selbevan.Client.UI
             Ui.Show(accept, pending && !state.YouAreInitiator);
             Ui.Show(confirm, !pending && !mine);
             Ui.Show(edit, !pending);
+            Ui.Show(goods, !pending);
             mineOffer.text = I18n.T("ui.trade.yourOffer", ("offer", Describe(state.YouAreInitiator ? state.InitiatorOffer : state.PartnerOffer)));
             theirOffer.text = I18n.T("ui.trade.theirOffer", ("name", partner),
                 ("offer", Describe(state.YouAreInitiator ? state.PartnerOffer : state.InitiatorOffer)));
