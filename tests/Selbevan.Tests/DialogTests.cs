@@ -106,7 +106,7 @@ namespace Selbevan.Tests
         }
 
         [Fact]
-        public void TheStaffConsoleRunsACommandAndShowsItsTable()
+        public void TheStaffConsoleRunsACommandShowsItsTableAndCopiesItsLog()
         {
             using var run = new ClientRun().Start();
             run.Until(() => run.App.TextFocused, "the sign-in form, its name field focused");
@@ -122,6 +122,9 @@ namespace Selbevan.Tests
             run.Until(() => run.App.Admin.DevAllText().Contains("name\tsector\tx\ty"), "the table");
             Assert.Contains("admin\thaven\t", run.App.Admin.DevAllText());
             Assert.Contains("haven", run.App.Admin.Root.Query<Label>().ToList().Select(l => l.text));
+            ClickIn(run, run.App.Admin.Root, I18n.T("ui.admin.copy"));
+            Assert.StartsWith("> players\n", UnityEngine.GUIUtility.systemCopyBuffer);
+            Assert.Equal(run.App.Admin.DevAllText(), UnityEngine.GUIUtility.systemCopyBuffer);
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace Selbevan.Client.UI
     /// <summary>The staff console: a command line whose commands go to the server as <c>AdminCommand</c>, the
     /// server's commands (<c>Welcome.AdminCommands</c>, by topic) searched while the name is typed, the
     /// arguments completed by the server (<c>AdminComplete</c>), and the log of what was typed and answered,
-    /// tables included.</summary>
+    /// tables included, which one button copies whole.</summary>
     public class AdminConsole
     {
         readonly GameSession session;
@@ -32,6 +32,7 @@ namespace Selbevan.Client.UI
             Root = Ui.Dialog("admin-console", out VisualElement panel);
             VisualElement head = Ui.In(K.Box("row", "mb-8"), panel);
             Ui.In(K.Text(I18n.T("ui.adminConsole"), "t-18", "t-medium", "grow"), head);
+            Ui.In(K.Button(I18n.T("ui.admin.copy"), () => Clip.Copy(DevAllText()), K.Tone.Ghost, K.Size.S), head);
             Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Ghost, K.Size.S), head);
             log = Ui.In(K.Scroll("grow"), panel);
             hints = Ui.In(K.Box("wrap-row", "mt-8"), panel);
