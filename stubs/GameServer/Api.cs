@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Selbevan.GameServer
 {
     /// <summary>The HTTP endpoints: version, register, login, me, demo start, password reset, legal pages,
-    /// support and onboarding.</summary>
+    /// support and onboarding; and the desktop build offered under /download.</summary>
     public static class Api
     {
         /// <summary>The invite code the stand-in accepts (registration and demo start); empty is fine too.</summary>
@@ -17,6 +17,8 @@ namespace Selbevan.GameServer
         static readonly Regex EmailPattern = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
         static readonly Dictionary<string, (int count, DateTime until)> failedLogins = new Dictionary<string, (int, DateTime)>();
         static int demoCount;
+        /// <summary>The newest desktop build the server offers (a setting: <c>--desktop-build N</c>).</summary>
+        public static int DesktopBuild { get; set; } = 1;
 
         /// <summary>The request body of every POST: whichever fields the endpoint reads.</summary>
         public class Fields
@@ -40,6 +42,10 @@ namespace Selbevan.GameServer
                 version = "alpha-0.1.0", channel = "alpha", environment = "stand-in", commit_hash = "local",
                 payment_mode = "off", demo_off = false
             }));
+
+            app.MapGet("/download/latest.json", () => Results.Json(new { build = DesktopBuild, file = "/download/selbevan-desktop-" + DesktopBuild + ".zip" }));
+            app.MapGet("/download/selbevan-desktop-{build:int}.zip", (int build) => build == DesktopBuild
+                ? Results.Bytes(System.Text.Encoding.UTF8.GetBytes("Selbevan desktop build " + build), "application/zip") : Results.NotFound());
 
             app.MapPost("/api/register", async (HttpRequest request) =>
             {

@@ -51,6 +51,7 @@ namespace Selbevan.GameServer
             {
                 if (args[i] == "--urls" && i + 1 < args.Length) url = args[i + 1];
                 else if (args[i].StartsWith("--urls=", StringComparison.Ordinal)) url = args[i].Substring(7);
+                else if (args[i] == "--desktop-build" && i + 1 < args.Length) Api.DesktopBuild = int.Parse(args[i + 1]);
             }
             WebApplication app = Start(url);
             Console.WriteLine("Stand-in game server listening on " + string.Join(", ", app.Urls));

@@ -20,6 +20,8 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static string absoluteURL => "";
         public static string version => "1.0.0";
+        /// <summary>Unity's folder for files the player may lose: "Selbevan" in the system's temp folder.</summary>
+        public static string temporaryCachePath => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Selbevan")).FullName;
         public static SystemLanguage systemLanguage =>
             System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName switch
             {

@@ -17,12 +17,12 @@ namespace Selbevan.Tests
     public class DialogTests
     {
         /// <summary>Clicks the shown button of that text inside one dialog.</summary>
-        static void ClickIn(ClientRun run, VisualElement dialog, string text) =>
+        internal static void ClickIn(ClientRun run, VisualElement dialog, string text) =>
             run.Click(dialog.Query<Button>().ToList().First(b => ClientRun.Text(b) == text && run.Find(x => x == b) != null));
 
         /// <summary>Registers and plays once the start screen has focused its name field (it does so a moment after
         /// it is built; a sign-in before that would leave the field holding the keys in the game).</summary>
-        static void Play(ClientRun run, string user)
+        internal static void Play(ClientRun run, string user)
         {
             run.Until(() => run.App.TextFocused, "the start screen's name field focused");
             run.RegisterAndPlay(user);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -58,6 +59,36 @@ namespace Selbevan.Client
         public async Task<VersionInfo> Version()
         {
             return Read<VersionInfo>(await Send(HttpMethod.Get, "/api/version", null));
+        }
+
+        /// <summary>The newest desktop build this server offers under its download path.</summary>
+        public async Task<DesktopBuild> LatestDesktopBuild()
+        {
+            return Read<DesktopBuild>(await Send(HttpMethod.Get, SelbevanApp.DesktopDownloadPath + "/latest.json", null));
+        }
+
+        /// <summary>Fetches a path of this server into a file, telling the share done (0..1) as it goes.</summary>
+        public async Task Download(string path, string file, Action<float> progress)
+        {
+            try
+            {
+                using HttpResponseMessage response = await http.GetAsync(BaseUrl + path, HttpCompletionOption.ResponseHeadersRead);
+                if (!response.IsSuccessStatusCode) throw new ApiException("HTTP_" + (int)response.StatusCode, (int)response.StatusCode, 0, null);
+                long total = response.Content.Headers.ContentLength ?? 0, done = 0;
+                using Stream from = await response.Content.ReadAsStreamAsync();
+                using FileStream to = File.Create(file);
+                var buffer = new byte[81920];
+                for (int read; (read = await from.ReadAsync(buffer, 0, buffer.Length)) > 0;)
+                {
+                    await to.WriteAsync(buffer, 0, read);
+                    done += read;
+                    if (total > 0) progress((float)done / total);
+                }
+            }
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is IOException)
+            {
+                throw new ApiException("NETWORK_ERROR", 0, 0, e.Message);
+            }
         }
 
         /// <summary>Where the legal pages live: page name to path on this server.</summary>
@@ -184,6 +215,14 @@ namespace Selbevan.Client
         public class TokenAnswer
         {
             public string token = "";
+        }
+
+        /// <summary>The answer under the download path: the newest desktop build and the path of its file.</summary>
+        [Serializable]
+        public class DesktopBuild
+        {
+            public int build;
+            public string file = "";
         }
 
         /// <summary>The answer of <c>/api/legal</c>.</summary>

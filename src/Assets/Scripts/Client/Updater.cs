@@ -1,11 +1,12 @@
+using System.IO;
 using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace Selbevan.Client
 {
-    /// <summary>Knows whether a newer client exists: asks the server which version it runs and compares
-    /// it with this build. Downloading and installing a build belong to the native installers; this
-    /// client only reports.</summary>
+    /// <summary>Knows whether a newer client exists: asks the server for the newest desktop build it offers
+    /// under <see cref="SelbevanApp.DesktopDownloadPath"/>, compares it with the installed build and downloads
+    /// a newer one into the cache. Installing it on restart belongs to the native installer.</summary>
     public class Updater : MonoBehaviour
     {
         public enum State { Idle, Checking, UpToDate, Available, Downloading, Ready, Failed }
@@ -25,13 +26,20 @@ namespace Selbevan.Client
 
         public async void CheckNow()
         {
-            if (app == null || Current == State.Checking) return;
+            if (app == null || Current == State.Checking || Current == State.Downloading) return;
             Current = State.Checking;
             try
             {
-                VersionInfo version = await app.Api.Version();
-                string server = version?.version ?? "";
-                Current = server.Length == 0 || server == Application.version ? State.UpToDate : State.Available;
+                ApiClient.DesktopBuild offered = await app.Api.LatestDesktopBuild();
+                if (offered == null || offered.build <= InstalledBuild)
+                {
+                    Current = State.UpToDate;
+                    return;
+                }
+                Progress = 0f;
+                Current = State.Downloading;
+                await app.Api.Download(offered.file, Path.Combine(Application.temporaryCachePath, Path.GetFileName(offered.file)), p => Progress = p);
+                Current = State.Ready;
             }
             catch (ApiException)
             {
