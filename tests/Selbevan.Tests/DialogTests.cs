@@ -6,6 +6,7 @@ using UnityEngine.UIElements;
 using Xunit;
 using Accounts = server::Selbevan.GameServer.Accounts;
 using DialogApi = server::Selbevan.GameServer.DialogApi;
+using GameHub = server::Selbevan.GameServer.GameHub;
 using ServerHost = server::Selbevan.GameServer.ServerHost;
 
 namespace Selbevan.Tests
@@ -16,12 +17,12 @@ namespace Selbevan.Tests
     public class DialogTests
     {
         /// <summary>Clicks the shown button of that text inside one dialog.</summary>
-        static void ClickIn(ClientRun run, VisualElement dialog, string text) =>
+        internal static void ClickIn(ClientRun run, VisualElement dialog, string text) =>
             run.Click(dialog.Query<Button>().ToList().First(b => ClientRun.Text(b) == text && run.Find(x => x == b) != null));
 
         /// <summary>Registers and plays once the start screen has focused its name field (it does so a moment after
         /// it is built; a sign-in before that would leave the field holding the keys in the game).</summary>
-        static void Play(ClientRun run, string user)
+        internal static void Play(ClientRun run, string user)
         {
             run.Until(() => run.App.TextFocused, "the start screen's name field focused");
             run.RegisterAndPlay(user);
@@ -29,7 +30,7 @@ namespace Selbevan.Tests
         }
 
         [Fact]
-        public void ATradeWithAPilotShowsTheServersStateAndEnds()
+        public void ATradeWithAPilotMovesTheOfferedMoneyAndGoods()
         {
             using var run = new ClientRun().Start();
             Play(run, "trader");
@@ -41,13 +42,17 @@ namespace Selbevan.Tests
             run.Until(() => run.Screen.Contains(I18n.T("ui.trade.theirOffer", ("name", "Nova"), ("offer", I18n.T("ui.trade.moneyAmount", ("amount", "100"))))), "Nova's offer");
             Assert.Contains(I18n.T("ui.trade.with", ("name", "Nova")), run.Screen);
 
+            string charges = I18n.T("ammo.laser_heavy.name");
             run.Type(I18n.T("ui.trade.money"), "50");
+            run.Type("50 × " + charges, "10");
             run.Click(I18n.T("ui.trade.update"));
-            run.Until(() => run.Screen.Contains(I18n.T("ui.trade.yourOffer", ("offer", I18n.T("ui.trade.moneyAmount", ("amount", "50"))))), "the own offer");
+            run.Until(() => run.Screen.Contains(I18n.T("ui.trade.yourOffer", ("offer", I18n.T("ui.trade.moneyAmount", ("amount", "50")) + ", 10 × " + charges))), "the own offer");
 
-            run.Click(I18n.T("ui.trade.cancel"));
-            run.Until(() => !run.App.Trade.IsOpen, "the trade ended");
+            run.Click(I18n.T("ui.trade.confirm"));
+            run.Until(() => !run.App.Trade.IsOpen, "the trade done");
             Assert.DoesNotContain(I18n.T("ui.trade.with", ("name", "Nova")), run.Screen);
+            run.Until(() => run.Session.Player.Money == 1050 && run.Session.Player.Ammo.First(a => a.ItemId == "laser_heavy").Count == 40, "the own side moved");
+            lock (GameHub.World.Gate) Assert.Equal(60, GameHub.World.PilotOf("Nova").State.Ammo.First(a => a.ItemId == "laser_heavy").Count);
         }
 
         [Fact]
@@ -101,7 +106,7 @@ namespace Selbevan.Tests
         }
 
         [Fact]
-        public void TheStaffConsoleRunsACommandAndShowsItsTable()
+        public void TheStaffConsoleRunsACommandShowsItsTableAndCopiesItsLog()
         {
             using var run = new ClientRun().Start();
             run.Until(() => run.App.TextFocused, "the sign-in form, its name field focused");
@@ -117,6 +122,9 @@ namespace Selbevan.Tests
             run.Until(() => run.App.Admin.DevAllText().Contains("name\tsector\tx\ty"), "the table");
             Assert.Contains("admin\thaven\t", run.App.Admin.DevAllText());
             Assert.Contains("haven", run.App.Admin.Root.Query<Label>().ToList().Select(l => l.text));
+            ClickIn(run, run.App.Admin.Root, I18n.T("ui.admin.copy"));
+            Assert.StartsWith("> players\n", UnityEngine.GUIUtility.systemCopyBuffer);
+            Assert.Equal(run.App.Admin.DevAllText(), UnityEngine.GUIUtility.systemCopyBuffer);
         }
 
         [Fact]
