@@ -25,6 +25,13 @@ namespace Selbevan.Tests
 
         static bool Shows(ClientRun run, string text) => run.Screen.Contains(text);
 
+        /// <summary>Whether the open page shows a text that reads exactly so.</summary>
+        static bool OnPage(ClientRun run, string text)
+        {
+            DeckPage page = run.App.Deck.Pages.OfType<DeckPage>().Single(p => p.Id == run.App.Deck.CurrentId);
+            return run.Find<TextElement>(t => t.text == text && page.Root.Contains(t)) != null;
+        }
+
         /// <summary>A second pilot on a socket of its own: it sends what its client would.</summary>
         static ClientWebSocket Other(ClientRun run, string name)
         {
@@ -72,6 +79,11 @@ namespace Selbevan.Tests
             run.Until(() => run.Find(b => ClientRun.Text(b) == I18n.T("ui.struct.loadAmmo") && b.enabledInHierarchy) != null, "the own turret");
             run.Click(I18n.T("ui.struct.loadAmmo"));
             run.Until(() => Shows(run, "50 / 100"), "the magazine loaded");
+            Assert.False(run.Button(I18n.T("ui.struct.loadAmmo")).enabledInHierarchy);
+            run.Session.MoveTo(3000, 3000);
+            run.Until(() => run.Session.Player.AtStation, "docked");
+            run.Session.Shop(new ShopAction { Kind = ShopActionKind.BuyAmmo, ItemId = "laser_heavy", Count = 10 });
+            run.Until(() => run.Button(I18n.T("ui.struct.loadAmmo")).enabledInHierarchy, "ammo to load, bought while the page is open");
             run.Click(I18n.T("ui.struct.remove"));
             run.Click(I18n.T("ui.social.really"));
             run.Until(() => Shows(run, I18n.T("ui.struct.none")), "the turret removed");
@@ -85,7 +97,7 @@ namespace Selbevan.Tests
             run.Until(() => Shows(run, I18n.T("ui.faction.pickTitle")), "the faction picker");
             run.Click(I18n.T("factions.aurora.name"));
             run.App.OpenPage("faction");
-            run.Until(() => Shows(run, I18n.T("sectorOverview.uncontrolled")) && Shows(run, I18n.T("sectors.haven")), "the standings");
+            run.Until(() => Shows(run, I18n.T("sectorOverview.uncontrolled")) && OnPage(run, I18n.T("sectors.haven")), "the standings");
 
             run.Until(() => run.Session.Frame.Any(e => e.Kind == EntityKind.Npc), "an NPC in view");
             var npc = run.Session.Frame.Where(e => e.Kind == EntityKind.Npc)
@@ -103,7 +115,7 @@ namespace Selbevan.Tests
         {
             using var run = Playing("achievements");
             run.Until(() => Shows(run, "«" + I18n.T("titles.newcomer") + "»") && Shows(run, I18n.T("achievements.hunter.name")), "the achievements");
-            Assert.Contains("0 / 3", run.Screen);
+            Assert.Single(run.Screen.Split('\n'), line => line == "0 / 3");
             run.Click(I18n.T("ui.titles.wear"));
             run.Until(() => run.Session.Player.ActiveTitleId == "newcomer" && Shows(run, I18n.T("ui.titles.takeOff")), "the title worn");
         }
@@ -134,6 +146,7 @@ namespace Selbevan.Tests
             run.Click(I18n.T("ui.clan.create"));
             run.Until(() => Shows(run, I18n.T("socialResult.invalid_clan_tag")), "the reason");
             Assert.False(run.Session.Clan.InClan);
+            run.Until(() => !Shows(run, I18n.T("socialResult.invalid_clan_tag")), "the reason expired");
         }
 
         [Fact]
@@ -157,6 +170,7 @@ namespace Selbevan.Tests
             run.Until(() => Shows(run, I18n.T("ui.social.invitedBy", ("name", "wingman"))), "the invitation");
             run.Click(I18n.T("ui.social.accept"));
             run.Until(() => run.Session.Group.Members.Count == 2 && Shows(run, I18n.T("ui.group.leader")), "the group");
+            Assert.True(OnPage(run, I18n.T("hud.hull")) && OnPage(run, I18n.T("hud.shield")));
             run.Click(I18n.T("ui.group.leave"));
             run.Click(I18n.T("ui.social.really"));
             run.Until(() => !run.Session.Group.InGroup && Shows(run, I18n.T("ui.group.none")), "the group left");

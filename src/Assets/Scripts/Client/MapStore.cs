@@ -147,7 +147,7 @@ namespace Selbevan.Client
         public string SectorName(string sectorId)
         {
             SectorEntry entry = Sector(sectorId);
-            return entry != null && entry.name_key.Length > 0 ? I18n.Def("sectors", entry.name_key) : sectorId ?? "";
+            return I18n.Def("sectors", entry != null && entry.name_key.Length > 0 ? entry.name_key : sectorId);
         }
 
         public string FactionName(string factionId)

@@ -14,25 +14,14 @@ namespace Selbevan.Client
         public override string Icon => "award";
         public override string Hotkey => "Y";
 
-        string result;   // the reason of the last answer ("" = done); null before any
-
         public AchievementsPage(GameSession session, SelbevanApp app) : base(session, app)
         {
             session.MessageReceived += msg =>
             {
                 if (msg.PayloadCase != ServerMessage.PayloadOneofCase.SetActiveTitleResult) return;
-                result = msg.SetActiveTitleResult.Reason;
-                if (Visible) Refresh();
+                Answered(msg.SetActiveTitleResult.Reason);
             };
             session.PlayerStateChanged += () => { if (Visible) Refresh(); };
-        }
-
-        bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
-
-        public override void Show()
-        {
-            result = null;
-            Refresh();
         }
 
         static string TitleName(string id) => I18n.Has("titles." + id) ? I18n.Def("titles", id) : id;
@@ -46,7 +35,7 @@ namespace Selbevan.Client
             Catalogue catalogue = Session.Catalogue;
             if (player == null || catalogue == null) return;
             Header(I18n.T("ui.page.achievements"), Root);
-            if (result != null) Ui.In(SocialActions.Result(result), Root);
+            AnswerInto(Root);
             var body = Ui.In(K.Scroll("grow"), Root).contentContainer;
 
             Ui.In(K.Section(I18n.T("ui.titles.title"), true), body);
@@ -85,7 +74,7 @@ namespace Selbevan.Client
                 if (goal > 0)
                 {
                     var bar = Ui.In(new KBar(I18n.Number(System.Math.Min(count, goal)) + " / " + I18n.Number(goal), KBar.Tone.Accent, false, 's'), card);
-                    bar.Set(System.Math.Min(count, goal), goal);
+                    bar.Set((float)System.Math.Min(count, goal) / goal);
                 }
                 for (int i = 0; i < info.Stages.Count; i++)
                 {

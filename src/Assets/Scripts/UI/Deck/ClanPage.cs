@@ -15,11 +15,7 @@ namespace Selbevan.Client
         public override string Hotkey => "C";
 
         readonly SocialActions social;
-        readonly KInput clanName = K.Input(I18n.T("ui.clan.name"), false, 24);
-        readonly KInput clanTag = K.Input(I18n.T("ui.clan.tag"), false, 5);
-        readonly KInput invite = K.Input(I18n.T("ui.social.pilotName"), false, 32);
-        readonly KInput motd = K.Input(I18n.T("ui.clan.motd"));
-        string result;   // the reason of the last answer ("" = done); null before any
+        KInput clanName, clanTag, invite, motd;
 
         public ClanPage(GameSession session, SelbevanApp app, SocialActions social) : base(session, app)
         {
@@ -27,20 +23,21 @@ namespace Selbevan.Client
             session.MessageReceived += OnMessage;
         }
 
-        bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
-
         void OnMessage(ServerMessage msg)
         {
-            if (msg.PayloadCase == ServerMessage.PayloadOneofCase.ClanActionResult) result = msg.ClanActionResult.Reason;
-            else if (msg.PayloadCase != ServerMessage.PayloadOneofCase.ClanState) return;
-            if (Visible) Refresh();
+            if (msg.PayloadCase == ServerMessage.PayloadOneofCase.ClanActionResult) Answered(msg.ClanActionResult.Reason);
+            else if (msg.PayloadCase == ServerMessage.PayloadOneofCase.ClanState && Visible) Refresh();
         }
 
         void Act(ClanAction action) => Session.Send(new ClientMessage { ClanAction = action });
 
+        /// <summary>The fields anew, their labels in the current language, then the page.</summary>
         public override void Show()
         {
-            result = null;
+            clanName = K.Input(I18n.T("ui.clan.name"), false, 24);
+            clanTag = K.Input(I18n.T("ui.clan.tag"), false, 5);
+            invite = K.Input(I18n.T("ui.social.pilotName"), false, 32);
+            motd = K.Input(I18n.T("ui.clan.motd"));
             Refresh();
         }
 
@@ -51,7 +48,7 @@ namespace Selbevan.Client
         {
             Root.Clear();
             Header(I18n.T("ui.page.clan"), Root);
-            if (result != null) Ui.In(SocialActions.Result(result), Root);
+            AnswerInto(Root);
             var body = Ui.In(K.Scroll("grow"), Root).contentContainer;
             ClanState clan = Session.Clan;
             if (clan == null)

@@ -29,6 +29,12 @@ namespace Selbevan.Client
         /// <summary>Tablet layout: stacked, with the action bar at the bottom.</summary>
         protected static bool Tall => SelbevanApp.Device == DeviceClass.Tablet;
 
+        string answer;   // the reason of the server's last answer to the page ("" = done); null before any
+        float answerUntil;
+
+        /// <summary>Whether the deck shows this page now.</summary>
+        protected bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
+
         protected DeckPage(GameSession session, SelbevanApp app)
         {
             Session = session;
@@ -42,6 +48,23 @@ namespace Selbevan.Client
 
         /// <summary>Rebuilds the page's content.</summary>
         public abstract void Refresh();
+
+        /// <summary>Keeps the server's answer to the page's last action: it shows for five seconds, as the shop's
+        /// notices do, and the open page redraws when it comes and when it expires.</summary>
+        protected void Answered(string reason)
+        {
+            answer = reason;
+            answerUntil = Time.unscaledTime + 5f;
+            if (!Visible) return;
+            Refresh();
+            Root.schedule.Execute(() => { if (Visible && Time.unscaledTime >= answerUntil) Refresh(); }).StartingIn(5200);
+        }
+
+        /// <summary>The last answer, while it holds, into <paramref name="into"/>.</summary>
+        protected void AnswerInto(VisualElement into)
+        {
+            if (answer != null && Time.unscaledTime < answerUntil) Ui.In(SocialActions.Result(answer), into);
+        }
 
         /// <summary>One step back inside the page; false when there is none, so the deck steps back instead.</summary>
         public virtual bool Back() => false;

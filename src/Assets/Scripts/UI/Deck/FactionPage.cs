@@ -25,8 +25,6 @@ namespace Selbevan.Client
             maps.Changed += () => { if (Visible) Refresh(); };
         }
 
-        bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
-
         public override void Show()
         {
             maps.RequestStandings();

@@ -15,8 +15,7 @@ namespace Selbevan.Client
         public override string Hotkey => "R";
 
         readonly SocialActions social;
-        readonly KInput name = K.Input(I18n.T("ui.social.pilotName"), false, 32);
-        string result;   // the reason of the last answer ("" = done); null before any
+        KInput name;
 
         public FriendsPage(GameSession session, SelbevanApp app, SocialActions social) : base(session, app)
         {
@@ -24,21 +23,19 @@ namespace Selbevan.Client
             session.MessageReceived += OnMessage;
         }
 
-        bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
-
         void OnMessage(ServerMessage msg)
         {
-            if (msg.PayloadCase == ServerMessage.PayloadOneofCase.FriendActionResult) result = msg.FriendActionResult.Reason;
-            else if (msg.PayloadCase != ServerMessage.PayloadOneofCase.FriendState) return;
-            if (Visible) Refresh();
+            if (msg.PayloadCase == ServerMessage.PayloadOneofCase.FriendActionResult) Answered(msg.FriendActionResult.Reason);
+            else if (msg.PayloadCase == ServerMessage.PayloadOneofCase.FriendState && Visible) Refresh();
         }
 
         void Act(FriendActionKind kind, string target) =>
             Session.Send(new ClientMessage { FriendAction = new FriendAction { Kind = kind, TargetName = target ?? "" } });
 
+        /// <summary>The fields anew, their labels in the current language, then the page.</summary>
         public override void Show()
         {
-            result = null;
+            name = K.Input(I18n.T("ui.social.pilotName"), false, 32);
             Refresh();
         }
 
@@ -46,7 +43,7 @@ namespace Selbevan.Client
         {
             Root.Clear();
             Header(I18n.T("ui.page.friends"), Root);
-            if (result != null) Ui.In(SocialActions.Result(result), Root);
+            AnswerInto(Root);
             var add = Ui.In(K.Row("mb-12", "no-shrink"), Root);
             Ui.In(name.Small().Cls("grow"), add);
             Ui.In(K.Button(I18n.T("ui.chat.addFriend"), () => Act(FriendActionKind.SendRequest, name.Value.Trim()),

@@ -15,8 +15,7 @@ namespace Selbevan.Client
         public override string Hotkey => "G";
 
         readonly SocialActions social;
-        readonly KInput name = K.Input(I18n.T("ui.social.pilotName"), false, 32);
-        string result;   // the reason of the last answer ("" = done); null before any
+        KInput name;
 
         public GroupPage(GameSession session, SelbevanApp app, SocialActions social) : base(session, app)
         {
@@ -24,21 +23,19 @@ namespace Selbevan.Client
             session.MessageReceived += OnMessage;
         }
 
-        bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
-
         void OnMessage(ServerMessage msg)
         {
-            if (msg.PayloadCase == ServerMessage.PayloadOneofCase.GroupActionResult) result = msg.GroupActionResult.Reason;
-            else if (msg.PayloadCase != ServerMessage.PayloadOneofCase.GroupState) return;
-            if (Visible) Refresh();
+            if (msg.PayloadCase == ServerMessage.PayloadOneofCase.GroupActionResult) Answered(msg.GroupActionResult.Reason);
+            else if (msg.PayloadCase == ServerMessage.PayloadOneofCase.GroupState && Visible) Refresh();
         }
 
         void Act(GroupActionKind kind, string target = "", string inviter = "") =>
             Session.Send(new ClientMessage { GroupAction = new GroupAction { Kind = kind, TargetName = target, InviterName = inviter } });
 
+        /// <summary>The fields anew, their labels in the current language, then the page.</summary>
         public override void Show()
         {
-            result = null;
+            name = K.Input(I18n.T("ui.social.pilotName"), false, 32);
             Refresh();
         }
 
@@ -46,7 +43,7 @@ namespace Selbevan.Client
         {
             Root.Clear();
             Header(I18n.T("ui.page.group"), Root);
-            if (result != null) Ui.In(SocialActions.Result(result), Root);
+            AnswerInto(Root);
             var body = Ui.In(K.Scroll("grow"), Root).contentContainer;
             GroupState group = Session.Group;
             if (group == null)
@@ -71,9 +68,9 @@ namespace Selbevan.Client
                 if (!member.Online) Ui.In(K.Badge(I18n.T("group.offline"), K.BadgeTone.Neutral).Cls("mr-8"), head);
                 if (leads && who != own)
                     Ui.In(social.Confirm("group.kick." + who, I18n.T("ui.social.kick"), () => Act(GroupActionKind.Kick, who), K.Size.S), head);
-                var hull = Ui.In(new KBar(I18n.T("hud.hull"), KBar.Tone.Hull, true, 's'), card);
+                var hull = Ui.In(new KBar(I18n.T("hud.hull"), KBar.Tone.Hull, false, 's'), card);
                 hull.Set(member.Hull, member.MaxHull);
-                var shield = Ui.In(new KBar(I18n.T("hud.shield"), KBar.Tone.Shield, true, 's'), card);
+                var shield = Ui.In(new KBar(I18n.T("hud.shield"), KBar.Tone.Shield, false, 's'), card);
                 shield.Set(member.Shield, member.MaxShield);
             }
 

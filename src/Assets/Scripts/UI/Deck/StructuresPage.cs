@@ -15,7 +15,6 @@ namespace Selbevan.Client
         public override string Hotkey => "U";
 
         readonly StructureStore store;
-        string result;   // the reason of the last answer ("" = done); null before any
 
         public StructuresPage(GameSession session, SelbevanApp app) : base(session, app)
         {
@@ -24,23 +23,10 @@ namespace Selbevan.Client
             session.MessageReceived += msg =>
             {
                 if (msg.PayloadCase == ServerMessage.PayloadOneofCase.RemoveStructureResult) Answered(msg.RemoveStructureResult.Reason);
-                else if (msg.PayloadCase == ServerMessage.PayloadOneofCase.StructureLabels
-                    || msg.PayloadCase == ServerMessage.PayloadOneofCase.StructureMarkers) Answered(result);
+                else if ((msg.PayloadCase == ServerMessage.PayloadOneofCase.StructureLabels
+                    || msg.PayloadCase == ServerMessage.PayloadOneofCase.StructureMarkers) && Visible) Refresh();
             };
-        }
-
-        bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
-
-        void Answered(string reason)
-        {
-            result = reason;
-            if (Visible) Refresh();
-        }
-
-        public override void Show()
-        {
-            result = null;
-            Refresh();
+            session.PlayerStateChanged += () => { if (Visible) Refresh(); };
         }
 
         void Build(string structureId)
@@ -55,7 +41,7 @@ namespace Selbevan.Client
             PlayerState player = Session.Player;
             if (player == null || Session.Catalogue == null) return;
             Header(I18n.T("ui.page.structures"), Root);
-            if (result != null) Ui.In(SocialActions.Result(result), Root);
+            AnswerInto(Root);
             var body = Ui.In(K.Box(Narrow ? "d-col" : "d-cols"), Root);
             var own = Ui.In(K.Scroll("d-col"), body).contentContainer;
             var types = Ui.In(K.Scroll(Narrow ? "d-col" : "d-side"), body).contentContainer;

@@ -16,25 +16,15 @@ namespace Selbevan.Client
         public override string Hotkey => "N";
 
         string selectedId = "";
-        string result;   // the reason of the last answer ("" = done); null before any
 
         public TalentsPage(GameSession session, SelbevanApp app) : base(session, app)
         {
             session.ShopResultReceived += r =>
             {
                 if (r.Kind != ShopActionKind.SpendTalent && r.Kind != ShopActionKind.RespecTalents) return;
-                result = r.Reason;
-                if (Visible) Refresh();
+                Answered(r.Reason);
             };
             session.PlayerStateChanged += () => { if (Visible) Refresh(); };
-        }
-
-        bool Visible => App.Deck != null && App.Deck.IsOpen && App.Deck.CurrentId == Id;
-
-        public override void Show()
-        {
-            result = null;
-            Refresh();
         }
 
         /// <summary>The catalogue's talents with the player's ranks, and what can be done with each now.</summary>
@@ -68,7 +58,7 @@ namespace Selbevan.Client
             var slot = Header(I18n.T("ui.page.talents"), Root);
             Ui.In(K.Badge(I18n.T("ui.talents.free", ("points", player.TalentPointsFree), ("total", player.TalentPointsTotal)),
                 player.TalentPointsFree > 0 ? K.BadgeTone.Accent : K.BadgeTone.Neutral), slot);
-            if (result != null) Ui.In(SocialActions.Result(result), Root);
+            AnswerInto(Root);
 
             List<TalentNode> nodes = Nodes(catalogue, player);
             if (nodes.Count == 0)
