@@ -157,6 +157,14 @@ namespace Selbevan.Tests
             Tab(run, "Deutsch");
             Assert.Equal("de", I18n.Locale);
             Assert.Contains(I18n.T("ui.page.options"), run.Screen);
+            // The pages' fields and the dialogs come in the language now chosen.
+            run.Press(Key.C);
+            run.Until(() => Shows(run, "ui.clan.found"), "the clan page");
+            Assert.NotNull(run.Field(I18n.T("ui.clan.name")));
+            run.Press(Key.Escape);
+            run.Press(Key.Escape);
+            Assert.Contains(I18n.T("ui.pause.resume"), run.Screen);
+            run.Click(I18n.T("ui.page.options"));
             Tab(run, "English");
             Assert.Equal("en", I18n.Locale);
 

@@ -11,7 +11,9 @@ namespace Selbevan.Client.UI
         readonly SelbevanApp app;
         readonly VisualElement banner;
         readonly Label left;
+        readonly Button register;
         readonly VisualElement confirm;
+        readonly VisualElement panel;
         float endsAt = -1f;
 
         public VisualElement Root { get; }
@@ -28,10 +30,25 @@ namespace Selbevan.Client.UI
             banner.pickingMode = PickingMode.Ignore;
             left = Ui.In(K.Text("", "t-12", "c-2"), banner);
             left.pickingMode = PickingMode.Ignore;
-            Ui.In(Ui.Cls(K.Button(I18n.T("auth.register"), ConfirmLogout, K.Tone.Primary, K.Size.S), "ml-8"), banner);
+            register = Ui.In(Ui.Cls(K.Button("", ConfirmLogout, K.Tone.Primary, K.Size.S), "ml-8"), banner);
 
             confirm = Ui.In(Ui.Layer("dialog-layer"), Root);
-            VisualElement panel = Ui.In(K.Box("dialog", "glass"), confirm);
+            panel = Ui.In(K.Box("dialog", "glass"), confirm);
+            Ui.Show(confirm, false);
+
+            app.Session.WelcomeReceived += () =>
+            {
+                Welcome welcome = app.Session.Welcome;
+                endsAt = welcome != null && welcome.IsDemo && welcome.DemoSecondsLeft > 0
+                    ? Time.unscaledTime + welcome.DemoSecondsLeft : -1f;
+            };
+            Ui.Show(Root, false);
+        }
+
+        /// <summary>Asks whether to leave the demo, in the current language.</summary>
+        public void ConfirmLogout()
+        {
+            panel.Clear();
             Ui.In(K.Text(I18n.T("ui.demo.leaveTitle"), "t-18", "t-medium", "mb-8"), panel);
             Ui.In(K.Text(I18n.T("ui.demo.leaveText"), "c-2", "wrap", "mb-12"), panel);
             VisualElement row = Ui.In(K.Box("row"), panel);
@@ -47,19 +64,6 @@ namespace Selbevan.Client.UI
                 app.Session.Logout();
             }, K.Tone.Danger, K.Size.M), "mr-8"), row);
             Ui.In(K.Button(I18n.T("ui.demo.stay"), Close, K.Tone.Secondary, K.Size.M), row);
-            Ui.Show(confirm, false);
-
-            app.Session.WelcomeReceived += () =>
-            {
-                Welcome welcome = app.Session.Welcome;
-                endsAt = welcome != null && welcome.IsDemo && welcome.DemoSecondsLeft > 0
-                    ? Time.unscaledTime + welcome.DemoSecondsLeft : -1f;
-            };
-            Ui.Show(Root, false);
-        }
-
-        public void ConfirmLogout()
-        {
             IsOpen = true;
             Ui.Show(confirm, true);
             Ui.Show(Root, true);
@@ -79,6 +83,7 @@ namespace Selbevan.Client.UI
             Ui.Show(banner, demo);
             Ui.Show(Root, demo || IsOpen);
             if (!demo) return;
+            K.SetButtonText(register, I18n.T("auth.register"));
             left.text = endsAt < 0f ? I18n.T("ui.demo.banner")
                 : I18n.T("ui.demo.timeLeft", ("time", Ui.Time(Mathf.Max(0f, endsAt - Time.unscaledTime))));
         }

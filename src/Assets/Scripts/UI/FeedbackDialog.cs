@@ -10,9 +10,10 @@ namespace Selbevan.Client.UI
         const int MaxLength = 2000;
 
         readonly SelbevanApp app;
-        readonly KInput text;
-        readonly Label status;
-        readonly Button send;
+        readonly VisualElement panel;
+        KInput text;
+        Label status;
+        Button send;
         bool sending;
 
         public VisualElement Root { get; }
@@ -21,20 +22,23 @@ namespace Selbevan.Client.UI
         public FeedbackDialog(GameSession session, SelbevanApp app)
         {
             this.app = app;
-            Root = Ui.Dialog("feedback", out VisualElement panel);
+            Root = Ui.Dialog("feedback", out panel);
+            Ui.Show(Root, false);
+        }
+
+        /// <summary>Opens the dialog, built in the current language; a text not yet sent stays.</summary>
+        public void Open()
+        {
+            string draft = text?.Value;
+            panel.Clear();
             Ui.In(K.Text(I18n.T("ui.feedback"), "t-18", "t-medium", "mb-8"), panel);
             text = Ui.In(K.Input(I18n.T("ui.feedback.label"), false, MaxLength), panel);
+            text.Value = draft;
             status = Ui.In(K.Text("", "c-muted", "t-12", "wrap", "mt-8"), panel);
             VisualElement row = Ui.In(K.Box("row", "mt-12"), panel);
             send = Ui.In(Ui.Cls(K.Button(I18n.T("ui.feedback.send"), Send, K.Tone.Primary, K.Size.M), "mr-8"), row);
             Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Secondary, K.Size.M), row);
-            Ui.Show(Root, false);
-        }
-
-        public void Open()
-        {
             IsOpen = true;
-            status.text = "";
             Ui.Show(Root, true);
         }
 

@@ -10,8 +10,7 @@ namespace Selbevan.Client.UI
     public class InstanceResult
     {
         readonly GameSession session;
-        readonly Label title;
-        readonly Label lines;
+        readonly VisualElement panel;
         string instanceKey = "";
         long startMoney, startXp;
         float enteredAt;
@@ -22,10 +21,7 @@ namespace Selbevan.Client.UI
         public InstanceResult(GameSession session, SelbevanApp app)
         {
             this.session = session;
-            Root = Ui.Dialog("instance-result", out VisualElement panel);
-            title = Ui.In(K.Text("", "t-18", "t-medium", "mb-8"), panel);
-            lines = Ui.In(K.Text("", "c-2", "wrap", "mb-12"), panel);
-            Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Primary, K.Size.M), panel);
+            Root = Ui.Dialog("instance-result", out panel);
             session.WelcomeReceived += OnWelcome;
             Ui.Show(Root, false);
         }
@@ -44,11 +40,13 @@ namespace Selbevan.Client.UI
             else if (!inside && instanceKey.Length > 0)
             {
                 PlayerState player = session.Player;
-                title.text = I18n.T("ui.instance.result", ("name", I18n.Has(instanceKey) ? I18n.T(instanceKey) : instanceKey));
-                lines.text = I18n.T("ui.instance.summary",
+                panel.Clear();
+                Ui.In(K.Text(I18n.T("ui.instance.result", ("name", I18n.Def("sectors", instanceKey))), "t-18", "t-medium", "mb-8"), panel);
+                Ui.In(K.Text(I18n.T("ui.instance.summary",
                     ("time", Ui.Time(Time.unscaledTime - enteredAt)),
                     ("money", I18n.Number(player != null ? player.Money - startMoney : 0)),
-                    ("xp", I18n.Number(player != null ? player.Experience - startXp : 0)));
+                    ("xp", I18n.Number(player != null ? player.Experience - startXp : 0))), "c-2", "wrap", "mb-12"), panel);
+                Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Primary, K.Size.M), panel);
                 instanceKey = "";
                 IsOpen = true;
                 Ui.Show(Root, true);
