@@ -129,6 +129,20 @@ namespace Selbevan.Tests
             run.Until(() => !run.Screen.Contains(I18n.T("ui.faction.pickTitle")), "the picker closed");
             Assert.Equal("vanta", run.Session.Account.faction_id);
             Assert.Equal("vanta", Accounts.ByName("recruit").FactionId);
+            Assert.Equal("vanta", RememberedLogin.Load().factionId);
+            Assert.NotEmpty(RememberedLogin.Load().factionColor);
+        }
+
+        [Fact]
+        public void APickRefusedAsChosenBeforeTakesTheServersFaction()
+        {
+            using var run = new ClientRun().Start();
+            Play(run, "returner");
+            run.Until(() => run.Screen.Contains(I18n.T("ui.faction.pickTitle")), "the faction picker");
+            Accounts.ByName("returner").FactionId = "aurora";
+            run.Click(I18n.T("factions.vanta.name"));
+            run.Until(() => !run.Screen.Contains(I18n.T("ui.faction.pickTitle")), "the picker closed");
+            Assert.Equal("aurora", run.Session.Account.faction_id);
         }
 
         [Fact]

@@ -98,6 +98,15 @@ namespace Selbevan.Client
             Connect();
         }
 
+        /// <summary>The faction the account has chosen: kept on the account and told as a change of the player's
+        /// state, which the remembered login follows.</summary>
+        public void SetFaction(string factionId)
+        {
+            if (Account == null) return;
+            Account.faction_id = factionId;
+            PlayerStateChanged?.Invoke();
+        }
+
         /// <summary>Sign out at once: close the socket, forget the session token, back to the start screen.</summary>
         public void Logout()
         {

@@ -10,33 +10,35 @@ namespace Selbevan.Client.UI
     public class FactionPicker
     {
         readonly GameSession session;
-        readonly VisualElement choices;
-        readonly Label error;
-        bool busy;
+        readonly VisualElement panel;
+        Label error;
+        bool busy, shown;
 
         public VisualElement Root { get; }
 
         public FactionPicker(GameSession session)
         {
             this.session = session;
-            Root = Ui.Dialog("faction-picker", out VisualElement panel);
-            Ui.In(K.Text(I18n.T("ui.faction.pickTitle"), "t-18", "t-medium", "mb-8"), panel);
-            Ui.In(K.Text(I18n.T("ui.faction.pickText"), "c-2", "wrap", "mb-12"), panel);
-            choices = Ui.In(K.Box("row"), panel);
-            error = Ui.In(K.Text("", "c-danger", "t-12", "wrap", "mt-8"), panel);
+            Root = Ui.Dialog("faction-picker", out panel);
             session.PlayerStateChanged += Refresh;
             session.PhaseChanged += Refresh;
             Ui.Show(Root, false);
         }
 
-        /// <summary>Shown while a playing account has no faction; the buttons from the catalogue.</summary>
+        /// <summary>Shown while a playing account has no faction; built when it shows, the buttons from the catalogue.</summary>
         void Refresh()
         {
             bool open = session.Phase == SessionPhase.Playing && session.Account != null
                 && string.IsNullOrEmpty(session.Account.faction_id) && session.Catalogue != null;
             Ui.Show(Root, open);
-            if (!open || choices.childCount > 0) return;
-            error.text = "";
+            if (open == shown) return;
+            shown = open;
+            if (!open) return;
+            panel.Clear();
+            Ui.In(K.Text(I18n.T("ui.faction.pickTitle"), "t-18", "t-medium", "mb-8"), panel);
+            Ui.In(K.Text(I18n.T("ui.faction.pickText"), "c-2", "wrap", "mb-12"), panel);
+            VisualElement choices = Ui.In(K.Box("row"), panel);
+            error = Ui.In(K.Text("", "c-danger", "t-12", "wrap", "mt-8"), panel);
             foreach (FactionInfo faction in session.Catalogue.Factions)
             {
                 if (faction.Npc) continue;
@@ -51,9 +53,11 @@ namespace Selbevan.Client.UI
             busy = true;
             try
             {
-                await session.Api.PostJson("/api/faction", JsonUtility.ToJson(new Choice { faction_id = id }));
+                // Chosen before (on another device): the server's account says which.
+                try { await session.Api.PostJson("/api/faction", JsonUtility.ToJson(new Choice { faction_id = id })); }
+                catch (ApiException e) when (e.Code == "FACTION_ALREADY_CHOSEN") { id = (await session.Api.Me())?.faction_id ?? ""; }
                 await Awaiters.MainThread;
-                if (session.Account != null) session.Account.faction_id = id;
+                session.SetFaction(id);
             }
             catch (ApiException e)
             {
