@@ -16,7 +16,9 @@ namespace Selbevan.Client.UI
         readonly SelbevanApp app;
         readonly ScrollView log;
         readonly VisualElement hints;
-        readonly KInput line;
+        readonly VisualElement panel;
+        readonly VisualElement head;
+        KInput line;
         readonly List<string> lines = new List<string>();
         uint completeSeq;
 
@@ -29,23 +31,28 @@ namespace Selbevan.Client.UI
         {
             this.session = session;
             this.app = app;
-            Root = Ui.Dialog("admin-console", out VisualElement panel);
-            VisualElement head = Ui.In(K.Box("row", "mb-8"), panel);
-            Ui.In(K.Text(I18n.T("ui.adminConsole"), "t-18", "t-medium", "grow"), head);
-            Ui.In(K.Button(I18n.T("ui.admin.copy"), () => Clip.Copy(DevAllText()), K.Tone.Ghost, K.Size.S), head);
-            Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Ghost, K.Size.S), head);
+            Root = Ui.Dialog("admin-console", out panel);
+            head = Ui.In(K.Box("row", "mb-8"), panel);
             log = Ui.In(K.Scroll("grow"), panel);
             hints = Ui.In(K.Box("wrap-row", "mt-8"), panel);
-            line = Ui.In(K.Input(I18n.T("ui.admin.command"), false, 500), panel);
-            line.OnSubmit(Submit);
-            line.Field.RegisterValueChangedCallback(_ => Suggest());
             session.MessageReceived += OnMessage;
             Ui.Show(Root, false);
         }
 
+        /// <summary>Opens the console, its texts in the current language; what was typed stays.</summary>
         public void Open()
         {
             if (!Available) return;
+            head.Clear();
+            Ui.In(K.Text(I18n.T("ui.adminConsole"), "t-18", "t-medium", "grow"), head);
+            Ui.In(K.Button(I18n.T("ui.admin.copy"), () => Clip.Copy(DevAllText()), K.Tone.Ghost, K.Size.S), head);
+            Ui.In(K.Button(I18n.T("ui.close"), Close, K.Tone.Ghost, K.Size.S), head);
+            string typed = line?.Value ?? "";
+            line?.RemoveFromHierarchy();
+            line = Ui.In(K.Input(I18n.T("ui.admin.command"), false, 500), panel);
+            line.Value = typed;
+            line.OnSubmit(Submit);
+            line.Field.RegisterValueChangedCallback(_ => Suggest());
             IsOpen = true;
             Ui.Show(Root, true);
             Suggest();

@@ -15,12 +15,13 @@ namespace Selbevan.Client.UI
         readonly Label status;
         readonly Label mineOffer;
         readonly Label theirOffer;
-        readonly KInput money;
+        KInput money;
         readonly VisualElement goods;
         readonly List<(KInput input, string id, Func<TradeOffer, IList<TradeOfferItem>> list)> items = new List<(KInput, string, Func<TradeOffer, IList<TradeOfferItem>>)>();
         readonly VisualElement edit;
-        readonly Button accept;
-        readonly Button confirm;
+        readonly VisualElement actions;
+        Button accept;
+        Button confirm;
         TradeState state;
 
         public VisualElement Root { get; }
@@ -36,13 +37,7 @@ namespace Selbevan.Client.UI
             theirOffer = Ui.In(K.Text("", "t-13", "wrap", "mb-8"), panel);
             goods = Ui.In(K.Box("wrap-row"), panel);
             edit = Ui.In(K.Box("row", "mb-12"), panel);
-            money = Ui.In(Ui.Cls(K.Input(I18n.T("ui.trade.money"), false, 12), "grow", "mr-8"), edit);
-            money.OnSubmit(Offer);
-            Ui.In(K.Button(I18n.T("ui.trade.update"), Offer, K.Tone.Secondary, K.Size.M), edit);
-            VisualElement row = Ui.In(K.Box("row"), panel);
-            accept = Ui.In(Ui.Cls(K.Button(I18n.T("ui.trade.accept"), () => Act(TradeActionKind.Accept), K.Tone.Primary, K.Size.M), "mr-8"), row);
-            confirm = Ui.In(Ui.Cls(K.Button(I18n.T("ui.trade.confirm"), () => Act(TradeActionKind.Confirm), K.Tone.Primary, K.Size.M), "mr-8"), row);
-            Ui.In(K.Button(I18n.T("ui.trade.cancel"), () => Act(TradeActionKind.Cancel), K.Tone.Secondary, K.Size.M), row);
+            actions = Ui.In(K.Box("row"), panel);
             session.MessageReceived += OnMessage;
             session.PhaseChanged += () => { if (session.Phase == SessionPhase.LoggedOut) state = null; };
             Ui.Show(Root, false);
@@ -93,9 +88,18 @@ namespace Selbevan.Client.UI
             return ok;
         }
 
-        /// <summary>An amount field for each good the player holds: resources, ammo and the modules not fitted.</summary>
-        void ListGoods()
+        /// <summary>When a trade opens: the fields and buttons in the current language, and an amount field for each
+        /// good the player holds: resources, ammo and the modules not fitted.</summary>
+        void Build()
         {
+            edit.Clear();
+            money = Ui.In(Ui.Cls(K.Input(I18n.T("ui.trade.money"), false, 12), "grow", "mr-8"), edit);
+            money.OnSubmit(Offer);
+            Ui.In(K.Button(I18n.T("ui.trade.update"), Offer, K.Tone.Secondary, K.Size.M), edit);
+            actions.Clear();
+            accept = Ui.In(Ui.Cls(K.Button(I18n.T("ui.trade.accept"), () => Act(TradeActionKind.Accept), K.Tone.Primary, K.Size.M), "mr-8"), actions);
+            confirm = Ui.In(Ui.Cls(K.Button(I18n.T("ui.trade.confirm"), () => Act(TradeActionKind.Confirm), K.Tone.Primary, K.Size.M), "mr-8"), actions);
+            Ui.In(K.Button(I18n.T("ui.trade.cancel"), () => Act(TradeActionKind.Cancel), K.Tone.Secondary, K.Size.M), actions);
             goods.Clear();
             items.Clear();
             PlayerState player = session.Player;
@@ -128,13 +132,12 @@ namespace Selbevan.Client.UI
             switch (message.PayloadCase)
             {
                 case ServerMessage.PayloadOneofCase.TradeState:
-                    if (state == null) ListGoods();
+                    if (state == null) Build();
                     state = message.TradeState;
                     break;
                 case ServerMessage.PayloadOneofCase.TradeEnded:
                     if (state == null || state.SessionId != message.TradeEnded.SessionId) break;
                     state = null;
-                    money.Value = "";
                     Ui.Show(Root, false);
                     session.Notify(I18n.T(message.TradeEnded.Reason == "completed" ? "ui.trade.done" : "ui.trade.ended"), false);
                     break;
