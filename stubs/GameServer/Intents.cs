@@ -12,6 +12,11 @@ namespace Selbevan.GameServer
             new AdminCommandInfo { Name = "give_money", Description = "Give a player money.", Params = "<player> <amount>", Topic = "players", DescriptionKey = "admin.giveMoney" },
         };
 
+        /// <summary>Every chat line sent, by its id, so that a report holds the line it names.</summary>
+        readonly Dictionary<long, ChatMessage> chatLines = new Dictionary<long, ChatMessage>();
+        /// <summary>The chat lines reported, each with the pilot who reported it.</summary>
+        readonly List<(Pilot by, ChatMessage line)> reports = new List<(Pilot, ChatMessage)>();
+
         /// <summary>One client intent, from the socket's reading task.</summary>
         public void Handle(Pilot pilot, Link link, ClientMessage message)
         {
@@ -47,6 +52,11 @@ namespace Selbevan.GameServer
                     case ClientMessage.PayloadOneofCase.BoostIntent:
                         pilot.Boosting = message.BoostIntent.Boosting;
                         break;
+                    case ClientMessage.PayloadOneofCase.DroneCommand:
+                        state.DroneMode = message.DroneCommand.Mode;
+                        state.DroneTargetEntityId = message.DroneCommand.TargetEntityId;
+                        pilot.Dirty = true;
+                        break;
                     case ClientMessage.PayloadOneofCase.EnterPortal:
                         EnterPortal(pilot, message.EnterPortal.PortalId);
                         break;
@@ -55,6 +65,9 @@ namespace Selbevan.GameServer
                         break;
                     case ClientMessage.PayloadOneofCase.SendChatMessage:
                         Chat(pilot, message.SendChatMessage);
+                        break;
+                    case ClientMessage.PayloadOneofCase.ReportChatMessage:
+                        if (chatLines.TryGetValue(message.ReportChatMessage.MessageId, out ChatMessage reported)) reports.Add((pilot, reported));
                         break;
                     case ClientMessage.PayloadOneofCase.AcceptQuest:
                         Answer(pilot, new ServerMessage { AcceptQuestResult = new AcceptQuestResult { Reason = AcceptQuest(pilot, message.AcceptQuest.QuestId) } });
@@ -65,9 +78,11 @@ namespace Selbevan.GameServer
                         Answer(pilot, new ServerMessage { AbandonQuestResult = new AbandonQuestResult { Reason = removed > 0 ? "" : "not_active" } });
                         break;
                     case ClientMessage.PayloadOneofCase.TrackQuest:
-                        foreach (ActiveQuest quest in state.ActiveQuests) quest.Tracked = quest.QuestId == message.TrackQuest.QuestId;
-                        pilot.Dirty = true;
-                        Answer(pilot, new ServerMessage { TrackQuestResult = new TrackQuestResult() });
+                        string tracked = message.TrackQuest.QuestId;
+                        bool known = tracked.Length == 0 || state.ActiveQuests.Any(q => q.QuestId == tracked);
+                        if (known) foreach (ActiveQuest quest in state.ActiveQuests) quest.Tracked = quest.QuestId == tracked;
+                        pilot.Dirty |= known;
+                        Answer(pilot, new ServerMessage { TrackQuestResult = new TrackQuestResult { Reason = known ? "" : "not_active" } });
                         break;
                     case ClientMessage.PayloadOneofCase.RequestLogout:
                         if (pilot.Dead) link.Close(LogoutCloseCode);
@@ -136,6 +151,7 @@ namespace Selbevan.GameServer
                 MessageId = nextMessageId++, Channel = chat.Channel, Sender = Identity(pilot), Body = body,
                 SentAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
+            chatLines[line.MessageId] = line;
             foreach (Pilot other in to) other.Link.Send(new ServerMessage { ChatMessage = line });
         }
 
@@ -144,6 +160,9 @@ namespace Selbevan.GameServer
             QuestInfo quest = Catalogue.Quests.FirstOrDefault(q => q.Id == questId);
             if (quest == null) return "unknown_quest";
             if (pilot.State.ActiveQuests.Any(q => q.QuestId == questId)) return "already_active";
+            // A quest done is done for good, or until its repeat interval has passed.
+            if (pilot.QuestsDone.TryGetValue(questId, out double doneAt) && (quest.RepeatIntervalHours == 0 || now < doneAt + quest.RepeatIntervalHours * 3600.0))
+                return "already_completed";
             if (pilot.State.Level < quest.MinLevel) return "level_too_low";
             pilot.State.ActiveQuests.Add(new ActiveQuest { QuestId = questId });
             pilot.Dirty = true;
@@ -173,6 +192,7 @@ namespace Selbevan.GameServer
                 pilot.Dirty = true;
                 if (active.Progress < quest.ConditionCount) continue;
                 RemoveQuest(pilot.State, quest.Id);
+                pilot.QuestsDone[quest.Id] = now;
                 Reward(pilot, quest.RewardMoney, quest.RewardXp);
                 Log(pilot, new LogEntry { Code = "quest_completed", ItemId = quest.Id, Amount = quest.RewardMoney });
             }

@@ -19,6 +19,8 @@ namespace Selbevan.GameServer
         public bool Dirty;
         /// <summary>The entities this client was last told about.</summary>
         public HashSet<ulong> Known = new HashSet<ulong>();
+        /// <summary>The quests completed, with the world time each was completed at.</summary>
+        public readonly Dictionary<string, double> QuestsDone = new Dictionary<string, double>();
 
         public string Name => string.IsNullOrEmpty(Account.DisplayName) ? Account.Username : Account.DisplayName;
         public bool InWorld => Link != null && !Dead && Sector != null && Sector.Bodies.ContainsKey(Ship.Id);
