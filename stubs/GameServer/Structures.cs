@@ -23,6 +23,11 @@ namespace Selbevan.GameServer
                     loaded.Reason = Load(pilot, message.LoadStructureAmmo, loaded);
                     Answer(pilot, new ServerMessage { ShopResult = loaded });
                     return true;
+                case ClientMessage.PayloadOneofCase.ShopAction when message.ShopAction.Kind == ShopActionKind.CollectStructureStore:
+                    var collected = new ShopResult { Kind = ShopActionKind.CollectStructureStore };
+                    collected.Reason = Unload(pilot, message.ShopAction.StructureEntityId, collected);
+                    Answer(pilot, new ServerMessage { ShopResult = collected });
+                    return true;
                 case ClientMessage.PayloadOneofCase.RemoveStructure:
                     ulong id = message.RemoveStructure.EntityId;
                     bool own = structureLabels.TryGetValue(id, out StructureLabel label) && label.OwnerName == pilot.Name;
@@ -78,6 +83,21 @@ namespace Selbevan.GameServer
             held.Count -= count;
             label.AmmoCount += count;
             result.Units = count;
+            pilot.Dirty = true;
+            SendStructures(pilot.Sector);
+            return "";
+        }
+
+        /// <summary>The owner's structure store into the hold, as much as it takes, from within the collect radius.</summary>
+        string Unload(Pilot pilot, ulong id, ShopResult result)
+        {
+            if (!structureLabels.TryGetValue(id, out StructureLabel label) || label.OwnerName != pilot.Name) return "not_owner";
+            if (!pilot.Sector.Bodies.TryGetValue(id, out Body body) || Distance(pilot.Ship, body.X, body.Y) > pilot.State.CollectRadius) return "too_far";
+            long units = Math.Min(label.StoreUnits, pilot.State.CargoCapacity - Cargo(pilot.State));
+            if (units <= 0) return label.StoreUnits <= 0 ? "nothing_to_collect" : "cargo_full";
+            AddCargo(pilot.State, label.StoreResourceId, units);
+            label.StoreUnits -= units;
+            result.Units = units;
             pilot.Dirty = true;
             SendStructures(pilot.Sector);
             return "";
