@@ -146,7 +146,8 @@ namespace Selbevan.GameServer
                         FactionSectorStandings standings = Standings(s);
                         return new
                         {
-                            id = s.Id, name_key = s.Id, price_index = 1.0,
+                            // A percent of the catalogue's prices, which every station here pays as they are.
+                            id = s.Id, name_key = s.Id, price_index = 100.0,
                             demand = s.Landmarks.Where(l => l.Kind == LandmarkKind.Station).SelectMany(l => l.DemandResourceIds).Distinct().ToArray(),
                             faction_standings = standings.Standings.Select(f => new { faction_id = f.FactionId, points = f.Points }).ToArray(),
                             controlling_faction_id = standings.ControllingFactionId,
@@ -158,27 +159,30 @@ namespace Selbevan.GameServer
             }
         }
 
-        /// <summary>One board: the top ten pilots by the kind's value (the stand-in keeps one month, so both
-        /// periods count the same). Clan boards are empty: the stand-in has no clans.</summary>
+        /// <summary>One board: the top ten pilots by the kind's value, or clans by the sum of their members' values
+        /// (the stand-in keeps one month, so both periods count the same).</summary>
         LeaderboardResult Leaderboard(Pilot pilot, RequestLeaderboard request)
         {
             var result = new LeaderboardResult { Kind = request.Kind, Period = request.Period };
             Func<Pilot, long> value = request.Kind switch
             {
-                LeaderboardKind.Prestige or LeaderboardKind.Experience => p => p.State.Experience,
+                LeaderboardKind.Prestige or LeaderboardKind.Experience or LeaderboardKind.ClanTotal => p => p.State.Experience,
                 LeaderboardKind.EnemiesDestroyed => p => tallies.GetValueOrDefault(p.Account.Id).kills,
                 LeaderboardKind.ResourcesCollected => p => tallies.GetValueOrDefault(p.Account.Id).collected,
-                LeaderboardKind.SeasonPlayer => SeasonPoints,
+                LeaderboardKind.SeasonPlayer or LeaderboardKind.SeasonClan => SeasonPoints,
                 LeaderboardKind.PlayerKills => p => 0,
                 _ => null,
             };
             if (value == null) return result;
+            var board = request.Kind == LeaderboardKind.ClanTotal || request.Kind == LeaderboardKind.SeasonClan
+                ? clans.Select(c => (name: c.Name, value: c.Members.Keys.Sum(value), own: c.Members.ContainsKey(pilot)))
+                : pilots.Values.Select(p => (name: p.Name, value: value(p), own: p == pilot));
             int position = 0;
-            foreach (Pilot other in pilots.Values.OrderByDescending(value).ThenBy(p => p.Name))
+            foreach (var (name, total, own) in board.OrderByDescending(e => e.value).ThenBy(e => e.name))
             {
-                var entry = new LeaderboardEntry { Name = other.Name, Value = value(other), RankPosition = ++position };
+                var entry = new LeaderboardEntry { Name = name, Value = total, RankPosition = ++position };
                 if (position <= 10) result.Top.Add(entry);
-                if (other != pilot) continue;
+                if (!own) continue;
                 result.OwnEntry = entry;
                 result.OwnEntryPresent = true;
             }

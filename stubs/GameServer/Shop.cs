@@ -11,7 +11,7 @@ namespace Selbevan.GameServer
         {
             var result = new ShopResult { Kind = action.Kind, Currency = Currency.Money };
             bool anywhere = action.Kind == ShopActionKind.SetAmmoSlots || action.Kind == ShopActionKind.EquipAbility
-                || action.Kind == ShopActionKind.UnequipAbility;
+                || action.Kind == ShopActionKind.UnequipAbility || action.Kind == ShopActionKind.ExchangePremium;
             result.Reason = pilot.Dead ? "dead" : !pilot.State.AtStation && !anywhere ? "not_docked" : Trade(pilot, action, result);
             if (result.Reason.Length == 0)
             {
