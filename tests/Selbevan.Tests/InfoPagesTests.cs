@@ -59,6 +59,7 @@ namespace Selbevan.Tests
             run.Press(Key.M);
             run.Until(() => Shows(run, "ui.map.currentSector") && Shows(run, "sectors.haven"), "the map page");
             run.Until(() => run.Screen.Contains(I18n.T("sectors.rim")), "the sector overview from the server");
+            Assert.Contains(I18n.T("sectorOverview.priceIndex", ("percent", 100)), run.Screen);
 
             run.Click(I18n.T("sectorMap.placeMarker"));
             ClickMap(run, 3000, 3000, 0);
@@ -118,6 +119,17 @@ namespace Selbevan.Tests
             Tab(run, I18n.T("leaderboard.kind_clan_total"));
             run.Until(() => Page(run).Contains(I18n.T("ui.board.empty")), "the empty clan board");
             Assert.DoesNotContain("vela", Page(run));
+            Assert.Contains(I18n.T("ui.board.noClan"), Page(run));
+
+            // A clan founded is ranked by its members' values, and is the pilot's own placement.
+            run.App.OpenPage("clan");
+            run.Until(() => Page(run).Contains(I18n.T("ui.clan.found")), "the clan page");
+            run.Type(I18n.T("ui.clan.name"), "Star Riders");
+            run.Type(I18n.T("ui.clan.tag"), "STAR");
+            run.Click(I18n.T("ui.clan.create"));
+            run.Until(() => run.Session.Clan.InClan, "the founded clan");
+            run.App.OpenPage("leaderboard");
+            run.Until(() => Page(run).Contains("Star Riders") && !Page(run).Contains(I18n.T("ui.board.noClan")), "the clan on its board");
         }
 
         [Fact]

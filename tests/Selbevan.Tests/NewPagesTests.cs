@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 using Accounts = server::Selbevan.GameServer.Accounts;
+using GameHub = server::Selbevan.GameServer.GameHub;
 
 namespace Selbevan.Tests
 {
@@ -26,7 +27,7 @@ namespace Selbevan.Tests
         static bool Shows(ClientRun run, string text) => run.Screen.Contains(text);
 
         /// <summary>A second pilot on a socket of its own: it sends what its client would.</summary>
-        static ClientWebSocket Other(ClientRun run, string name)
+        internal static ClientWebSocket Other(ClientRun run, string name)
         {
             string token = Accounts.Issue(Accounts.Create(name, "secret-pass", "", false));
             var socket = new ClientWebSocket();
@@ -34,7 +35,7 @@ namespace Selbevan.Tests
             return socket;
         }
 
-        static void Send(ClientWebSocket socket, ClientMessage message) =>
+        internal static void Send(ClientWebSocket socket, ClientMessage message) =>
             socket.SendAsync(message.ToByteArray(), WebSocketMessageType.Binary, true, default).Wait();
 
         [Fact]
@@ -67,11 +68,25 @@ namespace Selbevan.Tests
             run.Frames(2);
             run.Click(I18n.T("ui.struct.placeFor", ("price", I18n.Number(500))));
             run.Until(() => run.Session.Player.Money == money - 500, "the turret placed");
+            // Its store holds some ore, as a harvest would leave it; the owner unloads it at the HUD's card.
+            var labels = ServerAnswersTests.Kept<Dictionary<ulong, server::Priviria.V1.StructureLabel>>("structureLabels");
+            lock (GameHub.World.Gate)
+                foreach (var label in labels.Values) (label.StoreCapacity, label.StoreResourceId, label.StoreUnits) = (10, "ore", 4);
 
             run.App.OpenPage("structures");
             run.Until(() => run.Find(b => ClientRun.Text(b) == I18n.T("ui.struct.loadAmmo") && b.enabledInHierarchy) != null, "the own turret");
             run.Click(I18n.T("ui.struct.loadAmmo"));
-            run.Until(() => Shows(run, "50 / 100"), "the magazine loaded");
+            run.Until(() => Shows(run, "50 / 100") && Shows(run, "4 / 10"), "the magazine loaded");
+            run.App.Deck.Close();
+            run.Session.MoveTo(ship.x, ship.y + 300);
+            string collect = I18n.T("stationServices.collect") + "  ·  4";
+            run.Until(() => run.Find(b => ClientRun.Text(b) == collect) != null, "the store on the card");
+            run.Click(collect);
+            run.Until(() => run.Session.Player.Cargo.Any(h => h.ResourceId == "ore" && h.Count == 4), "the store in the hold");
+            run.Session.MoveTo(ship.x, ship.y);
+            run.Until(() => run.Find(b => ClientRun.Text(b) == I18n.T("ui.struct.remove")) == null, "the card left behind");
+            run.App.OpenPage("structures");
+            run.Until(() => Shows(run, "0 / 10"), "the store emptied");
             run.Click(I18n.T("ui.struct.remove"));
             run.Click(I18n.T("ui.social.really"));
             run.Until(() => Shows(run, I18n.T("ui.struct.none")), "the turret removed");

@@ -13,7 +13,7 @@ namespace Selbevan.Tests
     public class StationPagesTests
     {
         /// <summary>Changes the player's server-side state, as the operator would.</summary>
-        static void Server(Action<Pilot> change)
+        internal static void Server(Action<Pilot> change)
         {
             lock (GameHub.World.Gate)
             {
@@ -24,7 +24,7 @@ namespace Selbevan.Tests
         }
 
         /// <summary>Registers, plays and picks a faction, as a new pilot does first.</summary>
-        static ClientRun Play(params string[] args)
+        internal static ClientRun Play(params string[] args)
         {
             var run = new ClientRun().Start(args);
             run.RegisterAndPlay();
@@ -35,23 +35,23 @@ namespace Selbevan.Tests
             return run;
         }
 
-        static void Dock(ClientRun run)
+        internal static void Dock(ClientRun run)
         {
             run.Session.MoveTo(3000, 3000);
             run.Until(() => run.Session.Player.AtStation, "docking");
         }
 
-        static void Open(ClientRun run, Key key, string page)
+        internal static void Open(ClientRun run, Key key, string page)
         {
             run.Press(key);
             run.Until(() => run.App.Deck.IsOpen && run.App.Deck.CurrentId == page, "the " + page + " page");
         }
 
-        static void Tab(ClientRun run, string label) =>
+        internal static void Tab(ClientRun run, string label) =>
             run.Click(run.Find(b => b.ClassListContains("k-tab") && b.Q<Label>()?.text == label) ?? throw new Xunit.Sdk.XunitException("no tab " + label));
 
         /// <summary>Clicks a button once the page shows it enabled, then waits for the server's answer.</summary>
-        static void Act(ClientRun run, string text, Func<bool> done)
+        internal static void Act(ClientRun run, string text, Func<bool> done)
         {
             run.Until(() => run.Find(b => ClientRun.Text(b) == text && b.enabledInHierarchy) != null, "'" + text + "'");
             run.Click(text);

@@ -1,0 +1,117 @@
+extern alias server;
+using System.Reflection;
+using Priviria.V1;
+using Selbevan.Client;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+using Xunit;
+using GameHub = server::Selbevan.GameServer.GameHub;
+using World = server::Selbevan.GameServer.World;
+
+namespace Selbevan.Tests
+{
+    /// <summary>What the server works out for the client's drone orders, chat reports, quests and gem exchange.</summary>
+    [Collection("client")]
+    public class ServerAnswersTests
+    {
+        /// <summary>What the world keeps in a field of its own, read or changed under its gate.</summary>
+        internal static T Kept<T>(string field) =>
+            (T)typeof(World).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameHub.World);
+
+        /// <summary>A tap on a touch target, at the middle of the element, as the input controller passes it.</summary>
+        static void Tap(ClientRun run, VisualElement target)
+        {
+            Vector2 at = target.worldBound.center;
+            Assert.True(run.App.Hud.TouchDown(1, at));
+            run.App.Hud.TouchUp(1, at, false);
+            run.Frames(2);
+        }
+
+        [Fact]
+        public void ADroneOrderShowsOnOnceTheServerKeepsIt()
+        {
+            using var run = new ClientRun().Start("-phone");
+            run.RegisterAndPlay();
+            StationPagesTests.Server(p => p.State.FittedDrones.Add(new server::Priviria.V1.FittedDrone { ShipTypeId = p.State.ActiveShipId, DroneId = "scout", Count = 1 }));
+            VisualElement bead = run.Root.Q<VisualElement>(className: "h-drones").parent;
+            run.Until(() => run.Session.Player.FittedDrones.Count == 1 && bead.style.display != DisplayStyle.None
+                && !run.Root.Q<VisualElement>(className: "t-cluster").ClassListContains("t-off"), "the drones bead");
+            Tap(run, bead);
+            // The flyout's orders stacked as the layout would give them their place.
+            List<VisualElement> orders = run.Root.Query<VisualElement>(className: "t-order").ToList();
+            for (int i = 0; i < orders.Count; i++)
+            {
+                orders[i].style.width = 80f;
+                orders[i].style.height = 30f;
+                orders[i].style.top = i * 40f;
+            }
+            Tap(run, orders[0]);
+            run.Until(() => run.Session.Player.DroneMode == DroneMode.Follow, "the order kept");
+            Tap(run, bead);
+            run.Until(() => orders[0].ClassListContains("t-order--on"), "the follow order on");
+            Assert.False(orders[2].ClassListContains("t-order--on"));
+        }
+
+        [Fact]
+        public void AReportedChatLineIsKeptWithTheLine()
+        {
+            using var run = new ClientRun().Start();
+            run.RegisterAndPlay();
+            using var other = NewPagesTests.Other(run, "vela");
+            NewPagesTests.Send(other, new ClientMessage { SendChatMessage = new SendChatMessage { Channel = ChatChannel.Sector, Body = "cheap gems here" } });
+            run.Click(run.Root.Q<Button>(className: "h-chatbtn"));
+            Label line = null;
+            run.Until(() => (line = run.Root.Q<VisualElement>(className: "h-chat__log").Query<Label>().ToList().FirstOrDefault(l => l.text.Contains("cheap gems"))) != null, "the line in the chat");
+            run.Click(line);
+            run.Click(I18n.T("chat.report"));
+            var reports = Kept<List<(server::Selbevan.GameServer.Pilot by, server::Priviria.V1.ChatMessage line)>>("reports");
+            run.Until(() => { lock (GameHub.World.Gate) return reports.Any(r => r.by.Name == "pilot" && r.line.Body == "cheap gems here" && r.line.Sender.Name == "vela"); }, "the report kept");
+        }
+
+        [Fact]
+        public void ACompletedQuestIsNotTakenAgainNorAQuestNoLongerActiveTracked()
+        {
+            using var run = StationPagesTests.Play();
+            StationPagesTests.Server(p => p.State.Cargo.Add(new server::Priviria.V1.CargoHolding { ResourceId = "ore", Count = 5 }));
+            run.App.OpenPage("quests");
+            string accept = I18n.T("quest.accept");
+            StationPagesTests.Act(run, accept, () => run.Session.Player.ActiveQuests.Count == 1);
+            StationPagesTests.Act(run, accept, () => run.Session.Player.ActiveQuests.Count == 2);
+            StationPagesTests.Act(run, I18n.T("quest.track"), () => run.Session.Player.ActiveQuests.Any(q => q.Tracked));
+            Assert.Equal("first_hunt", run.Session.Player.ActiveQuests.Single(q => q.Tracked).QuestId);
+
+            // Selling the ore completes "First sale", which pays once.
+            StationPagesTests.Dock(run);
+            StationPagesTests.Open(run, Key.V, "base");
+            long money = run.Session.Player.Money;
+            StationPagesTests.Act(run, I18n.T("actions.sellFor", ("proceeds", I18n.Number(50))), () => run.Session.Player.ActiveQuests.Count == 1);
+            Assert.Equal(money + 50 + 100, run.Session.Player.Money);
+
+            // Tracking the quest just done (the map's list may still send it) and taking it again are refused.
+            run.App.OpenPage("quests");
+            bool answered = false;
+            run.Session.MessageReceived += m => answered |= m.PayloadCase == ServerMessage.PayloadOneofCase.AcceptQuestResult;
+            run.Session.TrackQuest("first_sale");
+            StationPagesTests.Act(run, accept, () => answered);
+            Assert.True(run.Session.Player.ActiveQuests.Single().Tracked);
+            Assert.Equal(money + 150, run.Session.Player.Money);
+        }
+
+        [Fact]
+        public void GemsExchangeWithoutDocking()
+        {
+            using var run = StationPagesTests.Play();
+            StationPagesTests.Server(p => p.State.PremiumCurrency = 5);
+            run.Until(() => run.Session.Player.PremiumCurrency == 5, "the gems");
+            StationPagesTests.Open(run, Key.B, "shop");
+            StationPagesTests.Tab(run, I18n.T("categories.premium"));
+            long money = run.Session.Player.Money;
+            run.Type(I18n.T("ui.prices.exchange.amount"), "3");
+            run.Click(I18n.T("ui.prices.exchange.button"));
+            run.Until(() => run.Session.Player.PremiumCurrency == 2, "the exchange done");
+            Assert.False(run.Session.Player.AtStation);
+            Assert.Contains(I18n.Number(money + 300), run.Screen);
+        }
+    }
+}
