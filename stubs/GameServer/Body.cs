@@ -13,6 +13,8 @@ namespace Selbevan.GameServer
         public uint ShipType, NpcType;
         /// <summary>Where it flies to, and how fast.</summary>
         public double TargetX, TargetY, Speed;
+        /// <summary>The share of <see cref="Speed"/> it flies at: 1 to a target, the thrust along a heading.</summary>
+        public double Throttle = 1;
         public bool Moving;
         /// <summary>The player flying this ship; null for NPCs and drops.</summary>
         public Pilot Pilot;

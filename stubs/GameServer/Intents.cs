@@ -29,6 +29,13 @@ namespace Selbevan.GameServer
                         pilot.Ship.TargetX = Math.Clamp(message.MoveIntent.TargetX, 0, pilot.Sector.Width);
                         pilot.Ship.TargetY = Math.Clamp(message.MoveIntent.TargetY, 0, pilot.Sector.Height);
                         pilot.Ship.Moving = true;
+                        pilot.Ship.Throttle = 1;
+                        break;
+                    case ClientMessage.PayloadOneofCase.HeadingIntent:
+                        Steer(pilot, message.HeadingIntent);
+                        break;
+                    case ClientMessage.PayloadOneofCase.ActivateAbilityIntent:
+                        Answer(pilot, new ServerMessage { AbilityActivationResult = new AbilityActivationResult { Reason = ActivateAbility(pilot) } });
                         break;
                     case ClientMessage.PayloadOneofCase.SetTarget:
                         pilot.TargetId = message.SetTarget.TargetEntityId;
@@ -96,6 +103,37 @@ namespace Selbevan.GameServer
                 }
                 if (pilot.Dirty) SendState(pilot);
             }
+        }
+
+        /// <summary>Flies the ship along the heading (kept when none is given) towards the sector's edge at the thrust's
+        /// share of its speed; no thrust stops it.</summary>
+        static void Steer(Pilot pilot, HeadingIntent intent)
+        {
+            Body ship = pilot.Ship;
+            if (intent.HasHeading) ship.Rotation = intent.Heading;
+            double reach = pilot.Sector.Width + pilot.Sector.Height;
+            ship.TargetX = Math.Clamp(ship.X + Math.Cos(ship.Rotation) * reach, 0, pilot.Sector.Width);
+            ship.TargetY = Math.Clamp(ship.Y + Math.Sin(ship.Rotation) * reach, 0, pilot.Sector.Height);
+            ship.Throttle = Math.Clamp(intent.Thrust, 0, 1);
+            ship.Moving = ship.Throttle > 0;
+        }
+
+        /// <summary>Uses the equipped ability as the catalogue gives it: pays its energy, starts its cooldown and duration
+        /// and applies its effect by kind (a repair restores its magnitude of hull).
+        /// Answers the reason it can't, or "".</summary>
+        string ActivateAbility(Pilot pilot)
+        {
+            PlayerState state = pilot.State;
+            AbilityInfo ability = Catalogue.Abilities.FirstOrDefault(a => a.Id == state.EquippedAbilityId);
+            if (ability == null) return "no_ability";
+            if (state.AbilityCooldownRemaining > 0) return "cooldown";
+            if (state.Energy < ability.EnergyCost) return "not_enough_energy";
+            state.Energy -= ability.EnergyCost;
+            state.AbilityCooldownRemaining = ability.CooldownSeconds;
+            state.AbilityEffectRemaining = ability.DurationSeconds;
+            if (ability.Kind == "repair") pilot.Ship.Hull = (int)Math.Min(pilot.Ship.MaxHull, pilot.Ship.Hull + ability.Magnitude);
+            pilot.Dirty = true;
+            return "";
         }
 
         void EnterPortal(Pilot pilot, string portalId)

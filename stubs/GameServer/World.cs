@@ -269,7 +269,7 @@ namespace Selbevan.GameServer
                 return;
             }
             double dx = body.TargetX - body.X, dy = body.TargetY - body.Y, distance = Math.Sqrt(dx * dx + dy * dy);
-            double speed = body.Speed * (body.Pilot != null && body.Pilot.State.BoostActive ? 1.5 : 1);
+            double speed = body.Speed * body.Throttle * (body.Pilot != null && body.Pilot.State.BoostActive ? 1.5 : 1);
             double step = speed * dt;
             if (distance <= Math.Max(step, 1))
             {
@@ -328,7 +328,10 @@ namespace Selbevan.GameServer
             double energy = boost ? state.Energy - HeldAbility(state).DrainPerSecond * dt
                 : state.Energy + state.EnergyRegenPerSecond * dt;
             state.Energy = Math.Max(0, Math.Min(state.MaxEnergy, energy));
-            if (pilot.Dirty || (now - pilot.StateSentAt >= 0.5 && state.Energy < state.MaxEnergy)) SendState(pilot);
+            bool cooling = state.AbilityCooldownRemaining > 0;
+            state.AbilityCooldownRemaining = Math.Max(0, state.AbilityCooldownRemaining - dt);
+            state.AbilityEffectRemaining = Math.Max(0, state.AbilityEffectRemaining - dt);
+            if (pilot.Dirty || (now - pilot.StateSentAt >= 0.5 && (state.Energy < state.MaxEnergy || cooling))) SendState(pilot);
         }
 
         AbilityInfo HeldAbility(PlayerState state) =>
