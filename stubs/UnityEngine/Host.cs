@@ -52,6 +52,7 @@ namespace UnityEngine
             Resources.Reset();
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
+            Touchscreen.current = new Touchscreen();
             PlayerPrefs.Load(prefsPath ?? Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", "Selbevan", "prefs.json"));
 
@@ -92,6 +93,7 @@ namespace UnityEngine
             Time.Tick();
             Keyboard.current?.Apply();
             Mouse.current?.Apply();
+            Touchscreen.current?.Apply();
             context?.RunPosted();
 
             if (Time.frameCount == 1) Broadcast("OnApplicationFocus", true);
@@ -115,6 +117,7 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
             Keyboard.current?.EndFrame();
             Mouse.current?.EndFrame();
+            Touchscreen.current?.EndFrame();
         }
 
         static void Each(string message)

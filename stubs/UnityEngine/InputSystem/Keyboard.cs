@@ -35,6 +35,8 @@ namespace UnityEngine.InputSystem
         }
 
         public static Keyboard current { get; internal set; }
+        /// <summary>Down while any key is.</summary>
+        public ButtonControl anyKey { get; } = new ButtonControl();
         public KeyControl this[Key key] => keys[(int)key];
         public ButtonControl ctrlKey => leftCtrlKey;
         public ButtonControl shiftKey => leftShiftKey;
@@ -48,17 +50,25 @@ namespace UnityEngine.InputSystem
         public KeyControl fKey => this[Key.F];
         public KeyControl kKey => this[Key.K];
         public KeyControl pKey => this[Key.P]; public KeyControl qKey => this[Key.Q];
-        public KeyControl tKey => this[Key.T];
+        public KeyControl eKey => this[Key.E];
+        public KeyControl rKey => this[Key.R];
 
         /// <summary>Holds <paramref name="key"/> down from the next frame on.</summary>
-        public void Press(Key key) => Queue(() => this[key].Set(true));
+        public void Press(Key key) => Queue(() => Set(key, true));
 
         /// <summary>Lets <paramref name="key"/> go at the next frame (pressed and released before one frame: a tap).</summary>
-        public void Release(Key key) => Queue(() => this[key].Set(false));
+        public void Release(Key key) => Queue(() => Set(key, false));
+
+        void Set(Key key, bool down)
+        {
+            this[key].Set(down);
+            anyKey.Set(Array.Exists(keys, k => k.isPressed));
+        }
 
         internal override void EndFrame()
         {
             foreach (var k in keys) k.EndFrame();
+            anyKey.EndFrame();
         }
     }
 }

@@ -1,17 +1,25 @@
 using System;
+using Priviria.V1;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 
 namespace Selbevan.Client
 {
-    /// <summary>Mouse and keyboard in the game: a world click moves, targets or collects; Space fires
-    /// at the target, Q the second group, T picks the next target, F takes the portal, 1–0 (⇧ for the
-    /// second group) pick the ammo slot; each page's hotkey opens it, Tab and Ctrl+K the launcher,
-    /// P the staff console, Esc closes what is open or brings up the pause menu. Keys do nothing while a
-    /// text box holds the keyboard, clicks nothing over the interface.</summary>
+    /// <summary>Mouse, keyboard and touch in the game: a world click (or tap) moves, targets or collects; W A S D
+    /// steer while held, Space fires at the target, Q the second group, E picks the next target, R uses the ability,
+    /// F takes the portal, Enter opens the chat, 1–0 (⇧ for the second group) pick the ammo slot; each page's hotkey
+    /// opens it, Tab and Ctrl+K the launcher, P the staff console, Esc closes what is open, else clears the target,
+    /// else brings up the pause menu. Keys do nothing while a text box holds the keyboard, clicks nothing over the
+    /// interface. A finger goes to the HUD's touch controls first; one put down in the stick zone steers.</summary>
     public class InputController : MonoBehaviour
     {
         SelbevanApp app;
+        /// <summary>The heading last sent (server axes, length the thrust; zero: none), the keys' and the stick's.</summary>
+        Vector2 steering, keys, stick;
+        /// <summary>The finger on the stick (<see cref="Hud.NoFinger"/>: none) and where it went down, in panel space.</summary>
+        int stickFinger = Hud.NoFinger;
+        Vector2 stickOrigin;
 
         public void Init(SelbevanApp app, Camera cam)
         {
@@ -26,11 +34,15 @@ namespace Selbevan.Client
             if (app == null || app.Deck == null) return;
             Keys(Keyboard.current);
             Pointer(Mouse.current);
+            Touches(Touchscreen.current);
+            if (InGame) Steer(keys.sqrMagnitude > 0 ? keys : stick);
         }
 
         void Keys(Keyboard keyboard)
         {
+            keys = Vector2.zero;
             if (keyboard == null) return;
+            if (keyboard.anyKey.wasPressedThisFrame) app.Hud.HardwareInputUsed();
             if (app.TextFocused)
             {
                 if (keyboard.escapeKey.wasPressedThisFrame) app.BlurText();
@@ -39,6 +51,7 @@ namespace Selbevan.Client
             if (keyboard.escapeKey.wasPressedThisFrame)
             {
                 if (app.OverlayOpen) app.CloseOverlays();
+                else if (InGame && Session.TargetId != 0) Session.ClearTarget();
                 else if (Session.Phase != SessionPhase.LoggedOut) app.Pause.Open();
                 return;
             }
@@ -62,14 +75,18 @@ namespace Selbevan.Client
                 if (string.IsNullOrEmpty(page.Hotkey) || !Enum.TryParse(page.Hotkey, true, out Key key)) continue;
                 if (keyboard[key].wasPressedThisFrame) { app.OpenPage(page.Id); return; }
             }
-            if (app.OverlayOpen || !Session.SelfAlive) return;
+            if (app.OverlayOpen) return;
+            if (keyboard.enterKey.wasPressedThisFrame) app.Hud.OpenChat();
+            if (!Session.SelfAlive) return;
+            keys = new Vector2(Held(keyboard, Key.D) - Held(keyboard, Key.A), Held(keyboard, Key.S) - Held(keyboard, Key.W));
             if (keyboard.spaceKey.wasPressedThisFrame)
             {
                 if (Session.Firing) Session.ReleaseAllFiring();
                 else if (Session.TargetId != 0) Session.Attack(Session.TargetId);
                 else Session.CycleTarget();
             }
-            if (keyboard.tKey.wasPressedThisFrame) Session.CycleTarget();
+            if (keyboard.eKey.wasPressedThisFrame) Session.CycleTarget();
+            if (keyboard.rKey.wasPressedThisFrame) app.Hud.AbilityClicked();
             if (keyboard.qKey.wasPressedThisFrame && (Session.Firing2 || Session.TargetId != 0)) Session.Firing2 = !Session.Firing2;
             if (keyboard.fKey.wasPressedThisFrame && app.Hud.CurrentPortalId.Length > 0) Session.EnterPortal(app.Hud.CurrentPortalId);
             var player = Session.Player;
@@ -84,10 +101,76 @@ namespace Selbevan.Client
         void Pointer(Mouse mouse)
         {
             if (mouse == null || !mouse.leftButton.wasPressedThisFrame) return;
+            app.Hud.HardwareInputUsed();
             if (!InGame || app.OverlayOpen) return;
             Vector2 screen = mouse.position.ReadValue();
             if (app.IsPointerOverUi(screen)) return;
             ClickWorld(app.World.ScreenToWorld(screen));
+        }
+
+        static float Held(Keyboard keyboard, Key key) => keyboard[key].isPressed ? 1f : 0f;
+
+        /// <summary>Fingers: one put down goes to the HUD's touch controls first, else starts the stick in its zone,
+        /// else taps the world; the stick's offset is the heading and thrust until its finger lifts.</summary>
+        void Touches(Touchscreen screen)
+        {
+            if (screen == null || !InGame) return;
+            foreach (var touch in screen.touches)
+            {
+                int finger = touch.touchId.ReadValue();
+                Vector2 at = touch.position.ReadValue();
+                Vector2 panel = RuntimePanelUtils.ScreenToPanel(app.Hud.Root.panel, new Vector2(at.x, Screen.height - at.y));
+                if (touch.press.wasPressedThisFrame) TouchDown(finger, at, panel);
+                if (touch.press.wasReleasedThisFrame)
+                {
+                    app.Hud.TouchUp(finger, panel, false);
+                    if (finger == stickFinger) ReleaseStick();
+                }
+                else if (touch.press.isPressed && finger == stickFinger)
+                {
+                    app.Hud.StickSet(stickOrigin, panel - stickOrigin);
+                    stick = (panel - stickOrigin) / app.Hud.StickRadius;
+                }
+            }
+        }
+
+        void TouchDown(int finger, Vector2 screen, Vector2 panel)
+        {
+            app.Hud.TouchWake();
+            if (app.Hud.TouchDown(finger, panel) || app.OverlayOpen || app.IsPointerOverUi(screen)) return;
+            if (stickFinger == Hud.NoFinger && app.Hud.InStickZone(panel))
+            {
+                stickFinger = finger;
+                stickOrigin = panel;
+                app.Hud.StickSet(panel, Vector2.zero);
+            }
+            else ClickWorld(app.World.ScreenToWorld(screen));
+        }
+
+        void ReleaseStick()
+        {
+            stickFinger = Hud.NoFinger;
+            stick = Vector2.zero;
+            app.Hud.StickRelease();
+        }
+
+        /// <summary>Fingers are lost with the focus: the HUD's presses and the stick let go.</summary>
+        void OnApplicationFocus(bool focused)
+        {
+            if (focused || app == null) return;
+            app.Hud.TouchCancelAll();
+            ReleaseStick();
+        }
+
+        /// <summary>Sends the heading when it changes: along <paramref name="to"/> (server axes) at its length's share
+        /// of full thrust (at most all); zero stops the thrust.</summary>
+        void Steer(Vector2 to)
+        {
+            if (to.Equals(steering)) return;
+            steering = to;
+            var intent = new HeadingIntent { Thrust = Mathf.Min(1f, to.magnitude) };
+            if (intent.Thrust > 0) intent.Heading = Mathf.Atan2(to.y, to.x);
+            Session.Send(new ClientMessage { HeadingIntent = intent });
         }
 
         /// <summary>A click on the world at <paramref name="world"/> (server coordinates): while building it places

@@ -653,7 +653,8 @@ namespace Selbevan.Client
             if (questDot != null) Ui.Show(questDot, claimable);
         }
 
-        void AbilityClicked() => session.Send(new ClientMessage { ActivateAbilityIntent = new ActivateAbilityIntent() });
+        /// <summary>Uses the equipped ability (the ability orb, and R).</summary>
+        public void AbilityClicked() => session.Send(new ClientMessage { ActivateAbilityIntent = new ActivateAbilityIntent() });
 
         /// <summary>Puts an ammo type into a slot ("" empties it) and sends the new slot layout.</summary>
         void AssignSlot(int index, string ammoId, bool group2)

@@ -40,6 +40,8 @@ namespace Selbevan.Client
         {
             VisualElement layer = Cls(new VisualElement(), "k-layer");
             layer.pickingMode = PickingMode.Ignore;
+            layer.style.position = Position.Absolute;
+            layer.style.left = layer.style.top = layer.style.right = layer.style.bottom = 0;
             return Cls(layer, classes);
         }
 

@@ -12,7 +12,7 @@ namespace Selbevan.Client
     {
         public override string Id => "friends";
         public override string Icon => "user-plus";
-        public override string Hotkey => "R";
+        public override string Hotkey => "X";
 
         readonly SocialActions social;
         readonly KInput name = K.Input(I18n.T("ui.social.pilotName"), false, 32);
