@@ -66,7 +66,7 @@ namespace Selbevan.Tests
         static bool Shown(VisualElement e)
         {
             for (; e != null; e = e.parent)
-                if (e.style.display == DisplayStyle.None) return false;
+                if (e.style.display == DisplayStyle.None || (e.style.opacity.keyword == StyleKeyword.Undefined && e.style.opacity.value == 0f)) return false;
             return true;
         }
 

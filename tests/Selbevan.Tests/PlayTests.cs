@@ -11,7 +11,7 @@ namespace Selbevan.Tests
     [Collection("client")]
     public class PlayTests
     {
-        static Vector2 Ship(ClientRun run) => new Vector2((float)run.Session.Self.X, (float)run.Session.Self.Y);
+        internal static Vector2 Ship(ClientRun run) => new Vector2((float)run.Session.Self.X, (float)run.Session.Self.Y);
 
         /// <summary>A left click on the screen where <paramref name="world"/> is, as the mouse gives it.</summary>
         static void ClickAt(ClientRun run, Vector2 world)
@@ -162,15 +162,18 @@ namespace Selbevan.Tests
             run.Until(() => run.Session.HasSelf && run.Session.Frame.Any(e => e.Kind == EntityKind.Npc), "NPCs");
             run.Click(run.Root.Q<Button>(className: "h-chatbtn"));
             run.Until(() => run.App.TextFocused, "the chat field focused");
-            run.Press(Key.T);
+            run.Press(Key.E);
             run.Press(Key.M);
             Assert.Equal(0UL, run.Session.TargetId);
             Assert.False(run.App.OverlayOpen);
             run.Press(Key.Escape);
             Assert.False(run.App.TextFocused);
             Assert.False(run.App.Pause.IsOpen);
-            run.Press(Key.T);
+            run.Press(Key.E);
             Assert.NotEqual(0UL, run.Session.TargetId);
+            run.Press(Key.Escape);
+            Assert.Equal(0UL, run.Session.TargetId);
+            Assert.False(run.App.Pause.IsOpen);
         }
 
         [Fact]
