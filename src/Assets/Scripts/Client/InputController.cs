@@ -9,7 +9,7 @@ namespace Selbevan.Client
     /// <summary>Mouse, keyboard and touch in the game: a world click (or tap) moves, targets or collects; W A S D
     /// steer while held, Space fires at the target, Q the second group, E picks the next target, R uses the ability,
     /// F takes the portal, Enter opens the chat, 1–0 (⇧ for the second group) pick the ammo slot; each page's hotkey
-    /// opens it, Tab and Ctrl+K the launcher, P the staff console, Esc closes what is open, else clears the target,
+    /// opens it, Tab and Ctrl+K the launcher, P the staff console, Esc clears the target, else closes what is open,
     /// else brings up the pause menu. Keys do nothing while a text box holds the keyboard, clicks nothing over the
     /// interface. A finger goes to the HUD's touch controls first; one put down in the stick zone steers.</summary>
     public class InputController : MonoBehaviour
@@ -50,8 +50,8 @@ namespace Selbevan.Client
             }
             if (keyboard.escapeKey.wasPressedThisFrame)
             {
-                if (app.OverlayOpen) app.CloseOverlays();
-                else if (InGame && Session.TargetId != 0) Session.ClearTarget();
+                if (InGame && Session.TargetId != 0) Session.ClearTarget();
+                else if (app.OverlayOpen) app.CloseOverlays();
                 else if (Session.Phase != SessionPhase.LoggedOut) app.Pause.Open();
                 return;
             }
