@@ -92,6 +92,7 @@ namespace Selbevan.Tests
             run.Until(() => run.App.TextFocused, "the start screen's name field focused");
             run.Click(I18n.T("ui.demo.play"));
             run.Until(() => run.Session.Phase == SessionPhase.Playing, "the demo");
+            Assert.True(run.Session.IsDemo && run.Session.Account.is_demo);
             run.Frames(2);
             var timeLeft = new Regex("^" + Regex.Escape(I18n.T("ui.demo.timeLeft", ("time", "§"))).Replace("§", @"(10:00|9:5\d)") + "$", RegexOptions.Multiline);
             Assert.Matches(timeLeft, run.Screen);

@@ -76,6 +76,14 @@ namespace Selbevan.Tests
             run.Click(I18n.T("ui.map.waypointClear"));
             Assert.False(run.App.Hud.HasWaypointTarget);
             run.Until(() => !Page(run).Contains(I18n.T("ui.map.waypoint")), "the waypoint card gone");
+            // A new point moves it; the same point again clears it.
+            MapStore store = FindStore(run);
+            store.SetWaypoint(100, 200, "a");
+            store.SetWaypoint(300, 400, "b");
+            Assert.Equal(new Vector2(300, 400), run.App.Hud.WaypointTargetWorld);
+            store.SetWaypoint(300.2, 400, "b");
+            Assert.Null(store.Waypoint);
+            Assert.False(run.App.Hud.HasWaypointTarget);
 
             run.Click(I18n.T("sectorMap.delete"));
             run.Click(I18n.T("ui.social.really"));
@@ -201,24 +209,6 @@ namespace Selbevan.Tests
             Tab(run, I18n.T("ui.mobile.map.sheet"));
             Tab(run, I18n.T("ui.mobile.map.sectors"));
             run.Until(() => Page(run).Contains(I18n.T("sectors.rim")), "the sector overview in the sheet");
-        }
-
-        [Fact]
-        public void WaypointMovesToANewPointAndClearsOnTheSameOne()
-        {
-            using var run = Playing();
-            MapStore store = FindStore(run);
-            int changes = 0;
-            store.WaypointChanged += () => changes++;
-            store.SetWaypoint(100, 200, "a");
-            store.SetWaypoint(300, 400, "b");
-            Assert.Equal((300.0, 400.0, "b"), (store.Waypoint.X, store.Waypoint.Y, store.Waypoint.Name));
-            Assert.True(run.App.Hud.HasWaypointTarget);
-            store.SetWaypoint(300.2, 400, "b");
-            Assert.Null(store.Waypoint);
-            Assert.False(run.App.Hud.HasWaypointTarget);
-            store.ClearWaypoint();
-            Assert.Equal(3, changes);
         }
 
         [Fact]

@@ -71,10 +71,13 @@ namespace Selbevan.Tests
             run.Click(run.Find(b => ClientRun.Text(b) == I18n.T("ui.struct.place") && b.parent.Q<Label>().text == turret));
             Assert.False(run.App.Deck.IsOpen);
             var ship = new Vector2((float)run.Session.Self.X, (float)run.Session.Self.Y);
-            Assert.True(run.App.Hud.BuildClick(ship + new Vector2(0, 300)));
-            run.Frames(2);
+            PlayTests.ClickAt(run, ship + new Vector2(0, 300));
             run.Click(I18n.T("ui.struct.placeFor", ("price", I18n.Number(500))));
             run.Until(() => run.Session.Player.Money == money - 500, "the turret placed");
+            run.Until(() => run.Session.Frame.Any(e => e.Kind == EntityKind.Structure), "the turret in the world");
+            run.Frames(2);
+            Assert.True(run.App.World.TryStructure(run.Session.Frame.First(e => e.Kind == EntityKind.Structure).Id, out var at, out _));
+            Assert.True((at - (ship + new Vector2(0, 300))).magnitude < 1f);
             // Its store holds some ore, as a harvest would leave it; the owner unloads it at the HUD's card.
             var labels = ServerAnswersTests.Kept<Dictionary<ulong, server::Priviria.V1.StructureLabel>>("structureLabels");
             lock (GameHub.World.Gate)

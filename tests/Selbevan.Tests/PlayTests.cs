@@ -14,7 +14,7 @@ namespace Selbevan.Tests
         internal static Vector2 Ship(ClientRun run) => new Vector2((float)run.Session.Self.X, (float)run.Session.Self.Y);
 
         /// <summary>A left click on the screen where <paramref name="world"/> is, as the mouse gives it.</summary>
-        static void ClickAt(ClientRun run, Vector2 world)
+        internal static void ClickAt(ClientRun run, Vector2 world)
         {
             Vector3 screen = Camera.main.WorldToScreenPoint(WorldView.ToUnity(world.x, world.y));
             Mouse.current.Click(new Vector2(screen.x, screen.y));
@@ -132,26 +132,6 @@ namespace Selbevan.Tests
             field.value = "hello sector";
             using (var e = KeyDownEvent.GetPooled()) { e.keyCode = KeyCode.Return; e.target = field; field.SendEvent(e); }
             run.Until(() => run.Root.Q<VisualElement>(className: "h-chat__log").Query<Label>().ToList().Any(l => l.text.Contains("hello sector")), "the line in the chat");
-        }
-
-        [Fact]
-        public void PlacingAStructureShowsItsVisual()
-        {
-            using var run = new ClientRun().Start();
-            run.RegisterAndPlay();
-            run.Until(() => run.Session.HasSelf, "the own ship");
-            run.Click(run.Root.Q<Button>(className: "s-buildbtn"));
-            var spot = Ship(run) + new Vector2(0, 250);
-            ClickAt(run, spot);
-            run.Frames(2);
-            long money = run.Session.Player.Money;
-            run.Click(I18n.T("ui.struct.placeFor", ("price", "300")));
-            run.Until(() => run.Session.Frame.Any(e => e.Kind == EntityKind.Structure), "the structure in the world");
-            ulong id = run.Session.Frame.First(e => e.Kind == EntityKind.Structure).Id;
-            run.Frames(2);
-            Assert.True(run.App.World.TryStructure(id, out var at, out _));
-            Assert.True((at - spot).magnitude < 1f);
-            Assert.Equal(run.Session.Player.Money, money - 300);
         }
 
         [Fact]

@@ -90,16 +90,6 @@ namespace Selbevan.Tests
         }
 
         [Fact]
-        public void PlayDemoStartsADemoSession()
-        {
-            using var run = new ClientRun().Start();
-            AtStart(run);
-            run.Click(I18n.T("ui.demo.play"));
-            run.Until(() => run.Session.Phase == SessionPhase.Playing && run.Session.Player != null, "the demo");
-            Assert.True(run.Session.IsDemo && run.Session.Account.is_demo);
-        }
-
-        [Fact]
         public void NextStartShowsTheRememberedProfileAndResumes()
         {
             using var run = new ClientRun().Start();

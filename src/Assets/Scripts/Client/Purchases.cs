@@ -1,3 +1,4 @@
+// Stand-in for the in-app store (billing): no store is linked, so every purchase fails unpaid.
 using System;
 using System.Collections.Generic;
 using Priviria.V1;
