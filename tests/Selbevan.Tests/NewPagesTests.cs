@@ -70,7 +70,7 @@ namespace Selbevan.Tests
             string turret = StructureStore.Get(run.Session).TypeName("turret");
             run.Click(run.Find(b => ClientRun.Text(b) == I18n.T("ui.struct.place") && b.parent.Q<Label>().text == turret));
             Assert.False(run.App.Deck.IsOpen);
-            var ship = new Vector2((float)run.Session.Self.X, (float)run.Session.Self.Y);
+            var ship = PlayTests.Ship(run);
             PlayTests.ClickAt(run, ship + new Vector2(0, 300));
             run.Click(I18n.T("ui.struct.placeFor", ("price", I18n.Number(500))));
             run.Until(() => run.Session.Player.Money == money - 500, "the turret placed");
