@@ -35,6 +35,25 @@ namespace Selbevan.Tests
         }
 
         [Fact]
+        public void RBurnsTheAfterburnerWhileHeldAndItsOrbSwitchesIt()
+        {
+            using var run = new ClientRun().Start();
+            run.RegisterAndPlay();
+            run.Session.Shop(new ShopAction { Kind = ShopActionKind.EquipAbility, AbilityId = "afterburner" });
+            run.Until(() => run.Session.HoldAbility != null, "the afterburner equipped");
+            Keyboard.current.Press(Key.R);
+            run.Until(() => run.Session.Player.BoostActive && run.Session.Player.Energy < 90, "the afterburner burning energy while R is held");
+            Keyboard.current.Release(Key.R);
+            run.Until(() => !run.Session.Player.BoostActive, "the burn stopping when R is let go");
+
+            var orb = run.Root.Q<Button>(className: "h-orb");
+            run.Click(orb);
+            run.Until(() => run.Session.Player.BoostActive, "the orb switching the afterburner on");
+            run.Click(orb);
+            run.Until(() => !run.Session.Player.BoostActive, "the orb switching it off");
+        }
+
+        [Fact]
         public void OnAPhoneTheFireDiscFiresAndTheStickSteers()
         {
             using var run = new ClientRun().Start("-phone");

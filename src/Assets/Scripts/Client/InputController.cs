@@ -86,7 +86,10 @@ namespace Selbevan.Client
                 else Session.CycleTarget();
             }
             if (keyboard.eKey.wasPressedThisFrame) Session.CycleTarget();
-            if (keyboard.rKey.wasPressedThisFrame) app.Hud.AbilityClicked();
+            // A held ability (the afterburner) burns while R is down; any other is used on the press.
+            if (Session.HoldAbility != null && (keyboard.rKey.wasPressedThisFrame || keyboard.rKey.wasReleasedThisFrame))
+                Session.SetBoost(keyboard.rKey.isPressed);
+            else if (keyboard.rKey.wasPressedThisFrame) app.Hud.AbilityClicked();
             if (keyboard.qKey.wasPressedThisFrame && (Session.Firing2 || Session.TargetId != 0)) Session.Firing2 = !Session.Firing2;
             if (keyboard.fKey.wasPressedThisFrame && app.Hud.CurrentPortalId.Length > 0) Session.EnterPortal(app.Hud.CurrentPortalId);
             var player = Session.Player;

@@ -657,8 +657,13 @@ namespace Selbevan.Client
             if (questDot != null) Ui.Show(questDot, claimable);
         }
 
-        /// <summary>Uses the equipped ability (the ability orb, and R).</summary>
-        public void AbilityClicked() => session.Send(new ClientMessage { ActivateAbilityIntent = new ActivateAbilityIntent() });
+        /// <summary>Uses the equipped ability (the ability orb, and R); a held one (the afterburner) is switched
+        /// on or off, as the touch orb switches it.</summary>
+        public void AbilityClicked()
+        {
+            if (session.HoldAbility != null) session.SetEMode(DesiredEMode());
+            else session.Send(new ClientMessage { ActivateAbilityIntent = new ActivateAbilityIntent() });
+        }
 
         /// <summary>Puts an ammo type into a slot ("" empties it) and sends the new slot layout.</summary>
         void AssignSlot(int index, string ammoId, bool group2)
