@@ -23,6 +23,10 @@ namespace Selbevan.GameServer
         public NpcSpawn Spawn;
         public int Level;
         public double FireReadyAt;
+        /// <summary>A drone's owner: the ship it flies with.</summary>
+        public ulong Owner;
+        /// <summary>A ship's selected design, as its index in the catalogue's designs.</summary>
+        public uint DesignIndex;
 
         public EntityDelta ToDelta()
         {
@@ -30,7 +34,7 @@ namespace Selbevan.GameServer
             {
                 EntityId = Id, Kind = Kind, X = X, Y = Y, Vx = Vx, Vy = Vy, Rotation = Rotation,
                 Hull = Hull, MaxHull = MaxHull, Shield = Shield, MaxShield = MaxShield, Amount = Amount,
-                ShipType = ShipType, NpcType = NpcType,
+                ShipType = ShipType, NpcType = NpcType, OwnerEntityId = Owner, DesignIndex = DesignIndex,
             };
         }
     }

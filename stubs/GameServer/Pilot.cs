@@ -12,6 +12,8 @@ namespace Selbevan.GameServer
         public Sector Sector;
         /// <summary>The ship's body; the same id for the whole session, through deaths and jumps.</summary>
         public Body Ship;
+        /// <summary>The fitted drones flying with the ship, in the order they are fitted.</summary>
+        public readonly List<Body> Drones = new List<Body>();
         public ulong TargetId, CollectId;
         public bool Firing, Boosting, Dead;
         public double DeadUntil, LogoutAt, DemoEndsAt, StateSentAt;

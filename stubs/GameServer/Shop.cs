@@ -1,5 +1,5 @@
-// Stand-in for the game's server: the station shop (buy, sell, fit, switch ship, repair, resupply); the other
-// station services are in Station.cs.
+// Stand-in for the game's server: the station shop (buy, sell, fit, switch ship, repair, resupply, drones, designs,
+// extra module slots, map marker packs); the other station services are in Station.cs.
 using Priviria.V1;
 
 namespace Selbevan.GameServer
@@ -11,7 +11,8 @@ namespace Selbevan.GameServer
         {
             var result = new ShopResult { Kind = action.Kind, Currency = Currency.Money };
             bool anywhere = action.Kind == ShopActionKind.SetAmmoSlots || action.Kind == ShopActionKind.EquipAbility
-                || action.Kind == ShopActionKind.UnequipAbility || action.Kind == ShopActionKind.ExchangePremium;
+                || action.Kind == ShopActionKind.UnequipAbility || action.Kind == ShopActionKind.ExchangePremium
+                || action.Kind == ShopActionKind.BuyMapMarkerPack;
             result.Reason = pilot.Dead ? "dead" : !pilot.State.AtStation && !anywhere ? "not_docked" : Trade(pilot, action, result);
             if (result.Reason.Length == 0)
             {
@@ -54,9 +55,11 @@ namespace Selbevan.GameServer
                     ShipTypeInfo sold = Catalogue.Ships.FirstOrDefault(s => s.Id == action.ShipTypeId);
                     if (sold == null || !state.OwnedShipIds.Contains(sold.Id)) return "not_owned";
                     if (sold.Id == state.ActiveShipId) return "ship_active";
-                    // Its modules come out and stay owned.
+                    // Its modules and drones come out and stay owned.
                     foreach (FittedModule fitted in state.FittedModules.Where(f => f.ShipTypeId == sold.Id).ToList())
                         state.FittedModules.Remove(fitted);
+                    foreach (FittedDrone fitted in state.FittedDrones.Where(f => f.ShipTypeId == sold.Id).ToList())
+                        state.FittedDrones.Remove(fitted);
                     state.OwnedShipIds.Remove(sold.Id);
                     state.Money += (long)(sold.Price * Catalogue.ShipSellFraction);
                     return "";
@@ -138,6 +141,58 @@ namespace Selbevan.GameServer
                 case ShopActionKind.UnequipAbility:
                     state.EquippedAbilityId = "";
                     return "";
+                case ShopActionKind.BuyDrone:
+                    DroneInfo drone = Catalogue.Drones.FirstOrDefault(d => d.Id == action.DroneId);
+                    if (drone == null) return "unknown_item";
+                    if (state.Level < drone.MinLevel) return "level_too_low";
+                    return Pay(state, result, drone.Price, () =>
+                    {
+                        OwnedDrone hangar = state.OwnedDrones.FirstOrDefault(o => o.DroneId == drone.Id);
+                        if (hangar == null) state.OwnedDrones.Add(hangar = new OwnedDrone { DroneId = drone.Id });
+                        hangar.Count++;
+                    });
+                case ShopActionKind.FitDrone:
+                    // Owned counts the fitted ones too (on any ship): one must be spare.
+                    long spare = state.OwnedDrones.Where(o => o.DroneId == action.DroneId).Sum(o => o.Count)
+                        - state.FittedDrones.Where(f => f.DroneId == action.DroneId).Sum(f => f.Count);
+                    if (spare <= 0) return "not_owned";
+                    if (state.FittedDrones.Where(f => f.ShipTypeId == state.ActiveShipId).Sum(f => f.Count) >= ActiveType(state).DroneSlots) return "no_free_slot";
+                    FittedDrone bay = state.FittedDrones.FirstOrDefault(f => f.ShipTypeId == state.ActiveShipId && f.DroneId == action.DroneId);
+                    if (bay == null) state.FittedDrones.Add(bay = new FittedDrone { ShipTypeId = state.ActiveShipId, DroneId = action.DroneId });
+                    bay.Count++;
+                    return "";
+                case ShopActionKind.UnfitDrone:
+                    FittedDrone recalled = state.FittedDrones.FirstOrDefault(f => f.ShipTypeId == state.ActiveShipId && f.DroneId == action.DroneId);
+                    if (recalled == null) return "not_fitted";
+                    if (--recalled.Count <= 0) state.FittedDrones.Remove(recalled);
+                    return "";
+                case ShopActionKind.BuyDesign:
+                    DesignInfo design = Catalogue.Designs.FirstOrDefault(d => d.Id == action.DesignId && !d.RewardOnly);
+                    if (design == null) return "unknown_item";
+                    if (state.OwnedDesignIds.Contains(design.Id)) return "already_owned";
+                    if (state.Level < design.MinLevel) return "level_too_low";
+                    return Pay(state, result, design.Price, () => state.OwnedDesignIds.Add(design.Id));
+                case ShopActionKind.SelectDesign:
+                    DesignInfo picked = Catalogue.Designs.FirstOrDefault(d => d.Id == action.DesignId);
+                    if (picked == null || !state.OwnedDesignIds.Contains(picked.Id) || !state.OwnedShipIds.Contains(picked.ShipTypeId)) return "not_owned";
+                    SelectedDesign chosen = state.SelectedDesigns.FirstOrDefault(s => s.ShipTypeId == picked.ShipTypeId);
+                    if (chosen == null) state.SelectedDesigns.Add(chosen = new SelectedDesign { ShipTypeId = picked.ShipTypeId });
+                    chosen.DesignId = picked.Id;
+                    return "";
+                case ShopActionKind.ExpandModuleSlot:
+                    ShipTypeInfo yard = Catalogue.Ships.FirstOrDefault(s => s.Id == action.ShipTypeId);
+                    if (yard == null || !state.OwnedShipIds.Contains(yard.Id)) return "not_owned";
+                    if (ExtraSlots(state, yard.Id) >= yard.MaxExtraModuleSlots) return "limit_reached";
+                    return Charge(state, result, action.Currency, "module_slot", yard.Id, () =>
+                    {
+                        ShipRefitInfo refit = RefitOf(state, yard.Id);
+                        if (action.ModuleKind == ModuleKind.Laser) refit.ExtraLaserSlots++;
+                        else if (action.ModuleKind == ModuleKind.Shield) refit.ExtraShieldSlots++;
+                        else if (action.ModuleKind == ModuleKind.Engine) refit.ExtraEngineSlots++;
+                        else refit.ExtraRepairSlots++;
+                    });
+                case ShopActionKind.BuyMapMarkerPack:
+                    return Charge(state, result, action.Currency, "map_marker_pack", "", () => state.MapMarkerLimit += MarkerPackSize);
                 default:
                     return Station(pilot, action, result);
             }
@@ -172,11 +227,27 @@ namespace Selbevan.GameServer
             .Where(f => f.ShipTypeId == state.ActiveShipId && Catalogue.Modules.Any(m => m.Id == f.ModuleId && m.Kind == kind))
             .Sum(f => f.Count);
 
+        /// <summary>The active ship's slots of a kind, the extra ones bought for it included.</summary>
         int Slots(PlayerState state, ModuleKind kind)
         {
-            ShipTypeInfo type = Catalogue.Ships.First(s => s.Id == state.ActiveShipId);
-            return kind == ModuleKind.Laser ? type.LaserSlots : kind == ModuleKind.Shield ? type.ShieldSlots
-                : kind == ModuleKind.Engine ? type.EngineSlots : type.RepairSlots;
+            ShipTypeInfo type = ActiveType(state);
+            ShipRefitInfo refit = state.ShipRefits.FirstOrDefault(r => r.ShipTypeId == type.Id) ?? new ShipRefitInfo();
+            return kind == ModuleKind.Laser ? type.LaserSlots + refit.ExtraLaserSlots : kind == ModuleKind.Shield ? type.ShieldSlots + refit.ExtraShieldSlots
+                : kind == ModuleKind.Engine ? type.EngineSlots + refit.ExtraEngineSlots : type.RepairSlots + refit.ExtraRepairSlots;
+        }
+
+        ShipTypeInfo ActiveType(PlayerState state) => Catalogue.Ships.First(s => s.Id == state.ActiveShipId);
+
+        /// <summary>The extra module slots bought for a ship, of all kinds.</summary>
+        static int ExtraSlots(PlayerState state, string shipTypeId) => state.ShipRefits.Where(r => r.ShipTypeId == shipTypeId)
+            .Sum(r => r.ExtraLaserSlots + r.ExtraShieldSlots + r.ExtraEngineSlots + r.ExtraRepairSlots);
+
+        /// <summary>The refits of a ship (name, extra slots), made when first needed.</summary>
+        static ShipRefitInfo RefitOf(PlayerState state, string shipTypeId)
+        {
+            ShipRefitInfo refit = state.ShipRefits.FirstOrDefault(r => r.ShipTypeId == shipTypeId);
+            if (refit == null) state.ShipRefits.Add(refit = new ShipRefitInfo { ShipTypeId = shipTypeId });
+            return refit;
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's server: the station beyond the shop counter — the market board, the refinery and
-// its jobs, the quotes for paid services (a ship's name, a refinery slot, finishing a job) and the premium exchange.
+// its jobs, the quotes for paid services (a ship's name, an extra module slot, a map marker pack, a refinery slot,
+// finishing a job) and the premium exchange.
 using Priviria.V1;
 
 namespace Selbevan.GameServer
@@ -7,8 +8,8 @@ namespace Selbevan.GameServer
     public sealed partial class World
     {
         const int RefineJobsFree = 2, RefineJobsMax = 4;
-        const long RenamePrice = 200, RefineSlotPrice = 1000, RefineSlotGems = 10, FinishPerSecond = 5;
-        const int NameMaxLength = 20;
+        const long RenamePrice = 200, RefineSlotPrice = 1000, RefineSlotGems = 10, FinishPerSecond = 5, MarkerPackPrice = 500;
+        const int NameMaxLength = 20, MarkerPackSize = 5;
         readonly Dictionary<(string station, string resource), long> stock = new Dictionary<(string, string), long>();
         long nextJobId = 1;
 
@@ -48,6 +49,15 @@ namespace Selbevan.GameServer
                 if (named) name.Prices.Add(new Price { Currency = Currency.Money, Amount = RenamePrice });
                 state.ServiceQuotes.Add(name);
             }
+            foreach (ShipTypeInfo type in Catalogue.Ships.Where(s => state.OwnedShipIds.Contains(s.Id)))
+            {
+                var extra = new ServiceQuote { Service = "module_slot", Subject = type.Id, Unavailable = ExtraSlots(state, type.Id) >= type.MaxExtraModuleSlots };
+                extra.Prices.Add(new Price { Currency = Currency.Money, Amount = Catalogue.ExtraModuleSlotPrice });
+                state.ServiceQuotes.Add(extra);
+            }
+            var pack = new ServiceQuote { Service = "map_marker_pack", Grants = MarkerPackSize };
+            pack.Prices.Add(new Price { Currency = Currency.Money, Amount = MarkerPackPrice });
+            state.ServiceQuotes.Add(pack);
             var slot = new ServiceQuote { Service = "refine_slot", Unavailable = state.RefineJobLimit >= RefineJobsMax };
             slot.Prices.Add(new Price { Currency = Currency.Money, Amount = RefineSlotPrice });
             slot.Prices.Add(new Price { Currency = Currency.Premium, Amount = RefineSlotGems });
@@ -103,12 +113,7 @@ namespace Selbevan.GameServer
                     string name = (action.NewName ?? "").Trim();
                     if (!state.OwnedShipIds.Contains(action.ShipTypeId)) return "not_owned";
                     if (name.Length == 0 || name.Length > NameMaxLength) return "invalid_name";
-                    return Charge(state, result, action.Currency, "ship_name", action.ShipTypeId, () =>
-                    {
-                        ShipRefitInfo refit = state.ShipRefits.FirstOrDefault(r => r.ShipTypeId == action.ShipTypeId);
-                        if (refit == null) state.ShipRefits.Add(refit = new ShipRefitInfo { ShipTypeId = action.ShipTypeId });
-                        refit.DisplayName = name;
-                    });
+                    return Charge(state, result, action.Currency, "ship_name", action.ShipTypeId, () => RefitOf(state, action.ShipTypeId).DisplayName = name);
                 case ShopActionKind.ExchangePremium:
                     PremiumExchangeInfo exchange = Catalogue.PremiumExchange;
                     long gems = action.Count;

@@ -122,6 +122,7 @@ namespace Selbevan.GameServer
                 if (pilot.Link != link) return;
                 pilot.Link = null;
                 pilot.Sector?.Bodies.Remove(pilot.Ship.Id);
+                Ground(pilot);
             }
         }
 
@@ -155,6 +156,7 @@ namespace Selbevan.GameServer
         void Enter(Pilot pilot, Sector sector, SpawnPoint at)
         {
             pilot.Sector?.Bodies.Remove(pilot.Ship.Id);
+            Ground(pilot);
             pilot.Sector = sector;
             pilot.Known.Clear();
             pilot.TargetId = pilot.CollectId = 0;
@@ -204,6 +206,8 @@ namespace Selbevan.GameServer
             double shield = 100 + Bonus(state, "shield"), speed = 1 + Bonus(state, "speed"), energy = type.MaxEnergy + Bonus(state, "max_energy");
             Body ship = pilot.Ship;
             ship.ShipType = (uint)Math.Max(0, index);
+            string design = state.SelectedDesigns.FirstOrDefault(d => d.ShipTypeId == type.Id)?.DesignId;
+            ship.DesignIndex = (uint)Math.Max(0, Catalogue.Designs.ToList().FindIndex(d => d.Id == design));
             ship.MaxHull = type.Hull;
             ship.MaxShield = (int)shield;
             ship.Hull = Math.Min(ship.Hull, ship.MaxHull);
@@ -286,7 +290,7 @@ namespace Selbevan.GameServer
             body.Y += dy / distance * step;
         }
 
-        /// <summary>One pilot's tick: respawn, fire, collect, dock, energy, logout and demo time.</summary>
+        /// <summary>One pilot's tick: respawn, fire, collect, drones, dock, energy, logout and demo time.</summary>
         void Step(Pilot pilot, double dt)
         {
             PlayerState state = pilot.State;
@@ -316,6 +320,7 @@ namespace Selbevan.GameServer
             Body ship = pilot.Ship;
             Fire(pilot);
             Collect(pilot);
+            Escort(pilot);
 
             Landmark station = pilot.Sector.Landmarks.FirstOrDefault(l => l.Kind == LandmarkKind.Station && Distance(ship, l.X, l.Y) <= l.Radius);
             if (state.AtStation != (station != null)) pilot.Dirty = true;
@@ -413,6 +418,7 @@ namespace Selbevan.GameServer
                 SourceX = victim.Ship.X, SourceY = victim.Ship.Y, CauseId = "npc_laser"
             });
             sector.Bodies.Remove(victim.Ship.Id);
+            Ground(victim);
             victim.Dead = true;
             victim.DeadUntil = now + RespawnSeconds;
             victim.Firing = false;

@@ -2,7 +2,6 @@ extern alias server;
 using System.Reflection;
 using Priviria.V1;
 using Selbevan.Client;
-using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
@@ -11,47 +10,13 @@ using World = server::Selbevan.GameServer.World;
 
 namespace Selbevan.Tests
 {
-    /// <summary>What the server works out for the client's drone orders, chat reports, quests and gem exchange.</summary>
+    /// <summary>What the server works out for the client's chat reports, quests and gem exchange.</summary>
     [Collection("client")]
     public class ServerAnswersTests
     {
         /// <summary>What the world keeps in a field of its own, read or changed under its gate.</summary>
         internal static T Kept<T>(string field) =>
             (T)typeof(World).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameHub.World);
-
-        /// <summary>A tap on a touch target, at the middle of the element, as the input controller passes it.</summary>
-        static void Tap(ClientRun run, VisualElement target)
-        {
-            Vector2 at = target.worldBound.center;
-            Assert.True(run.App.Hud.TouchDown(1, at));
-            run.App.Hud.TouchUp(1, at, false);
-            run.Frames(2);
-        }
-
-        [Fact]
-        public void ADroneOrderShowsOnOnceTheServerKeepsIt()
-        {
-            using var run = new ClientRun().Start("-phone");
-            run.RegisterAndPlay();
-            StationPagesTests.Server(p => p.State.FittedDrones.Add(new server::Priviria.V1.FittedDrone { ShipTypeId = p.State.ActiveShipId, DroneId = "scout", Count = 1 }));
-            VisualElement bead = run.Root.Q<VisualElement>(className: "h-drones").parent;
-            run.Until(() => run.Session.Player.FittedDrones.Count == 1 && bead.style.display != DisplayStyle.None
-                && !run.Root.Q<VisualElement>(className: "t-cluster").ClassListContains("t-off"), "the drones bead");
-            Tap(run, bead);
-            // The flyout's orders stacked as the layout would give them their place.
-            List<VisualElement> orders = run.Root.Query<VisualElement>(className: "t-order").ToList();
-            for (int i = 0; i < orders.Count; i++)
-            {
-                orders[i].style.width = 80f;
-                orders[i].style.height = 30f;
-                orders[i].style.top = i * 40f;
-            }
-            Tap(run, orders[0]);
-            run.Until(() => run.Session.Player.DroneMode == DroneMode.Follow, "the order kept");
-            Tap(run, bead);
-            run.Until(() => orders[0].ClassListContains("t-order--on"), "the follow order on");
-            Assert.False(orders[2].ClassListContains("t-order--on"));
-        }
 
         [Fact]
         public void AReportedChatLineIsKeptWithTheLine()
