@@ -190,6 +190,7 @@ namespace Selbevan.GameServer
                 SentAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
             chatLines[line.MessageId] = line;
+            if (chat.Channel == ChatChannel.Sector) KeepChat(pilot.Sector, line);
             foreach (Pilot other in to) other.Link.Send(new ServerMessage { ChatMessage = line });
         }
 
@@ -231,6 +232,7 @@ namespace Selbevan.GameServer
                 if (active.Progress < quest.ConditionCount) continue;
                 RemoveQuest(pilot.State, quest.Id);
                 pilot.QuestsDone[quest.Id] = now;
+                DailyQuestDone(pilot, quest);
                 Reward(pilot, quest.RewardMoney, quest.RewardXp);
                 Log(pilot, new LogEntry { Code = "quest_completed", ItemId = quest.Id, Amount = quest.RewardMoney });
             }

@@ -134,14 +134,14 @@ namespace Selbevan.GameServer
             return new DateTimeOffset(today.AddDays(days == 0 ? 7 : days), TimeSpan.Zero).ToUnixTimeMilliseconds();
         }
 
-        /// <summary>The answer of <c>GET /api/sectors</c>: every sector with its demand, standings and portals.</summary>
+        /// <summary>The answer of <c>GET /api/sectors</c>: every sector (but the event's instance) with its demand, standings and portals.</summary>
         public object Overview()
         {
             lock (Gate)
             {
                 return new
                 {
-                    sectors = sectors.Select(s =>
+                    sectors = sectors.Where(s => s != eventInstance).Select(s =>
                     {
                         FactionSectorStandings standings = Standings(s);
                         return new

@@ -21,6 +21,12 @@ namespace Selbevan.GameServer
         public HashSet<ulong> Known = new HashSet<ulong>();
         /// <summary>The quests completed, with the world time each was completed at.</summary>
         public readonly Dictionary<string, double> QuestsDone = new Dictionary<string, double>();
+        /// <summary>The day of the last login, the days logged in a row up to it, and whether this login paid the day's reward.</summary>
+        public DateTime LoginDay;
+        public int Streak;
+        public bool RewardedToday;
+        /// <summary>The daily quests completed, with the day each was completed on.</summary>
+        public readonly Dictionary<string, DateTime> DailyDone = new Dictionary<string, DateTime>();
 
         public string Name => string.IsNullOrEmpty(Account.DisplayName) ? Account.Username : Account.DisplayName;
         public bool InWorld => Link != null && !Dead && Sector != null && Sector.Bodies.ContainsKey(Ship.Id);

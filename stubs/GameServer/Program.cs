@@ -52,6 +52,8 @@ namespace Selbevan.GameServer
                 if (args[i] == "--urls" && i + 1 < args.Length) url = args[i + 1];
                 else if (args[i].StartsWith("--urls=", StringComparison.Ordinal)) url = args[i].Substring(7);
                 else if (args[i] == "--desktop-build" && i + 1 < args.Length) Api.DesktopBuild = int.Parse(args[i + 1]);
+                else if (args[i] == "--event-timing" && i + 1 < args.Length)
+                    World.EventTiming = (double.Parse(args[i + 1].Split(',')[0]), double.Parse(args[i + 1].Split(',')[1]));
             }
             WebApplication app = Start(url);
             Console.WriteLine("Stand-in game server listening on " + string.Join(", ", app.Urls));

@@ -1,4 +1,4 @@
-// Stand-in for the game's server: talents, achievements and titles.
+// Stand-in for the game's server: talents, achievements and titles, the daily login reward and the daily quests.
 using Priviria.V1;
 
 namespace Selbevan.GameServer
@@ -86,11 +86,69 @@ namespace Selbevan.GameServer
             }
         }
 
-        /// <summary>A sector entered (joining, a portal, a respawn): its achievements and the social states.</summary>
+        /// <summary>A sector entered (joining, a portal, a respawn): its achievements, the social states and the world event.</summary>
         void Entered(Pilot pilot)
         {
             Achieve(pilot, AchievementConditionKind.EnterSector, pilot.Sector.Id, 1);
             if (pilot.Link != null) SendSocial(pilot);
+            SendEvent(pilot);
+        }
+
+        /// <summary>A login: the first of a day adds to the streak (or starts it again after a day missed) and pays the
+        /// streak's stage of the login ladder; then the daily status.</summary>
+        void Login(Pilot pilot)
+        {
+            DateTime today = DateTime.UtcNow.Date;
+            pilot.RewardedToday = pilot.LoginDay != today;
+            if (pilot.RewardedToday)
+            {
+                pilot.Streak = pilot.LoginDay == today.AddDays(-1) ? pilot.Streak + 1 : 1;
+                pilot.LoginDay = today;
+                DailyLoginStageInfo stage = LoginStage(pilot.Streak);
+                if (stage != null)
+                {
+                    Reward(pilot, stage.RewardMoney, stage.RewardXp);
+                    pilot.State.PremiumCurrency += stage.RewardPremium;
+                }
+            }
+            SendDaily(pilot);
+        }
+
+        /// <summary>The ladder's stage a streak has reached: the last whose day it has come to.</summary>
+        DailyLoginStageInfo LoginStage(int streak) => Catalogue.DailyLogin.LastOrDefault(s => s.Day <= streak);
+
+        /// <summary>Today's daily quests: the pool's next <c>daily_pool_size</c> quests, turning by one set a day.</summary>
+        List<string> DailyQuests()
+        {
+            List<QuestInfo> pool = Catalogue.Quests.Where(q => q.DailyPool).ToList();
+            int count = Math.Min(Catalogue.DailyPoolSize, pool.Count), day = (int)(DateTime.UtcNow.Date - DateTime.UnixEpoch).TotalDays;
+            return Enumerable.Range(0, count).Select(i => pool[(day * count + i) % pool.Count].Id).ToList();
+        }
+
+        /// <summary>The streak, today's reward, today's quests, those done today and the goal counts.</summary>
+        void SendDaily(Pilot pilot)
+        {
+            DailyLoginStageInfo stage = LoginStage(pilot.Streak);
+            List<string> quests = DailyQuests();
+            List<string> done = quests.Where(q => pilot.DailyDone.GetValueOrDefault(q) == DateTime.UtcNow.Date).ToList();
+            var status = new DailyStatus
+            {
+                StreakApplicable = true, Streak = pilot.Streak, RewardedToday = pilot.RewardedToday,
+                RewardMoney = stage?.RewardMoney ?? 0, RewardXp = stage?.RewardXp ?? 0, RewardPremium = stage?.RewardPremium ?? 0,
+                GoalsTotalToday = quests.Count, GoalsCompletedToday = done.Count,
+            };
+            status.DailyQuestIds.AddRange(quests);
+            status.CompletedDailyQuestIds.AddRange(done);
+            pilot.Link?.Send(new ServerMessage { DailyStatus = status });
+        }
+
+        /// <summary>A daily quest completed counts for its day (it may be taken again on another); the status goes out again.</summary>
+        void DailyQuestDone(Pilot pilot, QuestInfo quest)
+        {
+            if (!quest.DailyPool) return;
+            pilot.QuestsDone.Remove(quest.Id);
+            pilot.DailyDone[quest.Id] = DateTime.UtcNow.Date;
+            SendDaily(pilot);
         }
     }
 }

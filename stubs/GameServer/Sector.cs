@@ -15,6 +15,8 @@ namespace Selbevan.GameServer
         public readonly List<CombatEvent> Events = new List<CombatEvent>();
         /// <summary>NPCs to bring back: when, and from which spawn.</summary>
         public readonly List<(double at, NpcSpawn spawn)> Respawns = new List<(double, NpcSpawn)>();
+        /// <summary>The last lines of the sector's chat, sent to a pilot joining here.</summary>
+        public readonly List<ChatMessage> Chat = new List<ChatMessage>();
     }
 
     /// <summary>Where NPCs of one type live, how many, and what they drop.</summary>

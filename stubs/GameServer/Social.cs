@@ -1,4 +1,4 @@
-// Stand-in for the game's server: clans, friends and groups, kept in memory while the server runs.
+// Stand-in for the game's server: clans, friends and groups, and each sector's last chat lines, kept in memory while the server runs.
 using Priviria.V1;
 
 namespace Selbevan.GameServer
@@ -25,6 +25,7 @@ namespace Selbevan.GameServer
                 Blocked = new List<Pilot>(), GroupInvites = new List<Pilot>();
         }
 
+        const int ChatHistoryLines = 50;
         readonly List<Clan> clans = new List<Clan>();
         readonly List<Group> groups = new List<Group>();
         readonly Dictionary<Pilot, Ties> ties = new Dictionary<Pilot, Ties>();
@@ -275,6 +276,21 @@ namespace Selbevan.GameServer
             }
             state.PendingInvites.AddRange(TiesOf(pilot).GroupInvites.Select(p => new GroupInviteInfo { InviterName = p.Name }));
             return state;
+        }
+
+        /// <summary>A sector chat line kept among the sector's last lines.</summary>
+        static void KeepChat(Sector sector, ChatMessage line)
+        {
+            sector.Chat.Add(line);
+            if (sector.Chat.Count > ChatHistoryLines) sector.Chat.RemoveAt(0);
+        }
+
+        /// <summary>The last lines of the pilot's sector, as it joins.</summary>
+        static void SendChatHistory(Pilot pilot)
+        {
+            var history = new ChatHistory { Channel = ChatChannel.Sector };
+            history.Messages.AddRange(pilot.Sector.Chat);
+            pilot.Link.Send(new ServerMessage { ChatHistory = history });
         }
     }
 }

@@ -62,6 +62,7 @@ namespace Selbevan.GameServer
                 }
                 world.sectors.Add(sector);
             }
+            world.LoadEvent(doc.RootElement);
             world.SeatBots();
             return world;
         }
@@ -109,6 +110,8 @@ namespace Selbevan.GameServer
                 if (account.IsDemo && pilot.DemoEndsAt == 0) pilot.DemoEndsAt = now + DemoSeconds;
                 Enter(pilot, pilot.Sector ?? sectors[0], null);
                 link.Send(new ServerMessage { Catalogue = Catalogue });
+                Login(pilot);
+                SendChatHistory(pilot);
                 SendState(pilot);
                 return pilot;
             }
@@ -192,6 +195,7 @@ namespace Selbevan.GameServer
             foreach (NpcSpawn spawn in sector.NpcSpawns) welcome.NpcSpawns.Add(new SpawnPoint { X = spawn.X, Y = spawn.Y });
             welcome.Landmarks.AddRange(sector.Landmarks);
             if (pilot.Account.IsStaff) welcome.AdminCommands.AddRange(AdminCommands);
+            Instanced(welcome, sector);
             return welcome;
         }
 
@@ -240,6 +244,7 @@ namespace Selbevan.GameServer
             double dt = Math.Min(0.2, clock.Elapsed.TotalSeconds - now);
             now = clock.Elapsed.TotalSeconds;
             tick++;
+            RunEvent();
             foreach (Sector sector in sectors)
             {
                 for (int i = sector.Respawns.Count - 1; i >= 0; i--)

@@ -69,15 +69,24 @@ namespace Selbevan.Tests
             run.Until(() => { lock (GameHub.World.Gate) return reports.Any(r => r.by.Name == "pilot" && r.line.Body == "cheap gems here" && r.line.Sender.Name == "vela"); }, "the report kept");
         }
 
+        /// <summary>Clicks the accept button on this quest's offer (the day's quests are offered first), then waits for the answer.</summary>
+        static void Accept(ClientRun run, string quest, Func<bool> done)
+        {
+            string name = I18n.T("quests." + quest + ".name");
+            Button Offer() => run.Find(b => ClientRun.Text(b) == I18n.T("quest.accept") && b.enabledInHierarchy && b.parent.parent.Query<Label>().ToList().Any(l => l.text == name));
+            run.Until(() => Offer() != null, "the offer of " + name);
+            run.Click(Offer());
+            run.Until(done, "the answer to accepting " + name);
+        }
+
         [Fact]
         public void ACompletedQuestIsNotTakenAgainNorAQuestNoLongerActiveTracked()
         {
             using var run = StationPagesTests.Play();
             StationPagesTests.Server(p => p.State.Cargo.Add(new server::Priviria.V1.CargoHolding { ResourceId = "ore", Count = 5 }));
             run.App.OpenPage("quests");
-            string accept = I18n.T("quest.accept");
-            StationPagesTests.Act(run, accept, () => run.Session.Player.ActiveQuests.Count == 1);
-            StationPagesTests.Act(run, accept, () => run.Session.Player.ActiveQuests.Count == 2);
+            Accept(run, "first_hunt", () => run.Session.Player.ActiveQuests.Count == 1);
+            Accept(run, "first_sale", () => run.Session.Player.ActiveQuests.Count == 2);
             StationPagesTests.Act(run, I18n.T("quest.track"), () => run.Session.Player.ActiveQuests.Any(q => q.Tracked));
             Assert.Equal("first_hunt", run.Session.Player.ActiveQuests.Single(q => q.Tracked).QuestId);
 
@@ -93,7 +102,7 @@ namespace Selbevan.Tests
             bool answered = false;
             run.Session.MessageReceived += m => answered |= m.PayloadCase == ServerMessage.PayloadOneofCase.AcceptQuestResult;
             run.Session.TrackQuest("first_sale");
-            StationPagesTests.Act(run, accept, () => answered);
+            Accept(run, "first_sale", () => answered);
             Assert.True(run.Session.Player.ActiveQuests.Single().Tracked);
             Assert.Equal(money + 150, run.Session.Player.Money);
         }
