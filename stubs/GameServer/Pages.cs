@@ -148,6 +148,7 @@ namespace Selbevan.GameServer
                         {
                             // A percent of the catalogue's prices, which every station here pays as they are.
                             id = s.Id, name_key = s.Id, price_index = 100.0,
+                            pvp_enabled = !s.SafeSector,
                             demand = s.Landmarks.Where(l => l.Kind == LandmarkKind.Station).SelectMany(l => l.DemandResourceIds).Distinct().ToArray(),
                             faction_standings = standings.Standings.Select(f => new { faction_id = f.FactionId, points = f.Points }).ToArray(),
                             controlling_faction_id = standings.ControllingFactionId,

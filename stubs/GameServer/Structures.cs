@@ -1,4 +1,5 @@
-// Stand-in for the game's server: player structures (placing, loading ammunition, removing) and their labels.
+// Stand-in for the game's server: player structures (placing, loading ammunition, removing, a rig's harvest, upkeep)
+// and their labels.
 using Priviria.V1;
 
 namespace Selbevan.GameServer
@@ -7,6 +8,9 @@ namespace Selbevan.GameServer
     {
         /// <summary>Each structure's label (owner, name, magazine), by the structure's entity id.</summary>
         readonly Dictionary<ulong, StructureLabel> structureLabels = new Dictionary<ulong, StructureLabel>();
+        /// <summary>Each rig's harvest short of a whole unit, by the structure's entity id.</summary>
+        readonly Dictionary<ulong, double> harvestCarry = new Dictionary<ulong, double>();
+        const long DayMs = 24 * 3600 * 1000;
 
         /// <summary>The structure intents: placing (a ShopAction), loading ammunition, removing. False for any other message.</summary>
         bool Structures(Pilot pilot, ClientMessage message)
@@ -27,6 +31,11 @@ namespace Selbevan.GameServer
                     var collected = new ShopResult { Kind = ShopActionKind.CollectStructureStore };
                     collected.Reason = Unload(pilot, message.ShopAction.StructureEntityId, collected);
                     Answer(pilot, new ServerMessage { ShopResult = collected });
+                    return true;
+                case ClientMessage.PayloadOneofCase.ShopAction when message.ShopAction.Kind == ShopActionKind.PayStructureUpkeep:
+                    var paid = new ShopResult { Kind = ShopActionKind.PayStructureUpkeep, Currency = Currency.Money };
+                    paid.Reason = PayUpkeep(pilot, message.ShopAction.StructureEntityId, paid);
+                    Answer(pilot, new ServerMessage { ShopResult = paid });
                     return true;
                 case ClientMessage.PayloadOneofCase.RemoveStructure:
                     ulong id = message.RemoveStructure.EntityId;
@@ -56,6 +65,9 @@ namespace Selbevan.GameServer
                 return "structure_limit";
             if (pilot.Sector.Landmarks.Any(l => Math.Sqrt(Math.Pow(l.X - action.X, 2) + Math.Pow(l.Y - action.Y, 2)) < info.MinDistanceToLandmarks + l.Radius))
                 return "too_close_to_landmark";
+            Landmark deposit = pilot.Sector.Landmarks.FirstOrDefault(l => l.Kind == LandmarkKind.Deposit
+                && Math.Sqrt(Math.Pow(l.X - action.X, 2) + Math.Pow(l.Y - action.Y, 2)) <= l.Radius + info.DepositRange);
+            if (info.HarvestUnitsPerMinute > 0 && deposit == null) return "no_deposit";
             return Pay(pilot.State, result, info.Price, () =>
             {
                 var body = new Body
@@ -68,6 +80,8 @@ namespace Selbevan.GameServer
                 {
                     EntityId = body.Id, Name = action.NewName.Trim(), OwnerName = pilot.Name, StructureId = info.Id, State = "active",
                     AmmoId = info.AmmoId, AmmoCapacity = info.AmmoCapacity, StoreCapacity = info.StoreCapacity,
+                    StoreResourceId = deposit?.ResourceId ?? "",
+                    UpkeepPaidUntilUnixMs = info.UpkeepPerDay > 0 ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : 0,
                 };
                 pilot.Dirty = true;
                 SendStructures(pilot.Sector);
@@ -101,6 +115,47 @@ namespace Selbevan.GameServer
             pilot.Dirty = true;
             SendStructures(pilot.Sector);
             return "";
+        }
+
+        /// <summary>Each tick: a rig's store fills from its deposit at its rate up to its capacity, and upkeep falls due since
+        /// the structure was placed or last paid, each credit as soon as the share of the day it pays for begins; the labels
+        /// go out when either changed.</summary>
+        void Harvest(Sector sector, double dt)
+        {
+            bool changed = false;
+            long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            foreach (Body body in sector.Bodies.Values.Where(b => b.Kind == EntityKind.Structure))
+            {
+                StructureLabel label = structureLabels[body.Id];
+                StructureInfo info = Catalogue.Structures.First(s => s.Id == label.StructureId);
+                if (info.HarvestUnitsPerMinute > 0 && label.StoreUnits < label.StoreCapacity)
+                {
+                    double carry = harvestCarry.GetValueOrDefault(body.Id) + info.HarvestUnitsPerMinute * dt / 60;
+                    long units = (long)carry;
+                    harvestCarry[body.Id] = carry - units;
+                    label.StoreUnits = Math.Min(label.StoreCapacity, label.StoreUnits + units);
+                    changed |= units > 0;
+                }
+                long due = (long)Math.Ceiling((double)Math.Max(0, nowMs - label.UpkeepPaidUntilUnixMs) * info.UpkeepPerDay / DayMs);
+                changed |= due != label.UpkeepDueMoney;
+                label.UpkeepDueMoney = due;
+            }
+            if (changed) SendStructures(sector);
+        }
+
+        /// <summary>The upkeep due, from the owner's money: its structure is then paid for as long as that money covers.</summary>
+        string PayUpkeep(Pilot pilot, ulong id, ShopResult result)
+        {
+            if (!structureLabels.TryGetValue(id, out StructureLabel label) || label.OwnerName != pilot.Name) return "not_owner";
+            if (label.UpkeepDueMoney <= 0) return "nothing_due";
+            StructureInfo info = Catalogue.Structures.First(s => s.Id == label.StructureId);
+            return Pay(pilot.State, result, label.UpkeepDueMoney, () =>
+            {
+                label.UpkeepPaidUntilUnixMs += label.UpkeepDueMoney * DayMs / info.UpkeepPerDay;
+                label.UpkeepDueMoney = 0;
+                pilot.Dirty = true;
+                SendStructures(pilot.Sector);
+            });
         }
 
         /// <summary>The labels and map markers of a sector's structures, to every pilot in it.</summary>

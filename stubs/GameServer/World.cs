@@ -46,6 +46,7 @@ namespace Selbevan.GameServer
                 {
                     Id = s.GetProperty("id").GetString(), Width = s.GetProperty("width").GetDouble(), Height = s.GetProperty("height").GetDouble()
                 };
+                ReadZones(sector, s);
                 foreach (JsonElement l in s.GetProperty("landmarks").EnumerateArray())
                     sector.Landmarks.Add(JsonParser.Default.Parse<Landmark>(l.GetRawText()));
                 foreach (JsonElement p in s.GetProperty("player_spawns").EnumerateArray())
@@ -62,6 +63,7 @@ namespace Selbevan.GameServer
                 }
                 world.sectors.Add(sector);
             }
+            world.territorySellBonus = doc.RootElement.GetProperty("territory_sell_bonus").GetDouble();
             world.SeatBots();
             return world;
         }
@@ -174,6 +176,7 @@ namespace Selbevan.GameServer
             sector.Bodies[ship.Id] = ship;
             pilot.Link?.Send(new ServerMessage { Welcome = WelcomeFor(pilot) });
             SendStructures(pilot);
+            SendTerritories(pilot);
             SendMarkers(pilot);
             Entered(pilot);
             pilot.Dirty = true;
@@ -191,6 +194,9 @@ namespace Selbevan.GameServer
             };
             foreach (NpcSpawn spawn in sector.NpcSpawns) welcome.NpcSpawns.Add(new SpawnPoint { X = spawn.X, Y = spawn.Y });
             welcome.Landmarks.AddRange(sector.Landmarks);
+            welcome.Territories.AddRange(sector.Territories);
+            welcome.DangerZoneWidth = sector.DangerZoneWidth;
+            welcome.SafeSector = sector.SafeSector;
             if (pilot.Account.IsStaff) welcome.AdminCommands.AddRange(AdminCommands);
             return welcome;
         }
@@ -249,6 +255,8 @@ namespace Selbevan.GameServer
                     sector.Respawns.RemoveAt(i);
                 }
                 foreach (Body body in sector.Bodies.Values) Move(body, dt);
+                Harvest(sector, dt);
+                Territories(sector);
                 foreach (Pilot pilot in PilotsIn(sector)) Step(pilot, dt);
                 foreach (Body npc in sector.Bodies.Values.Where(b => b.Kind == EntityKind.Npc).ToList()) NpcFire(sector, npc);
                 foreach (Pilot pilot in PilotsIn(sector)) Snapshot(pilot);
@@ -321,6 +329,7 @@ namespace Selbevan.GameServer
             if (state.AtStation != (station != null)) pilot.Dirty = true;
             state.AtStation = station != null;
             state.NearestStationId = station?.Id ?? "";
+            Zones(pilot, station);
 
             bool boost = pilot.Boosting && state.Energy > 0 && HeldAbility(state) != null;
             if (boost != state.BoostActive) pilot.Dirty = true;
@@ -446,9 +455,10 @@ namespace Selbevan.GameServer
 
         static long Cargo(PlayerState state) => state.Cargo.Sum(h => h.Count);
 
-        /// <summary>What the hold would sell for.</summary>
+        /// <summary>What the hold would sell for (with the bonus of a station in the clan's own territory).</summary>
         long CargoValue(PlayerState state) =>
-            state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0));
+            (long)Math.Round(state.Cargo.Sum(h => h.Count * (Catalogue.Resources.FirstOrDefault(r => r.Id == h.ResourceId)?.SellPricePerUnit ?? 0))
+                * (state.SellBonusActive ? 1 + territorySellBonus : 1));
 
         static void AddCargo(PlayerState state, string resourceId, long count)
         {

@@ -78,25 +78,11 @@ namespace Selbevan.Tests
             run.Frames(2);
             Assert.True(run.App.World.TryStructure(run.Session.Frame.First(e => e.Kind == EntityKind.Structure).Id, out var at, out _));
             Assert.True((at - (ship + new Vector2(0, 300))).magnitude < 1f);
-            // Its store holds some ore, as a harvest would leave it; the owner unloads it at the HUD's card.
-            var labels = ServerAnswersTests.Kept<Dictionary<ulong, server::Priviria.V1.StructureLabel>>("structureLabels");
-            lock (GameHub.World.Gate)
-                foreach (var label in labels.Values) (label.StoreCapacity, label.StoreResourceId, label.StoreUnits) = (10, "ore", 4);
-
+            // (A store unloaded at the HUD's card: HoldingsTests, with a mining rig.)
             run.App.OpenPage("structures");
             run.Until(() => run.Find(b => ClientRun.Text(b) == I18n.T("ui.struct.loadAmmo") && b.enabledInHierarchy) != null, "the own turret");
             run.Click(I18n.T("ui.struct.loadAmmo"));
-            run.Until(() => Shows(run, "50 / 100") && Shows(run, "4 / 10"), "the magazine loaded");
-            run.App.Deck.Close();
-            run.Session.MoveTo(ship.x, ship.y + 300);
-            string collect = I18n.T("stationServices.collect") + "  ·  4";
-            run.Until(() => run.Find(b => ClientRun.Text(b) == collect) != null, "the store on the card");
-            run.Click(collect);
-            run.Until(() => run.Session.Player.Cargo.Any(h => h.ResourceId == "ore" && h.Count == 4), "the store in the hold");
-            run.Session.MoveTo(ship.x, ship.y);
-            run.Until(() => run.Find(b => ClientRun.Text(b) == I18n.T("ui.struct.remove")) == null, "the card left behind");
-            run.App.OpenPage("structures");
-            run.Until(() => Shows(run, "0 / 10"), "the store emptied");
+            run.Until(() => Shows(run, "50 / 100"), "the magazine loaded");
             Assert.False(run.Button(I18n.T("ui.struct.loadAmmo")).enabledInHierarchy);
             run.Session.MoveTo(3000, 3000);
             run.Until(() => run.Session.Player.AtStation, "docked");

@@ -21,7 +21,7 @@ namespace Selbevan.Tests
             run.Frames(2);
         }
 
-        static void FlyTo(ClientRun run, Vector2 world, float within, string what)
+        internal static void FlyTo(ClientRun run, Vector2 world, float within, string what)
         {
             run.App.GetComponent<InputController>().ClickWorld(world);
             run.Until(() => (Ship(run) - world).magnitude < within, what);
