@@ -40,7 +40,7 @@ namespace Selbevan.Tests
             using var run = new ClientRun().Start();
             run.RegisterAndPlay();
             run.Session.Shop(new ShopAction { Kind = ShopActionKind.EquipAbility, AbilityId = "afterburner" });
-            run.Until(() => run.Session.HoldAbility != null, "the afterburner equipped");
+            run.Until(() => run.Session.HoldAbility != null && run.Session.HasSelf, "the afterburner equipped");
             Keyboard.current.Press(Key.R);
             run.Until(() => run.Session.Player.BoostActive && run.Session.Player.Energy < 90, "the afterburner burning energy while R is held");
             Keyboard.current.Release(Key.R);
