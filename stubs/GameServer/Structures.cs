@@ -63,10 +63,10 @@ namespace Selbevan.GameServer
             if (Distance(pilot.Ship, action.X, action.Y) > info.PlaceRadius) return "too_far";
             if (info.MaxPerCharacter > 0 && structureLabels.Values.Count(l => l.OwnerName == pilot.Name && l.StructureId == info.Id) >= info.MaxPerCharacter)
                 return "structure_limit";
-            if (pilot.Sector.Landmarks.Any(l => Math.Sqrt(Math.Pow(l.X - action.X, 2) + Math.Pow(l.Y - action.Y, 2)) < info.MinDistanceToLandmarks + l.Radius))
+            if (pilot.Sector.Landmarks.Any(l => Distance(l.X, l.Y, action.X, action.Y) < info.MinDistanceToLandmarks + l.Radius))
                 return "too_close_to_landmark";
             Landmark deposit = pilot.Sector.Landmarks.FirstOrDefault(l => l.Kind == LandmarkKind.Deposit
-                && Math.Sqrt(Math.Pow(l.X - action.X, 2) + Math.Pow(l.Y - action.Y, 2)) <= l.Radius + info.DepositRange);
+                && Distance(l.X, l.Y, action.X, action.Y) <= l.Radius + info.DepositRange);
             if (info.HarvestUnitsPerMinute > 0 && deposit == null) return "no_deposit";
             return Pay(pilot.State, result, info.Price, () =>
             {

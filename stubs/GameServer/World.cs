@@ -548,9 +548,11 @@ namespace Selbevan.GameServer
             };
         }
 
-        static double Distance(Body body, double x, double y)
+        static double Distance(Body body, double x, double y) => Distance(body.X, body.Y, x, y);
+
+        static double Distance(double x1, double y1, double x2, double y2)
         {
-            double dx = body.X - x, dy = body.Y - y;
+            double dx = x1 - x2, dy = y1 - y2;
             return Math.Sqrt(dx * dx + dy * dy);
         }
     }
