@@ -176,12 +176,13 @@ namespace Selbevan.GameServer
             };
             if (value == null) return result;
             var board = request.Kind == LeaderboardKind.ClanTotal || request.Kind == LeaderboardKind.SeasonClan
-                ? clans.Select(c => (name: c.Name, value: c.Members.Keys.Sum(value), own: c.Members.ContainsKey(pilot)))
-                : pilots.Values.Select(p => (name: p.Name, value: value(p), own: p == pilot));
+                ? clans.Select(c => (name: c.Name, value: c.Members.Keys.Sum(value), own: c.Members.ContainsKey(pilot),
+                    held: request.Kind == LeaderboardKind.SeasonClan ? TerritoriesHeld(c.Tag) : 0))
+                : pilots.Values.Select(p => (name: p.Name, value: value(p), own: p == pilot, held: 0));
             int position = 0;
-            foreach (var (name, total, own) in board.OrderByDescending(e => e.value).ThenBy(e => e.name))
+            foreach (var (name, total, own, held) in board.OrderByDescending(e => e.value).ThenBy(e => e.name))
             {
-                var entry = new LeaderboardEntry { Name = name, Value = total, RankPosition = ++position };
+                var entry = new LeaderboardEntry { Name = name, Value = total, RankPosition = ++position, TerritoriesHeld = held };
                 if (position <= 10) result.Top.Add(entry);
                 if (!own) continue;
                 result.OwnEntry = entry;
@@ -190,7 +191,8 @@ namespace Selbevan.GameServer
             return result;
         }
 
-        /// <summary>The running season: its end, the pilot's rank and points, and the placement rewards.</summary>
+        /// <summary>The running season: its end, the pilot's rank and points, the territories his clan holds, and the placement
+        /// rewards.</summary>
         SeasonStatus Season(Pilot pilot)
         {
             long points = SeasonPoints(pilot);
@@ -198,6 +200,7 @@ namespace Selbevan.GameServer
             {
                 Active = true, NameKey = "season_1", EndsAtUnixMs = seasonEndsAt, OwnPoints = points,
                 OwnRank = points > 0 ? 1 + pilots.Values.Count(p => SeasonPoints(p) > points) : 0,
+                OwnTerritoriesHeld = ClanOf(pilot) is Clan clan ? TerritoriesHeld(clan.Tag) : 0,
             };
             status.PlacementRewards.Add(new SeasonPlacementReward { MinRank = 1, MaxRank = 1, Money = 5000, Premium = 100 });
             status.PlacementRewards.Add(new SeasonPlacementReward { MinRank = 2, MaxRank = 3, Money = 2500, Premium = 50 });

@@ -10,9 +10,10 @@ namespace Selbevan.GameServer
         public readonly List<Landmark> Landmarks = new List<Landmark>();
         public readonly List<SpawnPoint> PlayerSpawns = new List<SpawnPoint>();
         public readonly List<NpcSpawn> NpcSpawns = new List<NpcSpawn>();
-        /// <summary>No fights between pilots here; the width of the danger band along the edges (0: none); the territories.</summary>
+        /// <summary>No fights between pilots here; the width of the danger band along the edges (0: none) and the hull it
+        /// takes a second; the territories.</summary>
         public bool SafeSector;
-        public double DangerZoneWidth;
+        public double DangerZoneWidth, DangerZoneDamage;
         public readonly List<TerritoryInfo> Territories = new List<TerritoryInfo>();
         public readonly Dictionary<ulong, Body> Bodies = new Dictionary<ulong, Body>();
         /// <summary>This tick's combat events, sent with the next snapshot.</summary>

@@ -18,13 +18,14 @@ namespace Selbevan.GameServer
         {
             sector.SafeSector = entry.TryGetProperty("safe_sector", out JsonElement safe) && safe.GetBoolean();
             if (entry.TryGetProperty("danger_zone_width", out JsonElement band)) sector.DangerZoneWidth = band.GetDouble();
+            if (entry.TryGetProperty("danger_zone_damage", out JsonElement damage)) sector.DangerZoneDamage = damage.GetDouble();
             if (!entry.TryGetProperty("territories", out JsonElement territories)) return;
             foreach (JsonElement t in territories.EnumerateArray()) sector.Territories.Add(JsonParser.Default.Parse<TerritoryInfo>(t.GetRawText()));
         }
 
-        /// <summary>Each tick: where the ship is (a station's protection radius, the danger band) and whether it is docked at
-        /// a station of a territory its clan holds.</summary>
-        void Zones(Pilot pilot, Landmark dockedAt)
+        /// <summary>Each tick: where the ship is (a station's protection radius, the danger band, which wears its hull down
+        /// until it is destroyed) and whether it is docked at a station of a territory its clan holds.</summary>
+        void Zones(Pilot pilot, Landmark dockedAt, double dt)
         {
             PlayerState state = pilot.State;
             Sector sector = pilot.Sector;
@@ -39,6 +40,9 @@ namespace Selbevan.GameServer
             state.InProtectionZone = safe;
             state.InDangerZone = danger;
             state.SellBonusActive = bonus;
+            if (!danger) return;
+            ship.Hull = Math.Max(0, ship.Hull - (int)Math.Round(sector.DangerZoneDamage * dt));
+            if (ship.Hull == 0) ShipDestroyed(pilot, 0, "danger_zone");
         }
 
         /// <summary>Each tick: who holds the sector's territories; the sector's pilots are told when that changed.</summary>
@@ -72,6 +76,9 @@ namespace Selbevan.GameServer
                 .OrderByDescending(g => g.Sum())
                 .FirstOrDefault()?.Key;
         }
+
+        /// <summary>How many territories the clan of this tag holds now.</summary>
+        int TerritoriesHeld(string tag) => territoryHolders.Values.Count(c => c.ClanTag == tag);
 
         /// <summary>Who holds the territories of the pilot's sector (after its Welcome, and on each change).</summary>
         void SendTerritories(Pilot pilot)

@@ -339,7 +339,7 @@ namespace Selbevan.GameServer
             if (state.AtStation != (station != null)) pilot.Dirty = true;
             state.AtStation = station != null;
             state.NearestStationId = station?.Id ?? "";
-            Zones(pilot, station);
+            Zones(pilot, station, dt);
 
             bool boost = pilot.Boosting && state.Energy > 0 && HeldAbility(state) != null;
             if (boost != state.BoostActive) pilot.Dirty = true;
@@ -424,12 +424,18 @@ namespace Selbevan.GameServer
             npc.FireReadyAt = now + NpcFireSeconds;
             Hit(sector, npc, victim.Ship, 4 * npc.Level, "npc_laser");
             if (victim.Ship.Hull > 0) return;
+            ShipDestroyed(victim, npc.Id, "npc_laser");
+        }
 
-            // The own ship destroyed: the event, cargo lost, respawn after a while.
+        /// <summary>The own ship destroyed (by an NPC, or by a hazard: no destroyer, 0): the event, cargo lost, respawn
+        /// after a while.</summary>
+        void ShipDestroyed(Pilot victim, ulong destroyerId, string cause)
+        {
+            Sector sector = victim.Sector;
             sector.Events.Add(new CombatEvent
             {
-                Kind = CombatEventKind.Destroyed, SourceEntityId = victim.Ship.Id, TargetEntityId = npc.Id,
-                SourceX = victim.Ship.X, SourceY = victim.Ship.Y, CauseId = "npc_laser"
+                Kind = CombatEventKind.Destroyed, SourceEntityId = victim.Ship.Id, TargetEntityId = destroyerId,
+                SourceX = victim.Ship.X, SourceY = victim.Ship.Y, CauseId = cause
             });
             sector.Bodies.Remove(victim.Ship.Id);
             Ground(victim);

@@ -7,7 +7,8 @@ using Xunit;
 namespace Selbevan.Tests
 {
     /// <summary>What a pilot holds in the world: a mining rig at the ore belt, its store and upkeep, a clan's beacon on
-    /// the territory, its better price at the territory's station, and the station's protection zone.</summary>
+    /// the territory, its better price at the territory's station and its count on the season page, the station's
+    /// protection zone and the Rim's danger band.</summary>
     [Collection("client")]
     public class HoldingsTests
     {
@@ -78,6 +79,28 @@ namespace Selbevan.Tests
             money = run.Session.Player.Money;
             StationPagesTests.Act(run, I18n.T("actions.sellFor", ("proceeds", I18n.Number(ore * 11))), () => run.Session.Player.Cargo.Count == 0);
             Assert.Equal(money + ore * 11, run.Session.Player.Money);
+
+            // The clan's hold counts on the season page.
+            run.App.OpenPage("season");
+            run.Until(() => Shows(run, I18n.T("ui.season.territoriesHeld") + "\n1"), "Territories held 1 on the season page");
+        }
+
+        [Fact]
+        public void TheRimsDangerBandWearsTheHullAwayToADeathByTheZone()
+        {
+            using var run = new ClientRun().Start();
+            run.RegisterAndPlay();
+            run.Until(() => run.Session.HasSelf, "the own ship");
+            var gate = run.Session.Landmarks.First(l => l.DestinationSectorId == "rim");
+            PlayTests.FlyTo(run, new Vector2((float)gate.X, (float)gate.Y), 40, "the gate to the Rim");
+            run.Frames(3);
+            run.Click(run.Find(b => ClientRun.Text(b).StartsWith(I18n.T("portal.enter"))));
+            run.Until(() => run.Session.Welcome.SectorId == "rim" && run.Session.HasSelf, "the Rim");
+            PlayTests.FlyTo(run, new Vector2(1000, 150), 40, "the danger band");
+            run.Until(() => Shows(run, I18n.T("dangerZone.warning")), "the danger pill");
+            int hull = run.Session.Self.Hull;
+            run.Until(() => run.Session.HasSelf && run.Session.Self.Hull < hull, "the hull wearing away");
+            run.Until(() => Shows(run, I18n.T("death.titleHazard")), "the death by the danger zone", 20);
         }
     }
 }
