@@ -340,6 +340,7 @@ namespace Selbevan.GameServer
             state.AtStation = station != null;
             state.NearestStationId = station?.Id ?? "";
             Zones(pilot, station, dt);
+            if (pilot.Dead) return;
 
             bool boost = pilot.Boosting && state.Energy > 0 && HeldAbility(state) != null;
             if (boost != state.BoostActive) pilot.Dirty = true;

@@ -1,3 +1,4 @@
+extern alias server;
 using Selbevan.Client;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -91,6 +92,7 @@ namespace Selbevan.Tests
             using var run = new ClientRun().Start();
             run.RegisterAndPlay();
             run.Until(() => run.Session.HasSelf, "the own ship");
+            StationPagesTests.Server(p => p.State.Cargo.Add(new server::Priviria.V1.CargoHolding { ResourceId = "ore", Count = 10 }));
             var gate = run.Session.Landmarks.First(l => l.DestinationSectorId == "rim");
             PlayTests.FlyTo(run, new Vector2((float)gate.X, (float)gate.Y), 40, "the gate to the Rim");
             run.Frames(3);
@@ -101,6 +103,7 @@ namespace Selbevan.Tests
             int hull = run.Session.Self.Hull;
             run.Until(() => run.Session.HasSelf && run.Session.Self.Hull < hull, "the hull wearing away");
             run.Until(() => Shows(run, I18n.T("death.titleHazard")), "the death by the danger zone", 20);
+            run.Until(() => Shows(run, I18n.T("death.lostCargo", ("count", (object)5L))), "the cargo the zone took");
         }
     }
 }
