@@ -17,7 +17,7 @@ namespace Selbevan.Tests
     /// Bootstrap on the stand-in host, driven as a user would: find, click, type, press, run frames.</summary>
     public sealed class ClientRun : IDisposable
     {
-        public string Url { get; private set; }
+        public string Url { get; set; }
         public string Prefs { get; } = Path.Combine(Path.GetTempPath(), "selbevan-test-" + Guid.NewGuid().ToString("N") + ".json");
         public readonly List<string> Log = new List<string>();
 

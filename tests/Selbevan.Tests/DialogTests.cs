@@ -122,6 +122,7 @@ namespace Selbevan.Tests
             run.App.Admin.DevType("players", true);
             run.Until(() => run.App.Admin.DevAllText().Contains("name\tsector\tx\ty"), "the table");
             Assert.Contains("admin\thaven\t", run.App.Admin.DevAllText());
+            Assert.Contains("players: admin (haven ", run.App.Admin.DevAllText());
             Assert.Contains("haven", run.App.Admin.Root.Query<Label>().ToList().Select(l => l.text));
             ClickIn(run, run.App.Admin.Root, I18n.T("ui.admin.copy"));
             Assert.StartsWith("> players\n", UnityEngine.GUIUtility.systemCopyBuffer);

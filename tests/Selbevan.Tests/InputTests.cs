@@ -1,9 +1,11 @@
+extern alias server;
 using Priviria.V1;
 using Selbevan.Client;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
+using GameHub = server::Selbevan.GameServer.GameHub;
 
 namespace Selbevan.Tests
 {
@@ -73,6 +75,18 @@ namespace Selbevan.Tests
             run.Until(() => start.y - PlayTests.Ship(run).y > 80, "the ship flying up while the stick is pushed up");
             Touchscreen.current.Release(2);
             run.Until(() => run.Session.Self.Vy == 0, "the ship stopping when the stick is let go");
+
+            Touchscreen.current.Press(3, grab);
+            run.Frames(2);
+            lock (GameHub.World.Gate) GameHub.World.PilotOf("pilot").Link.Close(1001);
+            run.Until(() => run.Session.Phase == SessionPhase.Reconnecting, "the connection lost with a finger on the stick");
+            Touchscreen.current.Release(3);
+            run.Until(() => run.Session.Phase == SessionPhase.Playing && run.Session.SelfAlive, "the game again");
+            start = PlayTests.Ship(run);
+            Touchscreen.current.Press(4, grab);
+            run.Frames(2);
+            Touchscreen.current.Move(4, grab + new Vector2(0, 80));
+            run.Until(() => start.y - PlayTests.Ship(run).y > 80, "a new finger steering, the stick let go while the game was away");
         }
 
         /// <summary>Where a point of the panel is on the screen (origin bottom left), as a finger touches it.</summary>

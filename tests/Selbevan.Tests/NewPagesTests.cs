@@ -117,8 +117,11 @@ namespace Selbevan.Tests
         [Fact]
         public void AchievementsShowProgressAndWearTheTitle()
         {
-            using var run = Playing("achievements");
-            run.Until(() => Shows(run, "«" + I18n.T("titles.newcomer") + "»") && Shows(run, I18n.T("achievements.hunter.name")), "the achievements");
+            using var run = new ClientRun();
+            lock (GameHub.World.Gate) GameHub.World.Catalogue.Achievements.Insert(0, new server::Priviria.V1.AchievementInfo { Id = "unstaged", NameKey = "achievements.unstaged.name" });
+            run.Start().RegisterAndPlay();
+            run.App.OpenPage("achievements");
+            run.Until(() => Shows(run, "«" + I18n.T("titles.newcomer") + "»") && Shows(run, I18n.T("achievements.hunter.name")), "the achievements, one of them with no stages");
             Assert.Single(run.Screen.Split('\n'), line => line == "0 / 3");
             run.Click(I18n.T("ui.titles.wear"));
             run.Until(() => run.Session.Player.ActiveTitleId == "newcomer" && Shows(run, I18n.T("ui.titles.takeOff")), "the title worn");

@@ -1,8 +1,11 @@
 extern alias server;
+using System.Net;
+using System.Net.Sockets;
 using Priviria.V1;
 using Selbevan.Client;
 using UnityEngine;
 using Xunit;
+using GameHub = server::Selbevan.GameServer.GameHub;
 using ServerHost = server::Selbevan.GameServer.ServerHost;
 
 namespace Selbevan.Tests
@@ -25,6 +28,7 @@ namespace Selbevan.Tests
 
             api.SessionToken = "no-such-token";
             Assert.Null(await api.Me());
+            Assert.Equal("NETWORK_ERROR", (await Assert.ThrowsAsync<ApiException>(() => new ApiClient("").Download("/download/x", run.Prefs, _ => { }))).Code);
             ServerHost.Stop();
             Assert.Equal("NETWORK_ERROR", (await Assert.ThrowsAsync<ApiException>(() => api.Version())).Code);
         }
@@ -56,6 +60,46 @@ namespace Selbevan.Tests
 
             session.AbandonQuest("first_hunt");
             run.Until(() => session.Player.ActiveQuests.Count == 0, "the quest abandoned");
+        }
+
+        [Fact]
+        public void ALostConnectionComesBackOverANetworkSlowerThanTheRedial()
+        {
+            using var run = new ClientRun();
+            var delay = TimeSpan.Zero;
+            run.Url = Relay(run.Url, () => delay);
+            run.Start().RegisterAndPlay();
+            delay = TimeSpan.FromSeconds(3);
+            lock (GameHub.World.Gate) GameHub.World.PilotOf("pilot").Link.Close(1001);
+            run.Until(() => run.Session.Phase == SessionPhase.Reconnecting, "the connection lost");
+            run.Until(() => run.Session.Phase == SessionPhase.Playing, "the game again, each connection taking 3 s");
+        }
+
+        /// <summary>A loopback relay to <paramref name="url"/> that holds each new connection for the delay of the
+        /// moment before it goes on: a slow network.</summary>
+        static string Relay(string url, Func<TimeSpan> delay)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var server = new Uri(url);
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient near = await listener.AcceptTcpClientAsync();
+                    _ = Task.Run(async () =>
+                    {
+                        await Task.Delay(delay());
+                        using TcpClient far = new TcpClient();
+                        using (near)
+                        {
+                            await far.ConnectAsync(server.Host, server.Port);
+                            await Task.WhenAny(near.GetStream().CopyToAsync(far.GetStream()), far.GetStream().CopyToAsync(near.GetStream()));
+                        }
+                    });
+                }
+            });
+            return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         [Fact]

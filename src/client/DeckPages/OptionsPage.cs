@@ -201,8 +201,8 @@ namespace Selbevan.Client
             slider.RegisterValueChangedCallback(evt =>
             {
                 float rounded = Mathf.Round(evt.newValue / step) * step;
-                value.text = format(rounded);
                 pick(rounded);
+                value.text = format(rounded);
                 Commit(false);
             });
         }

@@ -85,7 +85,8 @@ namespace Selbevan.Client
                     if (total > 0) progress((float)done / total);
                 }
             }
-            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is IOException)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is IOException
+                                      || e is InvalidOperationException || e is UriFormatException || e is UnauthorizedAccessException)
             {
                 throw new ApiException("NETWORK_ERROR", 0, 0, e.Message);
             }

@@ -96,6 +96,7 @@ namespace Selbevan.Client
             {
                 demoLinkUsed = true;
                 demoCodeValue = CodeFromUrl();
+                if (formBuilt) demoCode.Value = demoCodeValue;
                 StartDemo();
             }
         }

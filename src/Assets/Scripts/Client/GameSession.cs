@@ -164,7 +164,7 @@ namespace Selbevan.Client
                 if (item.message != null) Apply(item.message, item.at);
                 else OnClosed(item.code);
             }
-            if (Phase == SessionPhase.Reconnecting && Now >= reconnectAt)
+            if (Phase == SessionPhase.Reconnecting && connection == null && Now >= reconnectAt)
             {
                 reconnectAt = Now + ReconnectSeconds;
                 Connect();
@@ -316,6 +316,7 @@ namespace Selbevan.Client
                     // A dropped or refused connection: code 0, the session decides what follows.
                 }
                 stop.Cancel();
+                socket.Dispose();
                 session.inbox.Enqueue((generation, null, code, session.Now));
             }
 

@@ -117,13 +117,13 @@ namespace Selbevan.Client
         /// else taps the world; the stick's offset is the heading and thrust until its finger lifts.</summary>
         void Touches(Touchscreen screen)
         {
-            if (screen == null || !InGame) return;
+            if (screen == null) return;
             foreach (var touch in screen.touches)
             {
                 int finger = touch.touchId.ReadValue();
                 Vector2 at = touch.position.ReadValue();
                 Vector2 panel = RuntimePanelUtils.ScreenToPanel(app.Hud.Root.panel, new Vector2(at.x, Screen.height - at.y));
-                if (touch.press.wasPressedThisFrame) TouchDown(finger, at, panel);
+                if (touch.press.wasPressedThisFrame && InGame) TouchDown(finger, at, panel);
                 if (touch.press.wasReleasedThisFrame)
                 {
                     app.Hud.TouchUp(finger, panel, false);

@@ -149,7 +149,7 @@ namespace Selbevan.Client.UI
             AdminCommandResult answer = message.AdminCommandResult;
             string said = answer.Message.Length > 0 ? answer.Message
                 : answer.Code.Length > 0 ? I18n.ApiError(answer.Code) : I18n.T(answer.Ok ? "ui.admin.ok" : "ui.admin.failed");
-            if (answer.Table == null || answer.Table.Columns.Count == 0 || answer.Message.Length == 0) Append(answer.Ok ? said : "! " + said);
+            if (answer.Table == null || answer.Table.Columns.Count == 0 || answer.Message.Length > 0) Append(answer.Ok ? said : "! " + said);
             if (answer.Table != null && answer.Table.Columns.Count > 0) Table(answer.Table);
         }
 

@@ -301,7 +301,7 @@ namespace Selbevan.Client
         public static long VramAvailable => SystemInfo.graphicsMemorySize * MB;
 
         /// The memory of the process, in bytes.
-        public static long RamProcess => System.Diagnostics.Process.GetCurrentProcess().WorkingSet64;
+        public static long RamProcess { get { using (var process = System.Diagnostics.Process.GetCurrentProcess()) return process.WorkingSet64; } }
 
         /// The machine's memory, in bytes.
         public static long RamInstalled => SystemInfo.systemMemorySize * MB;

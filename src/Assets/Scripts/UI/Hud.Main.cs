@@ -370,8 +370,10 @@ namespace Selbevan.Client
             double reach = 0;
             if (player != null && session.Catalogue != null)
             {
-                int slot = player.ActiveAmmoSlot;
-                var ammo = slot >= 0 && slot < player.AmmoSlots1.Count ? session.Ammo(player.AmmoSlots1[slot]) : null;
+                bool second = session.Firing2 && !session.Firing;
+                int slot = second ? player.ActiveAmmoSlot2 : player.ActiveAmmoSlot;
+                var slots = second ? player.AmmoSlots2 : player.AmmoSlots1;
+                var ammo = slot >= 0 && slot < slots.Count ? session.Ammo(slots[slot]) : null;
                 foreach (var w in session.Catalogue.Weapons)
                     if (ammo != null && w.Id == ammo.Weapon) reach = w.Range;
             }

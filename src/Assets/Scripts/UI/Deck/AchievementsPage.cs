@@ -68,7 +68,7 @@ namespace Selbevan.Client
                 Ui.In(K.Text(I18n.Def("achievements", info.NameKey), "t-16", "t-medium", "grow", "wrap"), head);
                 Ui.In(complete ? K.Badge(I18n.T("ui.goals.done"), K.BadgeTone.Success)
                     : K.Badge(I18n.T("ui.achievements.stage", ("done", done), ("total", info.Stages.Count)), K.BadgeTone.Neutral), head);
-                long goal = complete ? info.Stages[info.Stages.Count - 1].Count : info.Stages.Count > 0 ? info.Stages[done].Count : 0;
+                long goal = info.Stages.Count == 0 ? 0 : complete ? info.Stages[info.Stages.Count - 1].Count : info.Stages[done].Count;
                 string text = I18n.Def("achievements", info.DescriptionKey);
                 if (text != info.DescriptionKey) Ui.In(K.Text(text.Replace("{count}", I18n.Number(goal)), "c-2", "wrap", "mt-4"), card);
                 if (goal > 0)

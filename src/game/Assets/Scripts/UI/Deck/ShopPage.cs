@@ -789,7 +789,7 @@ namespace Selbevan.Client
 
         static void Compare(VisualElement into, string label, double value, double current, double max)
         {
-            In(new CompareRow(label, value.ToString("0.##"), value - current, (float)(value / max), (float)(current / max), null), into);
+            In(new CompareRow(label, Dec(value), value - current, (float)(value / max), (float)(current / max), null), into);
         }
 
         // Die Plätze einer Art auf einem Schiff, samt nachgerüsteter.
@@ -857,7 +857,7 @@ namespace Selbevan.Client
         static string Effect(ModuleInfo m)
         {
             double value = m.BonusUnit == BonusUnit.Fraction ? m.Bonus * 100.0 : m.Bonus;
-            return I18n.T("moduleEffects." + m.EffectKey, ("value", value.ToString("0.##")));
+            return I18n.T("moduleEffects." + m.EffectKey, ("value", Dec(value)));
         }
 
         void Modules(VisualElement body, ModuleKind[] kinds)
@@ -1011,7 +1011,7 @@ namespace Selbevan.Client
             foreach (var m in tiers) best = Math.Max(best, m.Bonus);
             double scale = tier.BonusUnit == BonusUnit.Fraction ? 100 : 1;
             string unit = tier.BonusUnit == BonusUnit.Fraction ? " %" : "";
-            In(new CompareRow(I18n.Def("modules", tier.NameKey), "+" + (tier.Bonus * scale).ToString("0.##") + unit,
+            In(new CompareRow(I18n.Def("modules", tier.NameKey), "+" + Dec(tier.Bonus * scale) + unit,
                 (tier.Bonus - current) * scale, (float)(tier.Bonus / best), (float)(current / best), null), buy);
             int ownedCount = Owned(tier.Id);
             int fittedAll = Fitted(tier.Id, false);
