@@ -200,12 +200,12 @@ namespace Selbevan.Client
             switch (entity.Kind)
             {
                 case EntityKind.Ship:
-                    var kind = session.ShipTypeByIndex(entity.ShipType);
-                    var shipType = kind != null && ShipClass.TryGetValue(kind.Id, out var asset) ? asset : "splinter";
+                    var shipInfo = session.ShipTypeByIndex(entity.ShipType);
+                    var shipClass = shipInfo != null && ShipClass.TryGetValue(shipInfo.Id, out var asset) ? asset : "splinter";
                     var design = session.DesignByIndex(entity.DesignIndex);
                     var finish = design != null && (design.Variant == "ivory" || design.Variant == "obsidian") ? "-" + design.Variant : "";
-                    key = $"ship-{shipType}{finish}";
-                    size = kind != null ? DrawnSize(kind.VisualSize, kind.CollisionRadius, ShipSize) : ShipSize;
+                    key = $"ship-{shipClass}{finish}";
+                    size = shipInfo != null ? DrawnSize(shipInfo.VisualSize, shipInfo.CollisionRadius, ShipSize) : ShipSize;
                     break;
                 case EntityKind.Npc: {
                     var npcKind = session.NpcTypeByIndex(entity.NpcType);
@@ -262,26 +262,25 @@ namespace Selbevan.Client
                 Shapes.Fit(v.Body, size);
             }
             v.Position = Pos(in entity);
-            var x = ToUnity(entity.X, entity.Y);
-            v.Root.transform.localPosition = x;
-            var crafting = entity.Kind == EntityKind.Ship || entity.Kind == EntityKind.Npc || entity.Kind == EntityKind.Drone;
-            var powered = crafting || entity.Kind == EntityKind.Projectile;
-            var aliveForPlate = !crafting || entity.Hull > 0;
+            v.Root.transform.localPosition = ToUnity(entity.X, entity.Y);
+            var isCraft = entity.Kind == EntityKind.Ship || entity.Kind == EntityKind.Npc || entity.Kind == EntityKind.Drone;
+            var powered = isCraft || entity.Kind == EntityKind.Projectile;
+            var aliveForPlate = !isCraft || entity.Hull > 0;
             v.Body.enabled = aliveForPlate;
 
             if (entity.Kind == EntityKind.Projectile)
                 v.Body.transform.localRotation = Quaternion.Euler(0f, 0f, Angle(Mathf.Atan2((float)entity.Vy, (float)entity.Vx)) - 90f); // els sprites miren en amunt
-            else if (crafting)
+            else if (isCraft)
                 v.Body.transform.localRotation = Quaternion.Euler(0f, 0f, Angle(entity.Rotation) - (pointsUp ? 90f : 0f));
-            if (entity.Invulnerable && crafting)
+            if (entity.Invulnerable && isCraft)
                 tint.a = 0.55f + 0.25f * Mathf.Sin(Time.time * 6f);
             v.Body.color = tint;
 
             v.Hostile = session.IsHostile(in entity);
             v.Shield = entity.Shield;
             UpdateCraftFx(v, in entity, powered, aliveForPlate);
-            UpdateBars(v, in entity, crafting && aliveForPlate);
-            UpdatePlate(v, in entity, crafting && aliveForPlate);
+            UpdateBars(v, in entity, isCraft && aliveForPlate);
+            UpdatePlate(v, in entity, isCraft && aliveForPlate);
         }
 
         void UpdateBars(Visual v, in EntityState entity, bool craftAlive)
@@ -422,8 +421,8 @@ namespace Selbevan.Client
 
         public static string ShipSpriteName(string shipTypeId, string variant = "")
         {
-            var shipType = shipTypeId != null && ShipClass.TryGetValue(shipTypeId, out var asset) ? asset : "splinter";
-            return "ship-" + shipType + (variant == "ivory" || variant == "obsidian" ? "-" + variant : "");
+            var shipClass = shipTypeId != null && ShipClass.TryGetValue(shipTypeId, out var asset) ? asset : "splinter";
+            return "ship-" + shipClass + (variant == "ivory" || variant == "obsidian" ? "-" + variant : "");
         }
 
         public Vector2 WorldToPanel(Vector2 world)

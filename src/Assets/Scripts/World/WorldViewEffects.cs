@@ -320,8 +320,8 @@ namespace Selbevan.Client
                     var where = hasVictim ? victim.Position : new Vector2((float)ev.SourceX, (float)ev.SourceY);
                     var size = hasVictim ? Mathf.Max(60f, victim.Size * 2.4f) : 80f;
                     Explode(where, size);
-                    var nearby = session.HasSelf ? (where - Pos(session.Self)).magnitude : 9999f;
-                    Shake(Mathf.Lerp(9f, 0f, Mathf.InverseLerp(100f, 900f, nearby)) * Mathf.Clamp(size / 80f, 0.8f, 2.2f));
+                    var distance = session.HasSelf ? (where - Pos(session.Self)).magnitude : 9999f;
+                    Shake(Mathf.Lerp(9f, 0f, Mathf.InverseLerp(100f, 900f, distance)) * Mathf.Clamp(size / 80f, 0.8f, 2.2f));
                 }
             }
         }
@@ -353,15 +353,15 @@ namespace Selbevan.Client
             Color white = Color.white;
 
             Layer(beamCoreMaterial, 5f, UnityEngine.Color.Lerp(color, white, 0.6f));
-            var burning = Shapes.World("fx-laser");
-            if (burning != null)
+            var laserSprite = Shapes.World("fx-laser");
+            if (laserSprite != null)
             {
                 const float coreWidth = 3f;
-                var core = Shapes.NewSprite("beam-art", fxRoot, burning, 21, true);
+                var core = Shapes.NewSprite("beam-art", fxRoot, laserSprite, 21, true);
                 core.sharedMaterial = beamCoreMaterial;
                 var hot = UnityEngine.Color.Lerp(color, white, 0.35f);
                 core.color = hot;
-                var size = burning.bounds.size;
+                var size = laserSprite.bounds.size;
                 var scale = new Vector3(coreWidth / (size.x * 0.01f), length / (size.y * 0.73f), 1f);
                 core.transform.SetPositionAndRotation(center, rotation * Quaternion.Euler(0f, 0f, 90f));
                 core.transform.localScale = scale;

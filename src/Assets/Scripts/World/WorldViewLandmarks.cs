@@ -132,21 +132,17 @@ namespace Selbevan.Client
             Part(top, 44f, "base-m3-tconnector", 55f + 90f, 2);
             foreach (var sign in new[] { +1, -1 })
             {
-                var prov = Polar(top, 12f, 55f + 90 * sign);
-                Part(prov, 10f, "base-m6-connector", 0f, 2);
+                Part(Polar(top, 12f, 55f + 90 * sign), 10f, "base-m6-connector", 0f, 2);
                 Part(Polar(top, 22f, 55f + 90 * sign), 22f, "base-m2-baseconnector", 55f + 90 * sign, 2);
                 Part(Polar(top, 36f, 55f + 90 * sign), 38f, "base-m4-cargo", 55f + 90 * sign + 90f, 3);
             }
-            var right = Polar(center, 22f, 150f);
-            Part(right, 12f, "base-m6-connector", 0f, 1);
+            Part(Polar(center, 22f, 150f), 12f, "base-m6-connector", 0f, 1);
             Part(Polar(center, 44f, 150f), 44f, "base-m2-baseconnector", 150f, 1);
             Part(Polar(center, 78f, 150f), 34.72f, "base-m5-solar", 150f + 90f, 2);
-            var bottom = Polar(center, 22f, 235f);
-            Part(bottom, 12f, "base-m6-connector", 0f, 1);
+            Part(Polar(center, 22f, 235f), 12f, "base-m6-connector", 0f, 1);
             Part(Polar(center, 44f, 235f), 44f, "base-m2-baseconnector", 235f, 1);
             Part(Polar(center, 76f, 235f), 46f, "base-m4-cargo", 235f + 90f, 2);
-            var left = Polar(center, 22f, 320f);
-            Part(left, 12f, "base-m6-connector", 0f, 1);
+            Part(Polar(center, 22f, 320f), 12f, "base-m6-connector", 0f, 1);
             Part(Polar(center, 36f, 320f), 32f, "base-m2-baseconnector", 320f, 1);
             Part(Polar(center, 54f, 320f), 18f, "base-m6-connector", 0f, 2);
             Part(center, 52f, "base-m1-base", 0f, 4);

@@ -447,8 +447,8 @@ namespace Selbevan.Client
                 {
                     var size = Mathf.Max(90f, dead.Radius * 3.2f);
                     Explode(dead.Position, size);
-                    var nearby = session.HasSelf ? (dead.Position - Pos(session.Self)).magnitude : 9999f;
-                    Shake(Mathf.Lerp(9f, 0f, Mathf.InverseLerp(100f, 900f, nearby)) * Mathf.Clamp(size / 80f, 0.8f, 2.2f));
+                    var distance = session.HasSelf ? (dead.Position - Pos(session.Self)).magnitude : 9999f;
+                    Shake(Mathf.Lerp(9f, 0f, Mathf.InverseLerp(100f, 900f, distance)) * Mathf.Clamp(size / 80f, 0.8f, 2.2f));
                 }
             }
         }
