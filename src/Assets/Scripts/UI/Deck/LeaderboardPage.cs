@@ -299,7 +299,7 @@ namespace Selbevan.Client
         /// rank rides an accent info row above the board.</summary>
         void RefreshNarrow()
         {
-            var list = ((VisualElement)Ui.In(K.Scroll("grow"), Root)).contentContainer;
+            var list = Ui.In(K.Scroll("grow"), Root).contentContainer;
             if (result == null)
             {
                 if (!timedOut)

@@ -154,27 +154,27 @@ namespace Selbevan.Client
             // Desktop: the card — map beside the panel.
             VisualElement row = Ui.In(K.Box("d-cols"), Root);
 
-            VisualElement map = Ui.In(Col("d-col"), row);
+            VisualElement mapColumn = Ui.In(Col("d-col"), row);
 
-            VisualElement tools = Ui.In(Row("no-shrink", "mb-12"), map);
+            VisualElement tools = Ui.In(Row("no-shrink", "mb-12"), mapColumn);
             placeButton = Ui.In(Ui.Cls(K.Button(I18n.T("sectorMap.placeMarker"), () => SetPlaceMode(!placeMode),
                 Tone.Secondary, Size.S, "plus"), "mr-8"), tools);
             placeButton.EnableInClassList("k-btn--active", placeMode);
-            Ui.In(IconButton("minus", () => this.map.ZoomBy(1f / 1.4f), I18n.T("sectorMap.zoomOut")), tools);
-            Ui.In(IconButton("plus", () => this.map.ZoomBy(1.4f), I18n.T("sectorMap.zoomIn")), tools);
+            Ui.In(IconButton("minus", () => this.map.ZoomBy(1f / SectorMapView.ZoomStep), I18n.T("sectorMap.zoomOut")), tools);
+            Ui.In(IconButton("plus", () => this.map.ZoomBy(SectorMapView.ZoomStep), I18n.T("sectorMap.zoomIn")), tools);
             Ui.In(Ui.Cls(K.Button(I18n.T("sectorMap.resetView"), () => this.map.ResetView(),
                 Tone.Ghost, Size.S), "ml-8"), tools);
             Ui.In(Spacer(), tools);
             cursorLabel = Ui.In(Text("", "c-muted", "t-12"), tools);
 
-            noticeBox = Ui.In(K.Box("no-shrink"), map);
+            noticeBox = Ui.In(K.Box("no-shrink"), mapColumn);
             Ui.Show(noticeBox, false);
 
-            strip = Ui.In(Well("row", "no-shrink", "mb-12"), map);
+            strip = Ui.In(Well("row", "no-shrink", "mb-12"), mapColumn);
             strip.style.flexWrap = Wrap.Wrap;
             Ui.Show(strip, false);
 
-            VisualElement field = Ui.In(K.Box("grow"), map);
+            VisualElement field = Ui.In(K.Box("grow"), mapColumn);
             field.style.overflow = Overflow.Hidden;
 
             // The map's own backdrop, rounded like every page's card.
@@ -188,7 +188,7 @@ namespace Selbevan.Client
 
             this.map = NewMap(field);
 
-            legend = Ui.In(K.Box("wrap-row", "no-shrink", "mt-12"), map);
+            legend = Ui.In(K.Box("wrap-row", "no-shrink", "mt-12"), mapColumn);
 
             VisualElement sideCard = Ui.In(K.Box("d-side", "glass"), row);
             side = Ui.In(Scroll(), sideCard).contentContainer;
@@ -229,8 +229,8 @@ namespace Selbevan.Client
 
             VisualElement tools = Ui.In(K.Box("m-tools"), host);
             tools.pickingMode = PickingMode.Ignore;
-            Ui.In(Ui.Cls(IconButton("plus", () => map.ZoomBy(1.4f)), "m-tool"), tools);
-            Ui.In(Ui.Cls(IconButton("minus", () => map.ZoomBy(1f / 1.4f)), "m-tool"), tools);
+            Ui.In(Ui.Cls(IconButton("plus", () => map.ZoomBy(SectorMapView.ZoomStep)), "m-tool"), tools);
+            Ui.In(Ui.Cls(IconButton("minus", () => map.ZoomBy(1f / SectorMapView.ZoomStep)), "m-tool"), tools);
             Ui.In(Ui.Cls(IconButton("rotate-cw", () => map.ResetView()), "m-tool"), tools);
             Ui.In(Ui.Cls(K.Button(I18n.T("ui.mobile.map.sheet"), () => ShowSheet(true),
                 Tone.Secondary, Size.M, "chevron-up"), "m-sheetbtn"), host);
@@ -1140,8 +1140,8 @@ namespace Selbevan.Client
 
         public static string Coords(double x, double y)
         {
-            int column = Mathf.Clamp((int)(x / 2000.0), 0, 25);
-            int row = Math.Max(0, (int)(y / 2000.0));
+            int column = Mathf.Clamp((int)(x / SectorMapView.GridStep), 0, 25);
+            int row = Math.Max(0, (int)(y / SectorMapView.GridStep));
             return $"{(char)('A' + column)}{row + 1}  ·  {Math.Round(x):0} / {Math.Round(y):0}";
         }
 

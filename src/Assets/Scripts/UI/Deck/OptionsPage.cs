@@ -83,9 +83,8 @@ namespace Selbevan.Client
                     else
                     {
                         // Right half: a column of its own.
-                        VisualElement dpInfo = Ui.In(K.Box("d-side", "glass"), body);
-                        host = dpInfo;
-                        vramBox = Ui.In(K.Scroll(), dpInfo).contentContainer;
+                        host = Ui.In(K.Box("d-side", "glass"), body);
+                        vramBox = Ui.In(K.Scroll(), host).contentContainer;
                     }
                     break;
                 case "hud":
@@ -412,12 +411,12 @@ namespace Selbevan.Client
             {
                 Row(card, I18n.T("ui.gfx.fps"), I18n.T("ui.gfx.fpsHint"));
                 VisualElement caps = Ui.In(K.Box("row", "wrap-row", "mb-8"), card);
-                List<int> caps_ = new List<int> { 30, 60 };
+                List<int> fpsCaps = new List<int> { 30, 60 };
                 if (Screen.currentResolution.refreshRateRatio.value >= 100.0)
                 {
-                    caps_.Add(120);
+                    fpsCaps.Add(120);
                 }
-                foreach (int fps in caps_)
+                foreach (int fps in fpsCaps)
                 {
                     int value = fps;
                     Ui.In(Ui.Cls(K.Button(fps + " fps", () =>

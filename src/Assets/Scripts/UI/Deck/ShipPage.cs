@@ -409,10 +409,10 @@ namespace Selbevan.Client
             Ui.In(K.Stat(I18n.T("hud.cargo"), I18n.Number(player.CargoCapacity)), stats);
             // Fitted drones count, owned ones sit in the cargo hold and claim
             // nothing here - the counter says so without a long sentence.
-            int droneSlots = 0;
-            foreach (var f in player.FittedDrones) if (f.ShipTypeId == ship.Id) droneSlots += f.Count;
+            int dronesFitted = 0;
+            foreach (var f in player.FittedDrones) if (f.ShipTypeId == ship.Id) dronesFitted += f.Count;
             if (ship.DroneSlots > 0)
-                Ui.In(K.Stat(I18n.T("categories.drones"), I18n.T("ui.ship.slotCount", ("used", droneSlots), ("total", ship.DroneSlots))), stats);
+                Ui.In(K.Stat(I18n.T("categories.drones"), I18n.T("ui.ship.slotCount", ("used", dronesFitted), ("total", ship.DroneSlots))), stats);
         }
 
         // ---- hangar: which ships exist, and which one is flown -------------
@@ -447,13 +447,13 @@ namespace Selbevan.Client
 
                 var text = Ui.In(K.Col("grow"), row);
                 var name = ShipName(ship);
-                var facts = I18n.Def("ships", ship.NameKey);
+                var className = I18n.Def("ships", ship.NameKey);
                 Ui.In(K.Text(name, "d-li__name"), text);
                 int places = 0;
                 foreach (var kind in Kinds) places += SlotsFor(ship, kind);
                 // The class goes under the name when the ship has been renamed.
                 var line = I18n.T("shop.coreCargo", ("value", ship.CargoCapacity)) + "  ·  " + I18n.T("ui.places", ("count", places));
-                Ui.In(K.Text(name != facts ? facts + "  ·  " + line : line, "d-li__sub"), text);
+                Ui.In(K.Text(name != className ? className + "  ·  " + line : line, "d-li__sub"), text);
 
                 if (ship.Id == player.ActiveShipId)
                 {
@@ -546,8 +546,8 @@ namespace Selbevan.Client
             int slotMax = ship.MaxExtraModuleSlots;
             int slotTotal = 0;
             foreach (var kind in Kinds) slotTotal += ExtraSlots(refit, kind);
-            var coreSlot = PriceRules.ExtraSlot(cat, player, ship);
-            var slotOffered = coreSlot != null && !coreSlot.Unavailable ? coreSlot.Prices : PriceRules.None;
+            var slotOffer = PriceRules.ExtraSlot(cat, player, ship);
+            var slotOffered = slotOffer != null && !slotOffer.Unavailable ? slotOffer.Prices : PriceRules.None;
             // The key carries the ship: the choice survives a rebuild, but not
             // the move to another ship.
             string slotKey = "slot:" + shipId;
@@ -558,7 +558,7 @@ namespace Selbevan.Client
                 Ui.In(K.Text(I18n.T("shop.extraSlots", ("count", slotTotal), ("max", slotMax)), "t-14", "t-medium", "grow"), status);
                 if (slotMax > slotTotal && slotOffered.Length > 0)
                 {
-                    Ui.In(K.Text(I18n.T(coreSlot.Quoted ? "ui.prices.slot.next" : "ui.ship.extraSlotPrice"), "c-muted", "t-12", "mr-8"), status);
+                    Ui.In(K.Text(I18n.T(slotOffer.Quoted ? "ui.prices.slot.next" : "ui.ship.extraSlotPrice"), "c-muted", "t-12", "mr-8"), status);
                     if (slotOffered.Length > 1)
                         Ui.In(PriceUi.Toggle(slotOffered, slotPrice, p => PriceUi.Affordable(player, p), c => { choices.Set(slotKey, c); Rebuild(); }), status);
                     else
@@ -568,7 +568,7 @@ namespace Selbevan.Client
 
             if (slotMax <= 0)
                 Ui.In(K.Text(I18n.T("ui.ship.noExtraSlots"), "c-muted", "wrap", "mt-4"), card);
-            else if (slotTotal >= slotMax || coreSlot != null && coreSlot.Unavailable)
+            else if (slotTotal >= slotMax || slotOffer != null && slotOffer.Unavailable)
                 Ui.In(K.Text(I18n.T("shop.expandSlotCapped"), "c-muted", "mt-4"), card);
             else if (slotOffered.Length == 0)
                 Ui.In(K.Text(I18n.T("ui.prices.unavailable"), "c-muted", "wrap", "mt-4"), card);
@@ -787,7 +787,7 @@ namespace Selbevan.Client
                     if (owned - fitted > 0) { droneToFit = did; droneToFitName = dname; }
                 }
                 for (; droneDrawn < ship.DroneSlots; droneDrawn++)
-                    if (droneToFit.Length > 0) { string ffid = droneToFit; string ffname = droneToFitName; Socket(dgrid, "+", droneToFitName, false, () => Send(new ShopAction { Kind = ShopActionKind.FitDrone, DroneId = ffid }, ffname)); }
+                    if (droneToFit.Length > 0) { Socket(dgrid, "+", droneToFitName, false, () => Send(new ShopAction { Kind = ShopActionKind.FitDrone, DroneId = droneToFit }, droneToFitName)); }
                     else Socket(dgrid, "+", I18n.T("ui.ship.toShop"), false, () => App.Deck.Open("shop"));
             }
 

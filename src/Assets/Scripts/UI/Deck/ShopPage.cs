@@ -98,10 +98,10 @@ namespace Selbevan.Client
         List<Category> SortedCategories()
         {
             var list = new List<Category>(Session.Catalogue.Categories);
-            bool exchangeOnly = ExchangeReachable();
-            if (!SelbevanApp.PremiumShopOpen && !exchangeOnly)
+            bool exchangeReachable = ExchangeReachable();
+            if (!SelbevanApp.PremiumShopOpen && !exchangeReachable)
                 list.RemoveAll(c => c.Kind == "premium");
-            if (exchangeOnly && !list.Exists(c => c.Kind == "premium"))
+            if (exchangeReachable && !list.Exists(c => c.Kind == "premium"))
                 list.Add(new Category { Id = ExchangeTab, Kind = "exchange", Order = int.MaxValue });
             list.Sort((a, b) => a.Order.CompareTo(b.Order));
             return list;
@@ -698,17 +698,17 @@ namespace Selbevan.Client
 
             var shipId = ship.Id;
             var shipAsk = PriceRules.Of(ship);
-            var compact = frame.Bar ? K.Size.M : K.Size.L;
+            var buttonSize = frame.Bar ? K.Size.M : K.Size.L;
             if (ship.Id == player.ActiveShipId)
             {
-                var current = K.Button(I18n.T("ui.active"), null, K.Tone.Secondary, compact);
+                var current = K.Button(I18n.T("ui.active"), null, K.Tone.Secondary, buttonSize);
                 current.SetEnabled(false);
                 Finish(frame, buy, current);
             }
             else if (player.OwnedShipIds.Contains(ship.Id))
             {
                 if (!frame.Bar) In<VisualElement>(K.Spacer(), buy);
-                var switchButton = SwitchButton(buy, ship, title, compact);
+                var switchButton = SwitchButton(buy, ship, title, buttonSize);
                 if (frame.Bar) Finish(frame, buy, switchButton);
                 else { NoticeInto(buy, "mb-12"); In(switchButton, buy); }
             }
@@ -1493,7 +1493,7 @@ namespace Selbevan.Client
         // Der Stand des letzten Kaufs, in den vorhandenen Tönen der Hinweise.
         void PurchaseStatus(VisualElement into)
         {
-            var body = PackageName(purchases.PackageId);
+            var packageName = PackageName(purchases.PackageId);
             VisualElement line = null;
             switch (purchases.Phase)
             {
@@ -1505,7 +1505,7 @@ namespace Selbevan.Client
                     ? "ui.shop.premium.waitingWeb" : "ui.shop.premium.waitingDesktop");
                 if (purchases.WaitingSeconds > 180)
                     waiting += "\n" + I18n.T("ui.shop.premium.waitingLong");
-                line = K.Notice(K.NoticeTone.Info, I18n.T("ui.shop.premium.waitingTitle", ("name", body)), waiting);
+                line = K.Notice(K.NoticeTone.Info, I18n.T("ui.shop.premium.waitingTitle", ("name", packageName)), waiting);
                 var row = In<VisualElement>(K.Box("row", "no-shrink", "ml-12"), line);
                 if (purchases.OpenedUrl.Length > 0)
                     In(Ui.Cls(K.Button(I18n.T("ui.shop.premium.reopen"), purchases.ReopenBrowser, K.Tone.Secondary, K.Size.S), "mr-8"), row);

@@ -50,7 +50,7 @@ namespace Selbevan.Client
             }
             tiers.Sort();
             var rowHeights = new float[branches.Count];                            // rows in each branch's tallest band
-            var cells = new Dictionary<(int column, int row), List<TalentNode>>();   // one cell holds a tier's whole band
+            var cells = new Dictionary<(int branch, int tier), List<TalentNode>>();   // one cell holds a tier's whole band
             foreach (TalentNode node in nodes)
             {
                 (int branch, int tier) cell = (branches.IndexOf(node.Info.Branch), tiers.IndexOf(node.Info.Tier));
@@ -116,12 +116,11 @@ namespace Selbevan.Client
             var position = new Dictionary<string, Vector2>();
             foreach (var band in cells)
             {
-                var (bandTop, rows) = bands[band.Key.column];
-                float span = (float)tiers.Count, left = band.Key.row + 0.5f;
+                var (bandTop, rows) = bands[band.Key.branch];
+                float span = (float)tiers.Count, left = band.Key.tier + 0.5f;
                 for (int i = 0; i < band.Value.Count; i++)
                 {
-                    Vector2 center = new Vector2(left / span, (bandTop + (i + 0.5f) / band.Value.Count * rows) / rowWeight);
-                    position[band.Value[i].Info.Id] = center;
+                    position[band.Value[i].Info.Id] = new Vector2(left / span, (bandTop + (i + 0.5f) / band.Value.Count * rows) / rowWeight);
                 }
             }
 
