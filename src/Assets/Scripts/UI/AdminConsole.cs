@@ -140,9 +140,9 @@ namespace Selbevan.Client.UI
                 if (result.Seq != completeSeq) return;
                 hints.Clear();
                 string text = line.Value;
-                string head = text.Substring(0, text.LastIndexOf(' ') + 1);
+                string typed = text.Substring(0, text.LastIndexOf(' ') + 1);
                 foreach (AdminSuggestion suggestion in result.Suggestions)
-                    Hint(suggestion.Label.Length > 0 ? suggestion.Label : suggestion.Value, head + suggestion.Value + " ");
+                    Hint(suggestion.Label.Length > 0 ? suggestion.Label : suggestion.Value, typed + suggestion.Value + " ");
                 return;
             }
             if (message.PayloadCase != ServerMessage.PayloadOneofCase.AdminCommandResult) return;

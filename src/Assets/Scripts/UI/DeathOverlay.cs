@@ -59,8 +59,8 @@ public class DeathOverlay
     void OnDied(long lostCargo, string killer)
     {
         title.text = session.LastDeathCause == "danger_zone" ? I18n.T("death.titleHazard") :
-            string.IsNullOrEmpty(killer) ? I18n.T("death.title") : I18n.T("death.titleKilledBy", ("killer", (object)killer));
-        lost.text = lostCargo > 0 ? I18n.T("death.lostCargo", ("count", (object)lostCargo)) : I18n.T("death.noCargoLost");
+            string.IsNullOrEmpty(killer) ? I18n.T("death.title") : I18n.T("death.titleKilledBy", ("killer", killer));
+        lost.text = lostCargo > 0 ? I18n.T("death.lostCargo", ("count", lostCargo)) : I18n.T("death.noCargoLost");
         respawnTotal = session.Welcome != null && session.Welcome.RespawnSeconds > 0 ? (float)session.Welcome.RespawnSeconds : 5f;
         respawnAt = Time.unscaledTime + respawnTotal;
         Ui.Show(Root, true);

@@ -390,7 +390,7 @@ namespace Selbevan.Client
                 if (shieldCount.Step(shield, dt, out long sd, 14f)) shieldNum.text = sd.ToString();
 
                 hullNum.style.color = hullColor;
-                if (hullCap != null) hullCap.style.color = hf < 0.5f ? hullColor : (StyleColor)Theme.TextSecondary;
+                if (hullCap != null) hullCap.style.color = hf < 0.5f ? hullColor : Theme.TextSecondary;
                 bool animate = HudMotion.On;
                 hullNum.EnableInClassList("v-hit", animate && now < hullHitUntil);
                 shieldNum.EnableInClassList("v-hit", animate && now < shieldHitUntil);
@@ -482,10 +482,10 @@ namespace Selbevan.Client
 
         private int AmmoTier(AmmoInfo ammo)
         {
-            int stronger = 0;
+            int weaker = 0;
             foreach (AmmoInfo other in session.Catalogue.Ammo)
-                if (other.Weapon == ammo.Weapon && other.DamageMultiplier < ammo.DamageMultiplier) stronger++;
-            return Mathf.Min(stronger, Roman.Length - 1);
+                if (other.Weapon == ammo.Weapon && other.DamageMultiplier < ammo.DamageMultiplier) weaker++;
+            return Mathf.Min(weaker, Roman.Length - 1);
         }
 
         private void BuildSlots(VisualElement row, List<SlotView> views, IList<string> slots, bool group2)
@@ -525,8 +525,8 @@ namespace Selbevan.Client
                 Ui.In(K.Text(Roman[AmmoTier(ammo)], "h-slot__tier"), button);
                 var count = Ui.In(K.Text("", "h-slot__count"), button);
                 // The name label must not take the click.
-                var tooltip = Ui.In(K.Text(I18n.Def("ammo", ammo.NameKey), "h-slot__name"), button);
-                tooltip.pickingMode = PickingMode.Ignore;
+                var ammoName = Ui.In(K.Text(I18n.Def("ammo", ammo.NameKey), "h-slot__name"), button);
+                ammoName.pickingMode = PickingMode.Ignore;
 
                 views.Add(new SlotView { Root = button, Count = count, AmmoId = ammo.Id, Infinite = ammo.Infinite, Index = i });
             }

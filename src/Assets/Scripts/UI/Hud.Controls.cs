@@ -59,10 +59,10 @@ namespace Selbevan.Client
             Root.EnableInClassList("at-station", docked);
             if (!docked) return;
 
-            string name2 = "";
+            string nearestStation = "";
             foreach (var l in session.Landmarks)
-                if (l.Id == player.NearestStationId) name2 = I18n.Def("sectors", l.NameKey);
-            stationName.text = name2;
+                if (l.Id == player.NearestStationId) nearestStation = I18n.Def("sectors", l.NameKey);
+            stationName.text = nearestStation;
 
             long cargoUnits = GameSession.CargoUnits(player);
             Ui.Show(sellButton, cargoUnits > 0);
@@ -98,11 +98,11 @@ namespace Selbevan.Client
             var questsBtn = MenuButton(menu, "target", I18n.T("actions.quests"), "quests");
             questDot = Ui.In(K.Box("h-menu__dot"), questsBtn);
             Ui.Show(questDot, false);
-            var more5 = new Button(() => app.OpenLauncher());
-            more5.RemoveFromClassList(Button.ussClassName);
-            Ui.In(Ui.Cls(more5, "h-menu__btn", "h-menu__btn--more"), menu);
-            Ui.In(K.Icon("grip-vertical", 20, Theme.TextPrimary), more5);
-            Ui.In(K.Text(I18n.T("phoneNav.more"), "h-menu__label"), more5);
+            var moreButton = new Button(() => app.OpenLauncher());
+            moreButton.RemoveFromClassList(Button.ussClassName);
+            Ui.In(Ui.Cls(moreButton, "h-menu__btn", "h-menu__btn--more"), menu);
+            Ui.In(K.Icon("grip-vertical", 20, Theme.TextPrimary), moreButton);
+            Ui.In(K.Text(I18n.T("phoneNav.more"), "h-menu__label"), moreButton);
             Ui.In(Ui.Cls(K.Key("Tab"), "keyhint"), menu).style.marginTop = 6;
         }
 

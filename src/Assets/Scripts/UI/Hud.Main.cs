@@ -20,7 +20,7 @@ namespace Selbevan.Client
         /// <summary>World units from the map waypoint at which it counts as reached.</summary>
         const float WaypointArrivedUnits = 60f;
         /// <summary>Pixels from the ship's marker within which a waypoint's label steps aside.</summary>
-        const float WaypointArrivedPx = 24f;
+        const float WaypointOverShipPx = 24f;
         /// <summary>Seconds a finger must stay down for a touch target's hold.</summary>
         const float TouchHoldSeconds = 0.5f;
         /// <summary>The finger of a touch target nobody presses.</summary>
@@ -528,7 +528,7 @@ namespace Selbevan.Client
                 p.Label.text = (string.IsNullOrEmpty(p.Caption) ? "" : p.Caption + "  ·  ") + units + " m";
             }
             // Over the ship itself the label would cover it: it fades out there.
-            bool overShip = (at - me).magnitude < WaypointArrivedPx;
+            bool overShip = (at - me).magnitude < WaypointOverShipPx;
             p.Label.style.opacity = overShip ? 0f : p.Alpha;
             p.Label.style.translate = new StyleTranslate(new Translate(Mathf.Round(at.x + 14f), Mathf.Round(at.y - 9f)));
         }

@@ -87,8 +87,8 @@ namespace Selbevan.Client {
             idCargoBar.Set(cargo, System.Math.Max(1, player.CargoCapacity));
             idCargoBar.SetText($"{cargo} / {player.CargoCapacity}");
             var signature = new System.Text.StringBuilder().Append(player.Rank).Append('|').Append(ranks?.Count ?? 0).Append('|');
-            foreach (var load2 in player.Cargo) {
-                signature.Append(load2.ResourceId).Append(load2.Count).Append(',');
+            foreach (var item in player.Cargo) {
+                signature.Append(item.ResourceId).Append(item.Count).Append(',');
             }
             if (signature.ToString() == idCardSignature) {
                 return;
@@ -105,18 +105,18 @@ namespace Selbevan.Client {
                 }
             }
             idCargoList.Clear();
-            foreach (var load2 in player.Cargo) {
-                if (load2.Count <= 0) {
+            foreach (var item in player.Cargo) {
+                if (item.Count <= 0) {
                     continue;
                 }
-                var resource = session.Resource(load2.ResourceId);
+                var resource = session.Resource(item.ResourceId);
                 var line = Ui.Layer(new string[] { "row", "mr-8", "mb-4" }).In(idCargoList);
                 var dot = K.Box("k-dot").In(line);
                 if (resource != null) {
                     dot.style.backgroundColor = Theme.Token(resource.ColorToken);
                 }
-                K.Text(session.NameOf(load2.ResourceId), "c-2").In(line);
-                K.Text(I18n.Number(load2.Count), new string[] { "t-medium", "ml-8" }).In(line);
+                K.Text(session.NameOf(item.ResourceId), "c-2").In(line);
+                K.Text(I18n.Number(item.Count), new string[] { "t-medium", "ml-8" }).In(line);
             }
             if (idCargoList.childCount == 0) {
                 K.Text(I18n.T("cargoModule.empty"), "c-muted").In(idCargoList);
@@ -348,8 +348,7 @@ namespace Selbevan.Client {
                 }
             }
             if (target.Kind == EntityKind.Structure) {
-                var store = StructureStore.Get(session);
-                displayName = store.DisplayName(target.Id) ?? "";
+                displayName = StructureStore.Get(session).DisplayName(target.Id) ?? "";
             }
             targetName.text = displayName.Length > 0 ? displayName : I18n.T("hudModule.target");
             // The last target and its name, for callouts that refer to it.

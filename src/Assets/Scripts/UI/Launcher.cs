@@ -156,7 +156,7 @@ namespace Selbevan.Client
                     yield return (I18n.T("actions.sellFor", ("proceeds", "")).Replace(" · ", "").Trim(),
                         I18n.Number(session.SellEstimate()), "wallet", () => session.Shop(new ShopAction { Kind = ShopActionKind.Sell }));
                 }
-                foreach (var (kind, selector) in new[]
+                foreach (var (kind, labelKey) in new[]
                 {
                     (ShopActionKind.RepairHull, "stationServices.hull"),
                     (ShopActionKind.RepairShield, "stationServices.shield"),
@@ -166,7 +166,7 @@ namespace Selbevan.Client
                     long cost = session.RepairPrice(kind);
                     if (cost > 0)
                     {
-                        yield return (I18n.T(selector) + " — " + I18n.T("stationServices.repairFor", ("price", "")).Replace(" · ", "").Trim(),
+                        yield return (I18n.T(labelKey) + " — " + I18n.T("stationServices.repairFor", ("price", "")).Replace(" · ", "").Trim(),
                             I18n.Number(cost), "settings", () => session.Shop(new ShopAction { Kind = kind }));
                     }
                 }

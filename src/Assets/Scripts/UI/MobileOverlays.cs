@@ -105,7 +105,7 @@ namespace Selbevan.Client
 
         public void BuildHub()
         {
-            var vapp = SelbevanApp.Instance;
+            var app = SelbevanApp.Instance;
             var c = Hub.contentContainer;
             c.Clear();
             var p = session.Player;
@@ -139,16 +139,16 @@ namespace Selbevan.Client
             }
             // Building is the one thing the hub may open that is not one of this phone's tab pages: the deck closes and
             // the HUD's build sheet opens.
-            if (vapp != null && session.Catalogue != null && session.Catalogue.Structures.Count > 0 && session.SelfAlive)
-                Tile(grid, "plus", I18n.T("ui.struct.build"), () => { deck.Close(); vapp.Hud.OpenBuild(); });
+            if (app != null && session.Catalogue != null && session.Catalogue.Structures.Count > 0 && session.SelfAlive)
+                Tile(grid, "plus", I18n.T("ui.struct.build"), () => { deck.Close(); app.Hud.OpenBuild(); });
 
             // --- Session.
             var menu = Ui.In(K.Box("p-pause"), c);
             Entry(menu, I18n.T("ui.page.options"), "settings", () => deck.Open("options"));
-            if (vapp != null)
+            if (app != null)
             {
-                Entry(menu, I18n.T("ui.feedback"), "message-square", () => { deck.Close(); vapp.Feedback.Open(); });
-                if (vapp.Admin.Available) Entry(menu, I18n.T("ui.adminConsole"), "terminal", () => { deck.Close(); vapp.Admin.Open(); });
+                Entry(menu, I18n.T("ui.feedback"), "message-square", () => { deck.Close(); app.Feedback.Open(); });
+                if (app.Admin.Available) Entry(menu, I18n.T("ui.adminConsole"), "terminal", () => { deck.Close(); app.Admin.Open(); });
             }
             Entry(menu, I18n.T("ui.toStart"), "chevron-left", () =>
             {
@@ -169,9 +169,9 @@ namespace Selbevan.Client
             }, sure ? K.Tone.Danger : K.Tone.Secondary, icon: "log-out").Cls("p-pause__item"), menu);
 
             // The backend and the client version, at the bottom edge where a phone has no place else to put them.
-            if (vapp != null) Ui.In(K.Text(
+            if (app != null) Ui.In(K.Text(
                 session.Api.BaseUrl.Replace("https://", "").Replace("http://", "") + "  ·  " + SelbevanApp.VersionLabel +
-                (vapp.Updates != null && vapp.Updates.InstalledBuild > 0 ? "  ·  " + vapp.Updates.InstalledBuild : ""), "p-hub__foot"), c);
+                (app.Updates != null && app.Updates.InstalledBuild > 0 ? "  ·  " + app.Updates.InstalledBuild : ""), "p-hub__foot"), c);
         }
 
         static void Tile(VisualElement grid, string icon, string label, Action run)
@@ -370,11 +370,11 @@ namespace Selbevan.Client
                 return;
             }
             bool leftSide = figures % 2 == 1;
-            bool upper = figures >= 2;
+            bool lowerRow = figures >= 2;
             figures++;
-            float bendAngle = (upper ? 28f : -34f) * Mathf.Deg2Rad;
+            float bendAngle = (lowerRow ? 28f : -34f) * Mathf.Deg2Rad;
             var anchor = EmblemCentre + new Vector2((leftSide ? 1f : -1f) * Mathf.Cos(bendAngle), Mathf.Sin(bendAngle)) * EmblemRadius;
-            float elbowY = upper ? 262f : (EmblemRadius);
+            float elbowY = lowerRow ? 262f : (EmblemRadius);
             float labelX = leftSide ? 410f : 150f;
             var bend = new Vector2(labelX, elbowY);
             AddLeader(anchor, bend, true);
@@ -424,7 +424,7 @@ namespace Selbevan.Client
             var p = ctx.painter2D;
 
             // Three concentric ellipses below the emblem, drawn first so the emblem and every figure's lines cover them.
-            Vector2 ringCentre = new Vector2(280f, 320f);
+            Vector2 ringCentre = new Vector2(EmblemCentre.x, 320f);
             Ellipse(p, ringCentre, 236f, 50f, ringOuter, 1f);
             Ellipse(p, ringCentre, 160f, 34f, ringMiddle, 1f);
             Ellipse(p, ringCentre, 96f, 20f, ringInner, 1f);
@@ -457,14 +457,13 @@ namespace Selbevan.Client
                 p.strokeColor = new Color(1f, 1f, 1f, 0.14f);
                 p.BeginPath();
                 p.MoveTo(new Vector2(EmblemCentre.x, EmblemCentre.y + EmblemRadius + 26f));
-                p.LineTo(new Vector2(ringCentre.x, ringCentre.y));
+                p.LineTo(ringCentre);
                 p.Stroke();
             }
 
             foreach (var (from, to, highlighted) in leaders)
             {
-                var line = highlighted ? Color.white : new Color(1f, 1f, 1f, 0.4f);
-                p.strokeColor = line;
+                p.strokeColor = highlighted ? Color.white : new Color(1f, 1f, 1f, 0.4f);
                 p.lineWidth = highlighted ? 1.4f : 1f;
                 p.BeginPath();
                 p.MoveTo(from);
