@@ -148,7 +148,7 @@ namespace Selbevan.Client
             K.Text(I18n.T("ui.desktopHint.text"), "c-2", "t-12", "wrap").In(text);
             K.Button(I18n.T("ui.desktopHint.download"), () =>
             {
-                Application.OpenURL(SelbevanApp.WebOrigin() + "/download");
+                Application.OpenURL(SelbevanApp.WebOrigin() + SelbevanApp.DesktopDownloadPath);
             }, K.Tone.Primary, K.Size.S).Cls("ml-12").In(bar);
             K.IconButton("x", () =>
             {
@@ -323,7 +323,7 @@ namespace Selbevan.Client
             {
                 card.AddToClassList("a-card--wide");
                 brand = K.Col("a-card__brand").In(card);
-                body = ((ScrollView)K.Scroll("a-card__form").In(card)).contentContainer;
+                body = K.Scroll("a-card__form").In(card).contentContainer;
             }
             Mark().In(brand);
             K.Text(I18n.T("auth.title"), "a-brand").In(brand);

@@ -97,15 +97,15 @@ namespace Selbevan.Client
             // Pick a target point with nothing already parked near it: a crowded point
             // holds the ship short of it, which is an accident of spawn, not a movement fault.
             var target = start + new Vector2(320, 140);
-            foreach (var ask in new[] { new Vector2(320, 140), new Vector2(-320, 140), new Vector2(320, -140), new Vector2(-320, -140), new Vector2(0, 340), new Vector2(0, -340) })
+            foreach (var offset in new[] { new Vector2(320, 140), new Vector2(-320, 140), new Vector2(320, -140), new Vector2(-320, -140), new Vector2(0, 340), new Vector2(0, -340) })
             {
                 bool clear = true;
                 foreach (var e in session.Frame)
                 {
                     if (e.Id == session.SelfId) continue;
-                    if ((new Vector2((float)e.X, (float)e.Y) - (start + ask)).magnitude < 140) { clear = false; break; }
+                    if ((new Vector2((float)e.X, (float)e.Y) - (start + offset)).magnitude < 140) { clear = false; break; }
                 }
-                if (clear) { target = start + ask; break; }
+                if (clear) { target = start + offset; break; }
             }
             GetComponent<InputController>().ClickWorld(target);
             yield return new WaitForSeconds(2.5f);
@@ -336,7 +336,7 @@ namespace Selbevan.Client
             // only meaningful while alive.
             if (aliveAtLogout)
                 Check("logout completes on the start screen without reconnecting",
-                    session.Phase == SessionPhase.LoggedOut && session.LastCloseCode == 4015,
+                    session.Phase == SessionPhase.LoggedOut && session.LastCloseCode == GameSession.LogoutCloseCode,
                     $"phase {session.Phase}, close {session.LastCloseCode}, after {Time.unscaledTime - logoutStart:0.0} s");
             else
                 checks.Add("SKIP logout completion (the ship was destroyed; leaving is immediate then)");
