@@ -13,7 +13,7 @@ namespace Selbevan.GameServer
             bool anywhere = action.Kind == ShopActionKind.SetAmmoSlots || action.Kind == ShopActionKind.EquipAbility
                 || action.Kind == ShopActionKind.UnequipAbility || action.Kind == ShopActionKind.ExchangePremium
                 || action.Kind == ShopActionKind.BuyMapMarkerPack;
-            result.Reason = pilot.Dead ? "dead" : !pilot.State.AtStation && !anywhere ? "not_docked" : Trade(pilot, action, result);
+            result.Reason = pilot.Dead ? "dead" : !pilot.State.AtStation && !anywhere ? "not_docked" : ShopAct(pilot, action, result);
             if (result.Reason.Length == 0)
             {
                 Refit(pilot);
@@ -22,7 +22,7 @@ namespace Selbevan.GameServer
             Answer(pilot, new ServerMessage { ShopResult = result });
         }
 
-        string Trade(Pilot pilot, ShopAction action, ShopResult result)
+        string ShopAct(Pilot pilot, ShopAction action, ShopResult result)
         {
             PlayerState state = pilot.State;
             Body ship = pilot.Ship;

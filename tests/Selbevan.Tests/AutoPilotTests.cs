@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Selbevan.Tests
 {
-    /// <summary>The first commit's own end-to-end check, run as the player runs it.</summary>
+    /// <summary>The client's own end-to-end check (-autopilot), run as the player runs it.</summary>
     [Collection("client")]
     public class AutoPilotTests
     {

@@ -58,8 +58,8 @@ namespace Selbevan.Tests
         public void APilotComingInSeesTheSectorsEarlierLines()
         {
             using var run = new ClientRun();
-            using var other = NewPagesTests.Other(run, "wingman");
-            NewPagesTests.Send(other, new ClientMessage { SendChatMessage = new SendChatMessage { Channel = ChatChannel.Sector, Body = "anyone out here?" } });
+            using var other = ProgressAndSocialPagesTests.Other(run, "wingman");
+            ProgressAndSocialPagesTests.Send(other, new ClientMessage { SendChatMessage = new SendChatMessage { Channel = ChatChannel.Sector, Body = "anyone out here?" } });
             run.Start().RegisterAndPlay();
             run.Click(run.Root.Q<Button>(className: "h-chatbtn"));
             run.Until(() => run.Root.Q<VisualElement>(className: "h-chat__log").Query<Label>().ToList().Any(l => l.text.Contains("anyone out here?")), "the earlier line");

@@ -103,7 +103,7 @@ namespace Selbevan.Tests
             int hull = run.Session.Self.Hull;
             run.Until(() => run.Session.HasSelf && run.Session.Self.Hull < hull, "the hull wearing away");
             run.Until(() => Shows(run, I18n.T("death.titleHazard")), "the death by the danger zone", 20);
-            run.Until(() => Shows(run, I18n.T("death.lostCargo", ("count", (object)5L))), "the cargo the zone took");
+            run.Until(() => Shows(run, I18n.T("death.lostCargo", ("count", 5L))), "the cargo the zone took");
         }
     }
 }

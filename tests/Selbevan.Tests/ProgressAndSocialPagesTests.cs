@@ -14,7 +14,7 @@ namespace Selbevan.Tests
     /// <summary>The talents, structures, faction, achievements, clan, friends and group pages, each from the start:
     /// the page shows the server's state and each action changes it.</summary>
     [Collection("client")]
-    public class NewPagesTests
+    public class ProgressAndSocialPagesTests
     {
         static ClientRun Playing(string page)
         {

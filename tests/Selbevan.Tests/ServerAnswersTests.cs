@@ -23,8 +23,8 @@ namespace Selbevan.Tests
         {
             using var run = new ClientRun().Start();
             run.RegisterAndPlay();
-            using var other = NewPagesTests.Other(run, "vela");
-            NewPagesTests.Send(other, new ClientMessage { SendChatMessage = new SendChatMessage { Channel = ChatChannel.Sector, Body = "cheap gems here" } });
+            using var other = ProgressAndSocialPagesTests.Other(run, "vela");
+            ProgressAndSocialPagesTests.Send(other, new ClientMessage { SendChatMessage = new SendChatMessage { Channel = ChatChannel.Sector, Body = "cheap gems here" } });
             run.Click(run.Root.Q<Button>(className: "h-chatbtn"));
             Label line = null;
             run.Until(() => (line = run.Root.Q<VisualElement>(className: "h-chat__log").Query<Label>().ToList().FirstOrDefault(l => l.text.Contains("cheap gems"))) != null, "the line in the chat");

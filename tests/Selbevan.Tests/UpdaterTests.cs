@@ -9,7 +9,7 @@ namespace Selbevan.Tests
 {
     /// <summary>The update check on the Options page against the desktop build the server offers.</summary>
     [Collection("client")]
-    public class TradeConsoleUpdateTests
+    public class UpdaterTests
     {
         [Fact]
         public void TheUpdateCheckDownloadsANewerBuildAndIsUpToDateWithTheSame()
